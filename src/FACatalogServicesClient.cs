@@ -11,7 +11,6 @@ using FA.CommonUtil;
 using FAService;
 using FAService.FaultContracts;
 using Logging;
-using FA.Exceptions;
 using System.Windows.Data;
 using System.Windows;
 using System.Windows.Interop;

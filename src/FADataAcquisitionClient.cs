@@ -1,6 +1,5 @@
 using FA.CommonUtil;
 using FA.DataTypes;
-using FA.Exceptions;
 using FA.Interfaces;
 using FAService;
 using FAService.FaultContracts;

@@ -7,9 +7,7 @@ using FAService.Interfaces;
 using Fdt.Dtm;
 using Logging;
 using System.ServiceModel;
-using Fdt.Exceptions;
 using System.Reflection;
-using FAService = FAService.Interfaces;
 using FA.FdtFacilitation;
 
 

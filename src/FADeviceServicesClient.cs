@@ -12,7 +12,6 @@ using Logging;
 using Fdt.Dtm;
 using Fdt.Dtm.Functions;
 using FA.Interfaces.GenericDataTypes;
-using Fdt.Exceptions;
 using Fdt.Dtm.Reporting;
 using Fdt.Dtm.Comparison;
 using System.ServiceModel.Description;

@@ -1,6 +1,5 @@
 using FA;
 using FA.CommonUtil;
-using FA.Exceptions;
 using FAService;
 using FAService.FaultContracts;
 using Logging;

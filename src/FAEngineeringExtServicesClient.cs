@@ -4,8 +4,8 @@ using System.Threading;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using FA.CommonUtil;
-using FA.FAService;
-using FA.FAService.FaultContracts;
+using FAService;
+using FAService.FaultContracts;
 using Logging;
 using System.Reflection;
 

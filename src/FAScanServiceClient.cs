@@ -1,12 +1,9 @@
-using FA.Exceptions;
 using System;
 using FA.CommonUtil;
 using FA.DataTypes;
-using FA.IServices;
 using FAService.DataContracts;
 using FAService.FaultContracts;
 using FAService.Interfaces;
-using FAService.ProgressEventArgs;
 using Logging;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;

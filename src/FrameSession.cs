@@ -5,7 +5,6 @@ using System.ServiceModel.Channels;
 
 using FA.Interfaces;
 using FA.DataTypes;
-using FA.Exceptions;
 using FAService.FaultContracts;
 
 using Logging;

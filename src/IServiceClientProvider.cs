@@ -1,3 +1,4 @@
+using FA.Interfaces;
 using FAService.Interfaces;
 
 namespace FA.ServiceClients

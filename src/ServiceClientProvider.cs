@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading;
 using System.Windows;
 using FA.CommonUtil.Utility;
+using FA.Interfaces;
 using FA.ServiceClients.Fdt1Services;
 using Logging;
 
@@ -91,7 +92,7 @@ namespace FA.ServiceClients
         private ServiceClientType serviceClientType;
 
         /// <summary>plugin api object for dtm ui plugin</summary>
-        private Yokogawa.Utility.WpfPluginHost.ProcessPluginApi dtmUiPluginApi;
+        private Welbetor.Utility.WpfPluginHost.ProcessPluginApi dtmUiPluginApi;
 
         /// <summary>Environmental information exchange by Frame and DTM</summary>
         private AdditionalInfo mAdditionalInfo;
@@ -112,8 +113,8 @@ namespace FA.ServiceClients
             if (scType == ServiceClientType.BackendUi)
             {
                 mHostAddress = serverName;
-                dtmUiPluginApi = new Yokogawa.Utility.WpfPluginHost.ProcessPluginApi();
-                dtmUiPluginApi.ProcessPluginCrashed += new Yokogawa.Utility.WpfPluginHost.ProcessPluginCrashedDelegate(OnProcessPluginCrashed);
+                dtmUiPluginApi = new Welbetor.Utility.WpfPluginHost.ProcessPluginApi();
+                dtmUiPluginApi.ProcessPluginCrashed += new Welbetor.Utility.WpfPluginHost.ProcessPluginCrashedDelegate(OnProcessPluginCrashed);
                 // In backend UI mode the port value is not a network port but the host id of the
                 // plugin API, so every service client created later is initialized with that id as
                 // its port.

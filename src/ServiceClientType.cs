@@ -13,6 +13,12 @@ namespace FA.ServiceClients
         /// <summary>
         /// This enum member represents that the UI and the host are running on the different PCs.
         /// </summary>
-        REMOTE
+        REMOTE,
+
+        /// <summary>
+        /// This enum member represents that the DTM user interfaces run in a plugin host process of
+        /// their own, reached through the plugin API.
+        /// </summary>
+        BackendUi
     }
 }

@@ -1,8 +1,6 @@
-using Fdt.DataTypes;
 using Fdt.Dtm.Functions;
 using FA.CommonUtil;
 using FA.DataTypes;
-using FA.Exceptions;
 using FA.Interfaces;
 using FAService.Interfaces;
 using Logging;
@@ -52,7 +50,7 @@ namespace FA.ServiceClients.Fdt1Services
         /// The plugin API creates, resolves and destroys the WPF elements that host each UI
         /// function. The table of open screens starts empty.
         /// </summary>
-        public DtmUiContextFunctionsServicesClient(Guid sessionId, FA.Interfaces.IFAGeneralServerEventsDispatcher serverEventsDispatcher, SynchronizationContext syncContext,
+        public DtmUiContextFunctionsServicesClient(Guid sessionId, IFAGeneralServerEventsDispatcher serverEventsDispatcher, SynchronizationContext syncContext,
             ProcessPluginApi uiPluginApi)
             : base(sessionId, serverEventsDispatcher, syncContext)
         {

@@ -1,0 +1,34 @@
+using System.Runtime.Serialization;
+
+namespace FA.BLFrame.Environment.DtmAssociation
+{
+    /// <summary>
+    /// The DTM that handles devices of a manufacturer, model, revision and protocol.
+    /// </summary>
+    [DataContract]
+    public class DtmDeviceAssociation
+    {
+        [DataMember]
+        public int ManufacturerId { get; set; }
+
+        [DataMember]
+        public int DeviceModel { get; set; }
+
+        [DataMember]
+        public int DeviceRevision { get; set; }
+
+        [DataMember]
+        public ProtocolInfo Protocol { get; set; }
+
+        [DataMember]
+        public string DtmId { get; set; }
+    }
+
+    /// <summary>
+    /// An association the user chose.
+    /// </summary>
+    [DataContract]
+    public class DtmUserDefinedAssociation : DtmDeviceAssociation
+    {
+    }
+}

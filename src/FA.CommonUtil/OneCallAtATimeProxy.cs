@@ -1,0 +1,118 @@
+using System;
+using System.Reflection;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
+using System.ServiceModel;
+using System.Threading;
+
+namespace FA.CommonUtil
+{
+    /// <summary>
+    /// Stands in front of a client channel and lets one service call through at a time. Mono's
+    /// duplex channel hands each reply to the oldest waiting call and loses a reply when a call
+    /// starts before the previous one has ended, so a Begin call holds the channel until its
+    /// completion callback has run, and a synchronous call until it returns. Members that are not
+    /// service operations (State, Close, ...) pass straight through.
+    /// </summary>
+    internal class OneCallAtATimeProxy : RealProxy, IRemotingTypeInfo
+    {
+        private readonly object mChannel;
+        private readonly SemaphoreSlim mGate = new SemaphoreSlim(1, 1);
+
+        private OneCallAtATimeProxy(object channel, Type contractType)
+            : base(contractType)
+        {
+            mChannel = channel;
+        }
+
+        /// <summary>
+        /// Returns an object that casts to every type the channel casts to.
+        /// </summary>
+        public static object Create(object channel, Type contractType)
+        {
+            return new OneCallAtATimeProxy(channel, contractType).GetTransparentProxy();
+        }
+
+        public string TypeName { get; set; }
+
+        public bool CanCastTo(Type fromType, object o)
+        {
+            return fromType.IsInstanceOfType(mChannel);
+        }
+
+        public override IMessage Invoke(IMessage msg)
+        {
+            IMethodCallMessage call = (IMethodCallMessage)msg;
+            MethodInfo method = (MethodInfo)call.MethodBase;
+            object[] args = call.Args;
+            try
+            {
+                object result;
+                if (!method.DeclaringType.IsDefined(typeof(ServiceContractAttribute), false) || IsEndCall(method))
+                {
+                    result = method.Invoke(mChannel, args);
+                }
+                else if (IsBeginCall(method))
+                {
+                    mGate.Wait();
+                    AsyncCallback callback = (AsyncCallback)args[args.Length - 2];
+                    args[args.Length - 2] = new AsyncCallback(asyncResult =>
+                    {
+                        try
+                        {
+                            if (callback != null)
+                            {
+                                callback(asyncResult);
+                            }
+                        }
+                        finally
+                        {
+                            mGate.Release();
+                        }
+                    });
+                    try
+                    {
+                        result = method.Invoke(mChannel, args);
+                    }
+                    catch
+                    {
+                        mGate.Release();
+                        throw;
+                    }
+                }
+                else
+                {
+                    mGate.Wait();
+                    try
+                    {
+                        result = method.Invoke(mChannel, args);
+                    }
+                    finally
+                    {
+                        mGate.Release();
+                    }
+                }
+                return new ReturnMessage(result, args, args.Length, call.LogicalCallContext, call);
+            }
+            catch (TargetInvocationException e)
+            {
+                return new ReturnMessage(e.InnerException, call);
+            }
+        }
+
+        private static bool IsBeginCall(MethodInfo method)
+        {
+            ParameterInfo[] parameters = method.GetParameters();
+            return method.Name.StartsWith("Begin", StringComparison.Ordinal) && parameters.Length >= 2
+                && parameters[parameters.Length - 2].ParameterType == typeof(AsyncCallback);
+        }
+
+        private static bool IsEndCall(MethodInfo method)
+        {
+            ParameterInfo[] parameters = method.GetParameters();
+            return method.Name.StartsWith("End", StringComparison.Ordinal) && parameters.Length >= 1
+                && parameters[parameters.Length - 1].ParameterType == typeof(IAsyncResult);
+        }
+    }
+}

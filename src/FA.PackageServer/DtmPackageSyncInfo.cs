@@ -1,0 +1,17 @@
+using System.Runtime.Serialization;
+
+namespace FA.PackageServer
+{
+    /// <summary>
+    /// A DTM package the host holds, for synchronisation with the package server.
+    /// </summary>
+    [DataContract]
+    public class DtmPackageSyncInfo
+    {
+        [DataMember]
+        public string DtmId { get; set; }
+
+        [DataMember]
+        public string Name { get; set; }
+    }
+}

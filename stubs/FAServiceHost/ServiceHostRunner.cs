@@ -1,0 +1,81 @@
+// Stand-in for the FAService host: opens one endpoint per service class of this assembly.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.ServiceModel;
+using FAServiceHost.Hosting;
+using FAServiceHost.Services;
+
+namespace FAServiceHost
+{
+    /// <summary>
+    /// Hosts every service class of this assembly (each marked [ServiceBehavior] with the Name the
+    /// client's GetServiceName() returns) at net.tcp://host:port/name, one instance per service.
+    /// </summary>
+    public class ServiceHostRunner
+    {
+        private readonly string mHost;
+        private readonly int mPort;
+        private readonly Dictionary<Type, object> mServices = new Dictionary<Type, object>();
+        private readonly List<ServiceHost> mServiceHosts = new List<ServiceHost>();
+
+        public ServiceHostRunner(string host, int port)
+        {
+            mHost = host;
+            mPort = port;
+            foreach (Type type in Assembly.GetExecutingAssembly().GetTypes().Where(t => t.IsDefined(typeof(ServiceBehaviorAttribute), false)))
+            {
+                mServices[type] = Activator.CreateInstance(type, this);
+            }
+        }
+
+        public int ServiceCount
+        {
+            get { return mServices.Count; }
+        }
+
+        /// <summary>
+        /// The instance of a service, for the other services and for the tests.
+        /// </summary>
+        public T Service<T>()
+        {
+            return (T)mServices[typeof(T)];
+        }
+
+        public void Open()
+        {
+            foreach (KeyValuePair<Type, object> service in mServices)
+            {
+                string name = service.Key.GetCustomAttribute<ServiceBehaviorAttribute>().Name;
+                Type contract = service.Key.GetInterfaces().Single(i => i.IsDefined(typeof(ServiceContractAttribute), false));
+                ServiceHost serviceHost = new ServiceHost(service.Value);
+                serviceHost.AddServiceEndpoint(contract, new NetTcpBinding(SecurityMode.None),
+                    string.Format("net.tcp://{0}:{1}/{2}", mHost, mPort, name));
+                serviceHost.Description.Behaviors.Add(new ReplyFaultBehavior());
+                serviceHost.Open();
+                mServiceHosts.Add(serviceHost);
+            }
+        }
+
+        /// <summary>
+        /// Tells every registered session that the host shuts down, then closes the endpoints.
+        /// </summary>
+        public void Close()
+        {
+            Service<FASessionService>().NotifyShutdown();
+            foreach (ServiceHost serviceHost in mServiceHosts)
+            {
+                try
+                {
+                    serviceHost.Close(TimeSpan.FromSeconds(1));
+                }
+                catch (Exception)
+                {
+                    serviceHost.Abort();
+                }
+            }
+            mServiceHosts.Clear();
+        }
+    }
+}

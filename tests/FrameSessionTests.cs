@@ -1,0 +1,101 @@
+using System;
+using System.Threading;
+using FA.ServiceClients.Tests.Support;
+using FAServiceHost;
+using FAServiceHost.Services;
+using Xunit;
+
+namespace FA.ServiceClients.Tests
+{
+    [Collection("Host")]
+    public class FrameSessionTests
+    {
+        private readonly HostFixture mHost;
+
+        public FrameSessionTests(HostFixture host)
+        {
+            mHost = host;
+        }
+
+        [Fact]
+        public void Register_ReturnsHostSessionAndInterval_PingsArriveAtThatInterval_UnregisterForgetsIt()
+        {
+            FASessionService sessions = mHost.Host.Service<FASessionService>();
+            sessions.KeepAliveInterval = 300;
+            FrameSession frameSession = new FrameSession(new GeneralServerEventsListener(), SynchronizationContext.Current);
+            try
+            {
+                frameSession.Initialize(HostFixture.Address, mHost.Port);
+                int interval = 30000;
+                Guid sessionId = frameSession.Register(new FAUserInfo { UserName = "engineer" },
+                    new FAClientAppInfo { CultureIetfLanguageTag = "en-US" }, new AdditionalInfo(), ref interval);
+
+                HostSession session = sessions.FindSession(sessionId);
+                Assert.Equal(300, interval);
+                Assert.Equal("engineer", session.UserInfo.UserName);
+                Assert.Equal("en-US", session.ClientAppInfo.CultureIetfLanguageTag);
+
+                Thread.Sleep(2000);
+                Assert.InRange(sessions.GetPings(sessionId).Length, 3, 7);
+
+                frameSession.Unregister(sessionId);
+                Assert.Null(sessions.FindSession(sessionId));
+            }
+            finally
+            {
+                sessions.KeepAliveInterval = 30000;
+                frameSession.Dispose();
+            }
+        }
+
+        [Fact]
+        public void Register_RefusedByHost_ThrowsWithHostDescription()
+        {
+            FrameSession frameSession = new FrameSession(new GeneralServerEventsListener(), SynchronizationContext.Current);
+            try
+            {
+                frameSession.Initialize(HostFixture.Address, mHost.Port);
+                int interval = 30000;
+
+                FAServerRegFailedException refused = Assert.Throws<FAServerRegFailedException>(() =>
+                    frameSession.Register(new FAUserInfo { UserName = "" }, new FAClientAppInfo(), new AdditionalInfo(), ref interval));
+
+                Assert.Equal("Registration refused: no user name was given", refused.Message);
+            }
+            finally
+            {
+                frameSession.Dispose();
+            }
+        }
+
+        [Fact]
+        public void HostClosing_RaisesServiceShutdownAndCriticalError()
+        {
+            ServiceHostRunner host = HostFixture.Start(out int port);
+            GeneralServerEventsListener listener = new GeneralServerEventsListener();
+            FrameSession frameSession = new FrameSession(listener, SynchronizationContext.Current);
+            Recorder shutdown = new Recorder();
+            Recorder errors = new Recorder();
+            frameSession.ServiceShutdownEvent += () => shutdown.Add();
+            listener.ErrorEvent += (tag, status) => errors.Add(tag, status);
+            try
+            {
+                frameSession.Initialize(HostFixture.Address, port.ToString());
+                int interval = 30000;
+                frameSession.Register(new FAUserInfo { UserName = "engineer" }, new FAClientAppInfo(), new AdditionalInfo(), ref interval);
+
+                host.Close();
+
+                shutdown.WaitFor();
+                FAOperationStatusInfo status = (FAOperationStatusInfo)errors.WaitFor()[0][1];
+                Assert.Equal(OperationStatus.Failed, status.Status);
+                Assert.Equal(ErrorType.CriticalError, status.Error.ErrorType);
+                Assert.Equal("Server has shutdown", status.Error.Description);
+            }
+            finally
+            {
+                frameSession.Dispose();
+            }
+        }
+    }
+}
