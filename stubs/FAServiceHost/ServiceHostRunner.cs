@@ -30,6 +30,11 @@ namespace FAServiceHost
             }
         }
 
+        /// <summary>
+        /// The devices the host knows, shared by its services.
+        /// </summary>
+        public HostDevices Devices { get; } = new HostDevices();
+
         public int ServiceCount
         {
             get { return mServices.Count; }
