@@ -2,6 +2,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.ServiceModel;
 using FAServiceHost.Hosting;
@@ -12,6 +14,7 @@ namespace FAServiceHost
     /// <summary>
     /// Hosts every service class of this assembly (each marked [ServiceBehavior] with the Name the
     /// client's GetServiceName() returns) at net.tcp://host:port/name, one instance per service.
+    /// Each service listens on a private loopback port behind a router on the public port.
     /// </summary>
     public class ServiceHostRunner
     {
@@ -19,6 +22,7 @@ namespace FAServiceHost
         private readonly int mPort;
         private readonly Dictionary<Type, object> mServices = new Dictionary<Type, object>();
         private readonly List<ServiceHost> mServiceHosts = new List<ServiceHost>();
+        private PortRouter mRouter;
 
         public ServiceHostRunner(string host, int port)
         {
@@ -50,17 +54,22 @@ namespace FAServiceHost
 
         public void Open()
         {
+            Dictionary<string, int> privatePorts = new Dictionary<string, int>();
             foreach (KeyValuePair<Type, object> service in mServices)
             {
                 string name = service.Key.GetCustomAttribute<ServiceBehaviorAttribute>().Name;
                 Type contract = service.Key.GetInterfaces().Single(i => i.IsDefined(typeof(ServiceContractAttribute), false));
                 ServiceHost serviceHost = new ServiceHost(service.Value);
+                privatePorts[name] = PortRouter.FreePort();
                 serviceHost.AddServiceEndpoint(contract, new NetTcpBinding(SecurityMode.None),
-                    string.Format("net.tcp://{0}:{1}/{2}", mHost, mPort, name));
+                    string.Format("net.tcp://{0}:{1}/{2}", mHost, mPort, name),
+                    new Uri(string.Format("net.tcp://127.0.0.1:{0}/{1}", privatePorts[name], name)));
                 serviceHost.Description.Behaviors.Add(new ReplyFaultBehavior());
                 serviceHost.Open();
                 mServiceHosts.Add(serviceHost);
             }
+            mRouter = new PortRouter(Dns.GetHostAddresses(mHost).First(a => a.AddressFamily == AddressFamily.InterNetwork), mPort, privatePorts);
+            mRouter.Start();
         }
 
         /// <summary>
@@ -81,6 +90,7 @@ namespace FAServiceHost
                 }
             }
             mServiceHosts.Clear();
+            mRouter.Stop();
         }
     }
 }

@@ -1,8 +1,7 @@
 using System;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using FAServiceHost;
+using FAServiceHost.Hosting;
 using Xunit;
 
 namespace FA.ServiceClients.Tests.Support
@@ -32,10 +31,7 @@ namespace FA.ServiceClients.Tests.Support
         {
             // Mono's WCF keeps a thread-pool thread busy for every open channel and pending call.
             ThreadPool.SetMinThreads(64, 64);
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            port = PortRouter.FreePort();
             ServiceHostRunner host = new ServiceHostRunner(Address, port);
             host.Open();
             return host;
