@@ -3,9 +3,11 @@ using System.Runtime.Serialization;
 namespace FA.BLFrame.Environment.DtmAssociation
 {
     /// <summary>
-    /// The DTM that handles devices of a manufacturer, model, revision and protocol.
+    /// The DTM that handles devices of a manufacturer, model, revision and protocol. A list of
+    /// them may hold associations the user chose.
     /// </summary>
     [DataContract]
+    [KnownType(typeof(DtmUserDefinedAssociation))]
     public class DtmDeviceAssociation
     {
         [DataMember]
