@@ -38,14 +38,21 @@ namespace FAServiceHost.Services
             FADevicePathInfo devicePathInfo, FADeviceTypeInfo typeInfo, FADtmInfo dtmInfo,
             FAInstanceConfig instanceConfig, FAInstanceDataInfo instanceDataInfo, AsyncCallback callback, object asyncState)
         {
-            return CompletedResult.Run(() => mHost.Devices.Describe(new HostDevice
+            return CompletedResult.Run(() =>
             {
-                UniqueDeviceTag = uniqueDeviceTag,
-                Label = deviceDisplayLabel,
-                TypeInfo = typeInfo,
-                DtmInfo = dtmInfo,
-                InstanceData = instanceDataInfo
-            }), callback, asyncState);
+                if (string.IsNullOrEmpty(uniqueDeviceTag))
+                {
+                    throw HostFaults.Operation("No device tag given", "Every device needs a unique device tag");
+                }
+                mHost.Devices.Describe(new HostDevice
+                {
+                    UniqueDeviceTag = uniqueDeviceTag,
+                    Label = deviceDisplayLabel,
+                    TypeInfo = typeInfo,
+                    DtmInfo = dtmInfo,
+                    InstanceData = instanceDataInfo
+                });
+            }, callback, asyncState);
         }
 
         public void EndCheckAndPrepareLoad(IAsyncResult asyncResult)
