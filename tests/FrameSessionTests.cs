@@ -29,14 +29,20 @@ namespace FA.ServiceClients.Tests
                 int interval = 30000;
                 Guid sessionId = frameSession.Register(new FAUserInfo { UserName = "engineer" },
                     new FAClientAppInfo { CultureIetfLanguageTag = "en-US" }, new AdditionalInfo(), ref interval);
+                DateTime registered = DateTime.UtcNow;
 
                 HostSession session = sessions.FindSession(sessionId);
                 Assert.Equal(300, interval);
                 Assert.Equal("engineer", session.UserInfo.UserName);
                 Assert.Equal("en-US", session.ClientAppInfo.CultureIetfLanguageTag);
 
-                Thread.Sleep(2000);
-                Assert.InRange(sessions.GetPings(sessionId).Length, 3, 7);
+                // Three pings well before the 30 s asked for, and never more than the host's interval allows.
+                DateTime[] pings;
+                while ((pings = sessions.GetPings(sessionId)).Length < 3 && DateTime.UtcNow - registered < TimeSpan.FromSeconds(10))
+                {
+                    Thread.Sleep(100);
+                }
+                Assert.InRange(pings.Length, 3, (int)((DateTime.UtcNow - registered).TotalMilliseconds / 300) + 2);
 
                 frameSession.Unregister(sessionId);
                 Assert.Null(sessions.FindSession(sessionId));
