@@ -602,9 +602,9 @@ namespace FA.ServiceClients
 
                 // This sends a single-item list as an FDT 1.2 update through the same
                 // BeginUpdateCatalog path as UpdateCatalog. Completion is reported through
-                // OnUpdateCatalogCompleted and the UpdateCatalogCompleted event. No transaction id
+                // OnCatalogCompleted and the GetCatalogDataCompleted event. No transaction id
                 // is returned to the caller here.
-                IAsyncResult asyncResult = GetServiceReference().BeginUpdateCatalog(this.mSessionId, FAFdtVersion.Fdt1_2, fdt1CatalogData, transactionId, this.OnUpdateCatalogCompleted, null);
+                IAsyncResult asyncResult = GetServiceReference().BeginUpdateCatalog(this.mSessionId, FAFdtVersion.Fdt1_2, fdt1CatalogData, transactionId, this.OnCatalogCompleted, null);
                 AddTransaction(transactionId, asyncResult);
             }
             catch (FaultException<FAOperationFault> fault)
@@ -625,7 +625,7 @@ namespace FA.ServiceClients
 
         /// <summary>
         /// This follows the same steps as OnUpdateCatalogCompleted: end the call, build a status,
-        /// raise UpdateCatalogCompleted, then remove the transaction.
+        /// raise GetCatalogDataCompleted, then remove the transaction.
         /// </summary>
         private void OnCatalogCompleted(IAsyncResult asyncResult)
         {
@@ -654,10 +654,10 @@ namespace FA.ServiceClients
                 }
 
                 Guid transactionId = GetTransactionId(asyncResult);
-                if (UpdateCatalogCompleted != null)
+                if (GetCatalogDataCompleted != null)
                 {
-                    Logger.LogInternalMessage(InternalLogCategory.Function, String.Format("BeginInvoke UpdateCatalogCompleted event"), CLASS_NAME, System.Reflection.MethodBase.GetCurrentMethod().Name);
-                    UpdateCatalogCompleted.BeginInvoke(retVal, operationStatus, null, null);
+                    Logger.LogInternalMessage(InternalLogCategory.Function, String.Format("BeginInvoke GetCatalogDataCompleted event"), CLASS_NAME, System.Reflection.MethodBase.GetCurrentMethod().Name);
+                    GetCatalogDataCompleted.BeginInvoke(retVal, operationStatus, null, null);
                 }
                 RemoveTransaction(transactionId);
             }
