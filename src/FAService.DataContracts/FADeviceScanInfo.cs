@@ -16,5 +16,12 @@ namespace FAService.DataContracts
 
         [DataMember]
         public string Label { get; set; }
+
+        /// <summary>
+        /// Tag of the project device with this label; null when the device found is not in the
+        /// project.
+        /// </summary>
+        [DataMember]
+        public string UniqueDeviceTag { get; set; }
     }
 }
