@@ -1,6 +1,7 @@
 // Stand-in for the FAService host: opens one endpoint per service class of this assembly.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -39,9 +40,12 @@ namespace FAServiceHost
         /// </summary>
         public HostDevices Devices { get; } = new HostDevices();
 
+        /// <summary>
+        /// Number of services open.
+        /// </summary>
         public int ServiceCount
         {
-            get { return mServices.Count; }
+            get { return mServiceHosts.Count; }
         }
 
         /// <summary>
@@ -59,7 +63,16 @@ namespace FAServiceHost
             {
                 string name = service.Key.GetCustomAttribute<ServiceBehaviorAttribute>().Name;
                 Type contract = service.Key.GetInterfaces().Single(i => i.IsDefined(typeof(ServiceContractAttribute), false));
-                ServiceHost serviceHost = new ServiceHost(service.Value);
+                ServiceHost serviceHost;
+                try
+                {
+                    serviceHost = new ServiceHost(service.Value);
+                }
+                catch (FileNotFoundException)
+                {
+                    // The contract uses an assembly this runtime lacks: WPF under Mono.
+                    continue;
+                }
                 privatePorts[name] = PortRouter.FreePort();
                 serviceHost.AddServiceEndpoint(contract, new NetTcpBinding(SecurityMode.None),
                     string.Format("net.tcp://{0}:{1}/{2}", mHost, mPort, name),
