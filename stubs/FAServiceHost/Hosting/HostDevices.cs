@@ -23,6 +23,20 @@ namespace FAServiceHost.Hosting
         public bool IsLoaded { get; set; }
 
         public bool IsLinked { get; set; }
+
+        /// <summary>
+        /// A copy of the parameters of the device's instance data (empty when it has none), taken
+        /// under the device's lock.
+        /// </summary>
+        public Dictionary<string, string> Parameters()
+        {
+            lock (this)
+            {
+                return InstanceData == null || InstanceData.Parameters == null
+                    ? new Dictionary<string, string>()
+                    : new Dictionary<string, string>(InstanceData.Parameters);
+            }
+        }
     }
 
     /// <summary>

@@ -34,7 +34,15 @@ namespace FAServiceHost.Hosting
             return new FaultException<FAOperationCancelFailedFault>(new FAOperationCancelFailedFault { Error = Error(description, "No such transaction") }, description);
         }
 
-        public static ErrorInfo Error(string description, string reason)
+        /// <summary>
+        /// The host refuses to register a client session.
+        /// </summary>
+        public static FaultException<FAClientRegFault> ClientRegistration(string description, string reason)
+        {
+            return new FaultException<FAClientRegFault>(new FAClientRegFault { Error = Error(description, reason) }, description);
+        }
+
+        private static ErrorInfo Error(string description, string reason)
         {
             return new ErrorInfo(ErrorType.Operation, description, reason, "Check the request", string.Empty, ErrorCriticality.Medium);
         }

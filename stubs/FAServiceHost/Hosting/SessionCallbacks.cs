@@ -26,7 +26,8 @@ namespace FAServiceHost.Hosting
         }
 
         /// <summary>
-        /// Sends a notice to the session; a session that is gone is forgotten.
+        /// Sends a notice to the session; a session that is gone (its channel fails, is closed or
+        /// times out) is forgotten.
         /// </summary>
         public void Notify(Guid sessionId, Action<TCallback> notice)
         {
@@ -47,6 +48,10 @@ namespace FAServiceHost.Hosting
                 Forget(sessionId);
             }
             catch (ObjectDisposedException)
+            {
+                Forget(sessionId);
+            }
+            catch (TimeoutException)
             {
                 Forget(sessionId);
             }

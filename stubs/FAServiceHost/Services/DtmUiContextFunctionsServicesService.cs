@@ -180,8 +180,8 @@ namespace FAServiceHost.Services
         /// </summary>
         public FAStatusItem GetDataSourceStatusItem(string uniqueDeviceTag, Guid invokeId)
         {
-            GetExecuted(uniqueDeviceTag, invokeId);
             HostDevice device = mHost.Devices.Get(uniqueDeviceTag);
+            GetExecuted(device, invokeId);
             lock (device)
             {
                 return new FAStatusItem { Name = "DataSource", State = device.IsLinked ? "Online" : "Offline" };
@@ -193,15 +193,10 @@ namespace FAServiceHost.Services
         /// </summary>
         public FAStatusItem GetParameterSummaryStatusItem(string uniqueDeviceTag, Guid invokeId)
         {
-            GetExecuted(uniqueDeviceTag, invokeId);
             HostDevice device = mHost.Devices.Get(uniqueDeviceTag);
-            lock (device)
-            {
-                IEnumerable<KeyValuePair<string, string>> parameters = device.InstanceData == null || device.InstanceData.Parameters == null
-                    ? Enumerable.Empty<KeyValuePair<string, string>>()
-                    : device.InstanceData.Parameters.OrderBy(p => p.Key, StringComparer.Ordinal);
-                return new FAStatusItem { Name = "ParameterSummary", State = string.Join("; ", parameters.Select(p => p.Key + "=" + p.Value)) };
-            }
+            GetExecuted(device, invokeId);
+            IEnumerable<KeyValuePair<string, string>> parameters = device.Parameters().OrderBy(p => p.Key, StringComparer.Ordinal);
+            return new FAStatusItem { Name = "ParameterSummary", State = string.Join("; ", parameters.Select(p => p.Key + "=" + p.Value)) };
         }
 
         /// <summary>
@@ -359,13 +354,21 @@ namespace FAServiceHost.Services
 
         private HostExecutedFunction GetExecuted(string uniqueDeviceTag, Guid invokeId)
         {
-            mHost.Devices.Get(uniqueDeviceTag);
+            return GetExecuted(mHost.Devices.Get(uniqueDeviceTag), invokeId);
+        }
+
+        /// <summary>
+        /// The open executed function of the known device with the id; an FAOperationFault when
+        /// there is none.
+        /// </summary>
+        private HostExecutedFunction GetExecuted(HostDevice device, Guid invokeId)
+        {
             lock (mLock)
             {
-                HostExecutedFunction executed = Executed(uniqueDeviceTag).FirstOrDefault(e => e.InvokeId == invokeId);
+                HostExecutedFunction executed = Executed(device.UniqueDeviceTag).FirstOrDefault(e => e.InvokeId == invokeId);
                 if (executed == null)
                 {
-                    throw HostFaults.Operation("Unknown executed function " + invokeId, "No open function of " + uniqueDeviceTag + " has this id");
+                    throw HostFaults.Operation("Unknown executed function " + invokeId, "No open function of " + device.UniqueDeviceTag + " has this id");
                 }
                 return executed;
             }

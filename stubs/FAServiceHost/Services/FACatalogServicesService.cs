@@ -126,8 +126,15 @@ namespace FAServiceHost.Services
             return item;
         }
 
+        /// <summary>
+        /// The catalog item of the device type; an FAOperationFault when no type is given.
+        /// </summary>
         public DtmCatalogItem GetCatalogItem(Guid sessionId, string uniqueDeviceTag, FADeviceTypeInfo typeInfo)
         {
+            if (typeInfo == null)
+            {
+                throw HostFaults.Operation("No device type for " + uniqueDeviceTag, "A catalog item is looked up by a device type");
+            }
             return FirstMatch(item => item.Vendor == typeInfo.Vendor && item.Model == typeInfo.Model && item.Revision == typeInfo.Revision,
                 "No catalog item for the device type of " + uniqueDeviceTag);
         }

@@ -7,6 +7,7 @@ using System.ServiceModel;
 using System.Text;
 using FA;
 using FA.BLFrame.Environment.DtmAssociation;
+using FA.DataTypes;
 using FAService;
 using Fdt.Communication;
 using FAServiceHost.Hosting;
@@ -98,7 +99,12 @@ namespace FAServiceHost.Services
         public List<FABusCategory> GetSupportedProtocols(Guid sessionId, string uniqueDeviceTag)
         {
             HostDevice device = mHost.Devices.Get(uniqueDeviceTag);
-            string dtmId = device.DtmInfo == null ? null : device.DtmInfo.DtmId;
+            FADtmInfo dtmInfo;
+            lock (device)
+            {
+                dtmInfo = device.DtmInfo;
+            }
+            string dtmId = dtmInfo == null ? null : dtmInfo.DtmId;
             List<FABusCategory> protocols = new List<FABusCategory>();
             foreach (DtmDeviceAssociation association in mHost.Service<FADtmAssociationServicesService>().Associations())
             {

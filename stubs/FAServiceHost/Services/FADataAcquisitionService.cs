@@ -14,8 +14,8 @@ namespace FAServiceHost.Services
     /// <summary>
     /// Reads and writes the data of the devices the host knows, per device tag and acquisition
     /// type. The parameter data of a device starts as the parameters of its instance data; the
-    /// values written to a data item are kept and read back. A write marks the device modified in
-    /// its DTM and tells the session that wrote.
+    /// values written to a data item are kept and read back. A write tells the session that wrote
+    /// that the device was modified in its DTM.
     /// </summary>
     [ServiceBehavior(Name = "FADataAcquisitionServices", InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class FADataAcquisitionService : IFADataAcquisition
@@ -126,17 +126,9 @@ namespace FAServiceHost.Services
         private Dictionary<string, string> Data(string uniqueDeviceTag, FADataAcquisitionType dataAcquisitionType)
         {
             HostDevice device = mHost.Devices.Get(uniqueDeviceTag);
-            Dictionary<string, string> data = new Dictionary<string, string>();
-            if (dataAcquisitionType == FADataAcquisitionType.Parameter)
-            {
-                lock (device)
-                {
-                    if (device.InstanceData != null && device.InstanceData.Parameters != null)
-                    {
-                        data = new Dictionary<string, string>(device.InstanceData.Parameters);
-                    }
-                }
-            }
+            Dictionary<string, string> data = dataAcquisitionType == FADataAcquisitionType.Parameter
+                ? device.Parameters()
+                : new Dictionary<string, string>();
             lock (mWritten)
             {
                 foreach (KeyValuePair<string, string> value in Written(uniqueDeviceTag, dataAcquisitionType))

@@ -127,19 +127,24 @@ namespace FAServiceHost.Services
         }
 
         /// <summary>
-        /// The device type described for the device.
+        /// The device type described for the device; an FAOperationFault when none was.
         /// </summary>
         public TypeInfo GetTypeInfo(Guid sessionId, string uniqueDeviceTag)
         {
             HostDevice device = mHost.Devices.Get(uniqueDeviceTag);
             lock (device)
             {
+                if (device.TypeInfo == null)
+                {
+                    throw HostFaults.Operation("No device type for device " + uniqueDeviceTag, "The device was described without a type");
+                }
                 return new TypeInfo { Vendor = device.TypeInfo.Vendor, Model = device.TypeInfo.Model, Revision = device.TypeInfo.Revision };
             }
         }
 
         /// <summary>
-        /// The DTM described for the device, which serves the device's type only.
+        /// The DTM described for the device, which serves the device's type only; an
+        /// FAOperationFault when the device was described without a type or a DTM.
         /// </summary>
         public IAsyncResult BeginGetDtmContextInfo(Guid sessionId, string uniqueDeviceTag, FADeviceTypeInfo typeInfo,
             AsyncCallback callback, object asyncState)
@@ -149,6 +154,10 @@ namespace FAServiceHost.Services
                 HostDevice device = mHost.Devices.Get(uniqueDeviceTag);
                 lock (device)
                 {
+                    if (device.TypeInfo == null || device.DtmInfo == null)
+                    {
+                        throw HostFaults.Operation("No DTM for device " + uniqueDeviceTag, "The device was described without a type or a DTM");
+                    }
                     if (typeInfo == null || typeInfo.Vendor != device.TypeInfo.Vendor || typeInfo.Model != device.TypeInfo.Model
                         || typeInfo.Revision != device.TypeInfo.Revision)
                     {
@@ -215,13 +224,13 @@ namespace FAServiceHost.Services
                 {
                     throw HostFaults.Operation("Device " + uniqueDeviceTag + " is not loaded", "Only a loaded device can communicate");
                 }
-                mCallbacks.Notify(sessionId, cb => cb.OnCommunicationInProgress(sessionId, uniqueDeviceTag, true));
                 device.IsLinked = isLinked;
-                mCallbacks.Notify(sessionId, cb => cb.OnCommunicationLinkStatusChanged(sessionId, uniqueDeviceTag, isLinked));
-                mCallbacks.Notify(sessionId, cb => cb.OnPresentationStateChanged(sessionId, uniqueDeviceTag,
-                    isLinked ? OnlineState.Online : OnlineState.Offline));
-                mCallbacks.Notify(sessionId, cb => cb.OnCommunicationInProgress(sessionId, uniqueDeviceTag, false));
             }
+            mCallbacks.Notify(sessionId, cb => cb.OnCommunicationInProgress(sessionId, uniqueDeviceTag, true));
+            mCallbacks.Notify(sessionId, cb => cb.OnCommunicationLinkStatusChanged(sessionId, uniqueDeviceTag, isLinked));
+            mCallbacks.Notify(sessionId, cb => cb.OnPresentationStateChanged(sessionId, uniqueDeviceTag,
+                isLinked ? OnlineState.Online : OnlineState.Offline));
+            mCallbacks.Notify(sessionId, cb => cb.OnCommunicationInProgress(sessionId, uniqueDeviceTag, false));
         }
     }
 }

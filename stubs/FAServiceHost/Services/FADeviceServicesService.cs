@@ -24,8 +24,6 @@ namespace FAServiceHost.Services
 
         public Guid SessionId { get; set; }
 
-        public string UniqueDeviceTag { get; set; }
-
         /// <summary>
         /// What the operation answered (function result, report, status, comparison), if anything.
         /// </summary>
@@ -37,11 +35,6 @@ namespace FAServiceHost.Services
         /// A cancel named this transaction, whether or not it could still stop it.
         /// </summary>
         public bool CancelRequested { get; set; }
-
-        /// <summary>
-        /// A cancel arrived while the operation ran: it ends in FAOperationCancelledFault.
-        /// </summary>
-        public bool Cancelled { get; set; }
     }
 
     /// <summary>
@@ -181,7 +174,7 @@ namespace FAServiceHost.Services
             return CompletedResult.Run(() => Run("Download", sessionId, uniqueDeviceTag, transactionId, device =>
             {
                 DeviceState state = Transfer(device);
-                Dictionary<string, string> instanceData = InstanceParameters(device);
+                Dictionary<string, string> instanceData = device.Parameters();
                 lock (mLock)
                 {
                     state.DeviceParameters = instanceData;
@@ -236,7 +229,7 @@ namespace FAServiceHost.Services
                 Dictionary<string, string> held;
                 if (string.IsNullOrEmpty(dbKey))
                 {
-                    held = InstanceParameters(device);
+                    held = device.Parameters();
                 }
                 else
                 {
@@ -274,7 +267,7 @@ namespace FAServiceHost.Services
         {
             return CompletedResult.Run(() => Run("CompareOnlineData", sessionId, uniqueDeviceTag, transactionId, device =>
             {
-                Dictionary<string, string> held = InstanceParameters(device);
+                Dictionary<string, string> held = device.Parameters();
                 DeviceState state = State(device);
                 lock (mLock)
                 {
@@ -356,13 +349,14 @@ namespace FAServiceHost.Services
         public void AddFunction(Guid sessionId, string uniqueDeviceTag, string label)
         {
             HostDevice device = mHost.Devices.Get(uniqueDeviceTag);
-            DeviceState state = State(device);
-            int functionId = Functions(device).Functions.Max(f => f.FunctionId) + 1;
+            FunctionInfo functions;
             lock (mLock)
             {
-                state.AddedFunctions.Add(new ExecutableFunction { FunctionId = functionId, Label = label });
+                functions = Functions(device);
+                FunctionItem function = new ExecutableFunction { FunctionId = functions.Functions.Max(f => f.FunctionId) + 1, Label = label };
+                State(device).AddedFunctions.Add(function);
+                functions.Functions.Add(function);
             }
-            FunctionInfo functions = Functions(device);
             mCallbacks.Notify(sessionId, cb => cb.OnFunctionChanged(sessionId, uniqueDeviceTag, functions));
         }
 
@@ -382,12 +376,13 @@ namespace FAServiceHost.Services
         private object Run(string operation, Guid sessionId, string uniqueDeviceTag, Guid transactionId, Func<HostDevice, object> work)
         {
             HostDevice device = mHost.Devices.Get(uniqueDeviceTag);
-            DeviceServiceTransaction transaction = new DeviceServiceTransaction { Operation = operation, SessionId = sessionId, UniqueDeviceTag = uniqueDeviceTag };
+            DeviceServiceTransaction transaction = new DeviceServiceTransaction { Operation = operation, SessionId = sessionId };
             lock (mLock)
             {
                 mTransactions[transactionId] = transaction;
             }
             object result = null;
+            bool cancelRequested;
             try
             {
                 result = work(device);
@@ -398,21 +393,20 @@ namespace FAServiceHost.Services
                 {
                     transaction.Result = result;
                     transaction.Finished = true;
+                    cancelRequested = transaction.CancelRequested;
                 }
             }
-            lock (mLock)
+            if (cancelRequested)
             {
-                if (transaction.Cancelled)
-                {
-                    throw HostFaults.Cancelled(operation + " of " + uniqueDeviceTag + " was cancelled");
-                }
+                throw HostFaults.Cancelled(operation + " of " + uniqueDeviceTag + " was cancelled");
             }
             return result;
         }
 
         /// <summary>
-        /// Marks a running transaction of the operation (or operation family) cancelled; a finished
-        /// or unknown one answers FAOperationCancelFailedFault.
+        /// Records the cancel on the transaction of the operation (or operation family): a running
+        /// one then ends in FAOperationCancelledFault, a finished or unknown one answers
+        /// FAOperationCancelFailedFault.
         /// </summary>
         private void Cancel(Guid transactionId, string operation)
         {
@@ -428,7 +422,6 @@ namespace FAServiceHost.Services
                 {
                     throw HostFaults.CancelFailed(transaction.Operation + " transaction " + transactionId + " has finished");
                 }
-                transaction.Cancelled = true;
             }
         }
 
@@ -464,21 +457,21 @@ namespace FAServiceHost.Services
                 throw HostFaults.Operation("No report for this function", "The device " + device.UniqueDeviceTag + " has no such function");
             }
             return string.Format("Report of {0} (function {1}) for {2}: {3}", functionItem.Label, functionItem.FunctionId, device.UniqueDeviceTag,
-                string.Join("; ", InstanceParameters(device).OrderBy(p => p.Key).Select(p => p.Key + "=" + p.Value)));
+                string.Join("; ", device.Parameters().OrderBy(p => p.Key).Select(p => p.Key + "=" + p.Value)));
         }
 
         /// <summary>
-        /// The state the host keeps for the device, created at first use.
+        /// The state the host keeps for the device, created at first use with a copy of its
+        /// instance data (the device's lock is taken inside mLock, never the other way round).
         /// </summary>
         private DeviceState State(HostDevice device)
         {
-            Dictionary<string, string> instanceData = InstanceParameters(device);
             lock (mLock)
             {
                 DeviceState state;
                 if (!mStates.TryGetValue(device.UniqueDeviceTag, out state))
                 {
-                    state = new DeviceState { DeviceParameters = instanceData };
+                    state = new DeviceState { DeviceParameters = device.Parameters() };
                     mStates.Add(device.UniqueDeviceTag, state);
                 }
                 return state;
@@ -495,14 +488,6 @@ namespace FAServiceHost.Services
                 throw HostFaults.Operation("Device " + device.UniqueDeviceTag + " is not connected", "Set its communication link first");
             }
             return State(device);
-        }
-
-        private static Dictionary<string, string> InstanceParameters(HostDevice device)
-        {
-            lock (device)
-            {
-                return Parameters(device.InstanceData);
-            }
         }
 
         private static Dictionary<string, string> Parameters(FAInstanceDataInfo data)

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.ServiceModel;
 using FA.BLFrame.Environment.DtmAssociation;
+using FA.DataTypes;
 using FA.PackageServer;
 using FAService;
 using FAServiceHost.Hosting;
@@ -37,9 +38,14 @@ namespace FAServiceHost.Services
             List<DtmPackageSyncInfo> infos = new List<DtmPackageSyncInfo>();
             foreach (HostDevice device in mHost.Devices.All())
             {
-                if (device.DtmInfo != null)
+                FADtmInfo dtmInfo;
+                lock (device)
                 {
-                    Add(infos, device.DtmInfo.DtmId, device.TypeInfo == null ? device.UniqueDeviceTag : device.TypeInfo.Vendor + " " + device.TypeInfo.Model);
+                    dtmInfo = device.DtmInfo;
+                }
+                if (dtmInfo != null)
+                {
+                    Add(infos, dtmInfo.DtmId, device.TypeInfo == null ? device.UniqueDeviceTag : device.TypeInfo.Vendor + " " + device.TypeInfo.Model);
                 }
             }
             foreach (DtmDeviceAssociation association in mHost.Service<FADtmAssociationServicesService>().Associations())

@@ -1,7 +1,6 @@
 // Stand-in for the FAService host: the presentation view service. Its callbacks carry WPF types,
 // so it opens only where WPF is present (not under Mono).
 using System;
-using System.Collections.Generic;
 using System.ServiceModel;
 using FAService;
 using FAServiceHost.Hosting;
@@ -9,14 +8,12 @@ using FAServiceHost.Hosting;
 namespace FAServiceHost.Services
 {
     /// <summary>
-    /// Keeps the sessions that registered for presentation requests, and whether each has a frame
-    /// user interface to show them.
+    /// Keeps the sessions that registered for presentation requests.
     /// </summary>
     [ServiceBehavior(Name = "FAPresentationViewServices", InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class FAPresentationViewServicesService : IFAPresentationViewServices
     {
         private readonly SessionCallbacks<IFAPresentationViewServicesCallback> mCallbacks = new SessionCallbacks<IFAPresentationViewServicesCallback>();
-        private readonly Dictionary<Guid, bool> mHasFrameUi = new Dictionary<Guid, bool>();
 
         public FAPresentationViewServicesService(ServiceHostRunner host)
         {
@@ -25,10 +22,6 @@ namespace FAServiceHost.Services
         public void Initialize(Guid sessionId, bool hasFrameUi)
         {
             mCallbacks.Register(sessionId);
-            lock (mHasFrameUi)
-            {
-                mHasFrameUi[sessionId] = hasFrameUi;
-            }
         }
     }
 }

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using FA;
 using FAService;
-using FAService.FaultContracts;
 using FAServiceHost.Hosting;
 
 namespace FAServiceHost.Services
@@ -22,8 +21,6 @@ namespace FAServiceHost.Services
 
         public AdditionalInfo AdditionalInfo { get; set; }
 
-        public IFASessionCallback Callback { get; set; }
-
         /// <summary>
         /// Times of the keep-alive signals received.
         /// </summary>
@@ -38,6 +35,7 @@ namespace FAServiceHost.Services
     public class FASessionService : IFASession
     {
         private readonly Dictionary<Guid, HostSession> mSessions = new Dictionary<Guid, HostSession>();
+        private readonly SessionCallbacks<IFASessionCallback> mCallbacks = new SessionCallbacks<IFASessionCallback>();
 
         public FASessionService(ServiceHostRunner host)
         {
@@ -53,18 +51,16 @@ namespace FAServiceHost.Services
         {
             if (userInfo == null || string.IsNullOrEmpty(userInfo.UserName))
             {
-                throw new FaultException<FAClientRegFault>(
-                    new FAClientRegFault { Error = HostFaults.Error("Registration refused: no user name was given", "The user is unknown") },
-                    "Registration refused");
+                throw HostFaults.ClientRegistration("Registration refused: no user name was given", "The user is unknown");
             }
             HostSession session = new HostSession
             {
                 SessionId = Guid.NewGuid(),
                 UserInfo = userInfo,
                 ClientAppInfo = clientAppInfo,
-                AdditionalInfo = additionalInfo,
-                Callback = OperationContext.Current.GetCallbackChannel<IFASessionCallback>()
+                AdditionalInfo = additionalInfo
             };
+            mCallbacks.Register(session.SessionId);
             lock (mSessions)
             {
                 mSessions.Add(session.SessionId, session);
@@ -87,6 +83,7 @@ namespace FAServiceHost.Services
             {
                 mSessions.Remove(sessionId);
             }
+            mCallbacks.Forget(sessionId);
         }
 
         /// <summary>
@@ -118,22 +115,7 @@ namespace FAServiceHost.Services
         /// </summary>
         public void NotifyShutdown()
         {
-            List<HostSession> sessions;
-            lock (mSessions)
-            {
-                sessions = new List<HostSession>(mSessions.Values);
-            }
-            foreach (HostSession session in sessions)
-            {
-                try
-                {
-                    session.Callback.OnServiceShutdown();
-                }
-                catch (Exception)
-                {
-                    // The client is gone already.
-                }
-            }
+            mCallbacks.NotifyAll(cb => cb.OnServiceShutdown());
         }
 
         private HostSession GetSession(Guid sessionId)
