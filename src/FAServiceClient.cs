@@ -89,6 +89,7 @@ namespace FA.ServiceClients
                     {
                         mAsyncResultMap.Add(asyncResult, transactionId);
                     }
+                    Monitor.PulseAll(mAsyncResultMap);
                 }
             }
             catch (Exception ex)
@@ -159,10 +160,13 @@ namespace FA.ServiceClients
                 Logger.LogInternalMessage(InternalLogCategory.EnterExit, "Function started", GetType().FullName, MethodInfo.GetCurrentMethod().Name);
                 lock (mAsyncResultMap)
                 {
-                    // When the result is not found, TryGetValue sets the out value to Guid.Empty,
-                    // so callers get Guid.Empty for an unknown request. A null argument throws,
-                    // gets logged, and also returns Guid.Empty.
-                    mAsyncResultMap.TryGetValue(asyncResult, out transactionId);
+                    // A completion can run before the caller of the Begin call has added its
+                    // transaction, so an unknown request is awaited for a while; after that
+                    // TryGetValue leaves Guid.Empty. A null argument throws, gets logged, and also
+                    // returns Guid.Empty.
+                    while (!mAsyncResultMap.TryGetValue(asyncResult, out transactionId) && Monitor.Wait(mAsyncResultMap, TimeSpan.FromSeconds(5)))
+                    {
+                    }
                 }
             }
             catch (Exception ex)
