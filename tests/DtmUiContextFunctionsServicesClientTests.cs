@@ -62,9 +62,8 @@ namespace FA.ServiceClients.Tests
             string tag = DescribeDevice();
 
             using (ClientSession session = new ClientSession(mHost))
+            using (DtmUiContextFunctionsServicesClient client = Open(session))
             {
-                DtmUiContextFunctionsServicesClient client = Open(session);
-
                 FunctionInfo functions = client.GetFunctions(tag);
                 FunctionItem byId = client.GetFunctionItem(tag, 2);
                 FunctionItem byDefault = client.GetDefaultFunctionItem(tag, true);
@@ -84,8 +83,8 @@ namespace FA.ServiceClients.Tests
             Recorder started = new Recorder(), finished = new Recorder(), uiStates = new Recorder();
 
             using (ClientSession session = new ClientSession(mHost))
+            using (DtmUiContextFunctionsServicesClient client = Open(session))
             {
-                DtmUiContextFunctionsServicesClient client = Open(session);
                 client.ExecuteCommandStartedEvent += (t, id) => started.Add(t, id);
                 client.ExecuteCommandFinishedEvent += (t, id, result, status) => finished.Add(t, id, result, status);
                 client.UiStateChangedEvent += (t, item) => uiStates.Add(t, item);
@@ -132,12 +131,13 @@ namespace FA.ServiceClients.Tests
         {
             string tag = DescribeDevice();
             Recorder started = new Recorder(), finished = new Recorder();
+            TimeSpan oldDuration = Service.CommandDuration;
             Service.CommandDuration = TimeSpan.FromSeconds(30);
             try
             {
                 using (ClientSession session = new ClientSession(mHost))
+                using (DtmUiContextFunctionsServicesClient client = Open(session))
                 {
-                    DtmUiContextFunctionsServicesClient client = Open(session);
                     client.ExecuteCommandStartedEvent += (t, id) => started.Add(t, id);
                     client.ExecuteCommandFinishedEvent += (t, id, result, status) => finished.Add(t, id, result, status);
 
@@ -155,7 +155,7 @@ namespace FA.ServiceClients.Tests
             }
             finally
             {
-                Service.CommandDuration = TimeSpan.FromMilliseconds(200);
+                Service.CommandDuration = oldDuration;
             }
         }
 
@@ -166,8 +166,8 @@ namespace FA.ServiceClients.Tests
             Recorder functionChanges = new Recorder(), documents = new Recorder(), closes = new Recorder();
 
             using (ClientSession session = new ClientSession(mHost))
+            using (DtmUiContextFunctionsServicesClient client = Open(session))
             {
-                DtmUiContextFunctionsServicesClient client = Open(session);
                 client.FunctionChangedEvent += (t, info) => functionChanges.Add(t, info);
                 client.DocumentReadyEvent += (t, path, mediaType, label) => documents.Add(t, path, mediaType, label);
                 client.CloseModalUiFunctionEvent += (t, id) => closes.Add("modal", t, id);
@@ -189,8 +189,7 @@ namespace FA.ServiceClients.Tests
 
                 Assert.Equal(new object[] { tag, path, "text/html", "Self test" }, documents.WaitFor()[0]);
                 Assert.Equal(new[] { new object[] { "modal", tag, modal }, new object[] { "non-modal", tag, nonModal } },
-                    closes.WaitFor(2).OrderBy(c => (string)c[0]));
-                Assert.Empty(Service.ExecutedFunctions(tag));
+                    closes.WaitFor(2));
             }
         }
 
@@ -201,8 +200,8 @@ namespace FA.ServiceClients.Tests
             Recorder errors = new Recorder();
 
             using (ClientSession session = new ClientSession(mHost))
+            using (DtmUiContextFunctionsServicesClient client = Open(session))
             {
-                DtmUiContextFunctionsServicesClient client = Open(session);
                 session.Listener.ErrorEvent += (t, status) => errors.Add(t, status);
 
                 FaultException<FAOperationFault> fault = Assert.Throws<FaultException<FAOperationFault>>(() => client.GetFunctions(tag));

@@ -49,9 +49,8 @@ namespace FA.ServiceClients.Tests
             mHost.Host.Devices.Describe(new HostDevice { UniqueDeviceTag = tag, TypeInfo = typeInfo });
 
             using (ClientSession session = new ClientSession(mHost))
+            using (FACatalogServicesClient client = session.Open(new FACatalogServicesClient(session.SessionId, session.Listener, session.SyncContext)))
             {
-                FACatalogServicesClient client = session.Open(new FACatalogServicesClient(session.SessionId, session.Listener, session.SyncContext));
-
                 List<string> all = client.GetCatalog().Select(item => item.Key).ToList();
                 List<string> fdt2 = client.GetCatalog(FAFdtVersion.Fdt2_0).Select(item => item.Key).ToList();
                 Assert.Contains(device.Key, all);
@@ -86,8 +85,8 @@ namespace FA.ServiceClients.Tests
             CatalogData updateDtm = NewDtm("Bus", DtmCategory.Device);
             CatalogData dataDtm = NewDtm("Bus", DtmCategory.Communication);
             using (ClientSession session = new ClientSession(mHost))
+            using (FACatalogServicesClient client = session.Open(new FACatalogServicesClient(session.SessionId, session.Listener, session.SyncContext)))
             {
-                FACatalogServicesClient client = session.Open(new FACatalogServicesClient(session.SessionId, session.Listener, session.SyncContext));
                 Recorder updated = new Recorder();
                 Recorder dataEntered = new Recorder();
                 client.UpdateCatalogCompleted += (items, status) => updated.Add(items, status);
@@ -122,9 +121,8 @@ namespace FA.ServiceClients.Tests
                 Infos = new List<VendorModelRevisionInfo> { new VendorModelRevisionInfo { ProtocolName = protocol, Entries = new List<string> { "V1/M1/1.0", "V1/M2/2.1" } } }
             };
             using (ClientSession session = new ClientSession(mHost))
+            using (FACatalogServicesClient client = session.Open(new FACatalogServicesClient(session.SessionId, session.Listener, session.SyncContext)))
             {
-                FACatalogServicesClient client = session.Open(new FACatalogServicesClient(session.SessionId, session.Listener, session.SyncContext));
-
                 client.WriteVendorModelRevisionInfo(file);
 
                 Assert.Equal(protocol, Catalog.VendorModelRevisionFile.Infos.Single().ProtocolName);
@@ -138,8 +136,8 @@ namespace FA.ServiceClients.Tests
         {
             string key = "missing-" + Guid.NewGuid().ToString("N");
             using (ClientSession session = new ClientSession(mHost))
+            using (FACatalogServicesClient client = session.Open(new FACatalogServicesClient(session.SessionId, session.Listener, session.SyncContext)))
             {
-                FACatalogServicesClient client = session.Open(new FACatalogServicesClient(session.SessionId, session.Listener, session.SyncContext));
                 Recorder errors = new Recorder();
                 session.Listener.ErrorEvent += (tag, status) => errors.Add(tag, status);
 

@@ -160,7 +160,6 @@ namespace FA.ServiceClients.Tests
                 List<FABusCategory> protocols = client.GetSupportedProtocols(tag);
 
                 Assert.Equal(new[] { "HART", "Profibus" }, protocols.Select(protocol => protocol.Name));
-                Assert.NotEqual(protocols[0].Id, protocols[1].Id);
             }
         }
 

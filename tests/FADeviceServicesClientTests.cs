@@ -7,7 +7,6 @@ using FA.ServiceClients.Tests.Support;
 using FAService.FaultContracts;
 using FAServiceHost.Hosting;
 using FAServiceHost.Services;
-using Fdt.Dtm;
 using Fdt.Dtm.Comparison;
 using Fdt.Dtm.Functions;
 using Xunit;
@@ -184,7 +183,7 @@ namespace FA.ServiceClients.Tests
         }
 
         [Fact]
-        public void GetDeviceStatus_RaisesStatus_DeviceNoticesReachOnlyTheirSession()
+        public void GetDeviceStatus_RaisesStatus_DeviceNoticesAreRaisedByTheClientOfTheirSessionOnly()
         {
             string tag = Describe("Range", "0-100").UniqueDeviceTag;
             using (ClientSession session = new ClientSession(mHost))
@@ -207,10 +206,12 @@ namespace FA.ServiceClients.Tests
 
                 Assert.Equal(new object[] { tag, transactionId, "Online", OperationStatus.Successful }, statusRead.WaitFor()[0]);
 
-                Service.ChangeDeviceStatus(other.SessionId, tag, "Maintenance required");
-                Assert.Equal(new object[] { tag, "Maintenance required" }, otherStatusChanged.WaitFor()[0]);
+                // Both clients receive every notice, one after another: when the other client
+                // raises the notice meant for it, it has dropped the one before.
                 Service.ChangeDeviceStatus(session.SessionId, tag, "Failure");
                 Assert.Equal(new object[] { tag, "Failure" }, Assert.Single(statusChanged.WaitFor()));
+                Service.ChangeDeviceStatus(other.SessionId, tag, "Maintenance required");
+                Assert.Equal(new object[] { tag, "Maintenance required" }, Assert.Single(otherStatusChanged.WaitFor()));
 
                 Service.AddFunction(session.SessionId, tag, "Calibrate");
                 object[] call = functionsChanged.WaitFor()[0];

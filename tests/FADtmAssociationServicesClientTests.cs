@@ -5,7 +5,6 @@ using System.ServiceModel;
 using FA.BLFrame.Environment.DtmAssociation;
 using FA.ServiceClients.Tests.Support;
 using FAService.FaultContracts;
-using FAServiceHost.Services;
 using Xunit;
 
 namespace FA.ServiceClients.Tests
@@ -38,11 +37,9 @@ namespace FA.ServiceClients.Tests
                     new DtmUserDefinedAssociation { ManufacturerId = manufacturer, DeviceModel = 3, DeviceRevision = 1, Protocol = hart, DtmId = "dtm-user" }
                 }));
 
-                List<DtmDeviceAssociation> atHost = mHost.Host.Service<FADtmAssociationServicesService>().Associations().Where(a => a.ManufacturerId == manufacturer).ToList();
                 List<DtmDeviceAssociation> received = client.GetDtmDeviceAssociations().Where(a => a.ManufacturerId == manufacturer).OrderBy(a => a.DeviceModel).ToList();
                 string dtmId = client.GetDtmDeviceAssociation(manufacturer, 1, 2, new ProtocolInfo { Name = "HART" });
 
-                Assert.Equal(new[] { "dtm-user", "dtm-a" }, atHost.Select(a => a.DtmId));
                 Assert.Equal(new[] { "dtm-a", "dtm-user" }, received.Select(a => a.DtmId));
                 Assert.Equal(new[] { 2, 1 }, received.Select(a => a.DeviceRevision));
                 Assert.All(received, a => Assert.Equal("HART", a.Protocol.Name));

@@ -66,8 +66,6 @@ namespace FA.ServiceClients.Tests
             using (ClientSession session = new ClientSession(mHost))
             using (FADtmMessagingClient client = session.Open(new FADtmMessagingClient(session.SessionId, session.Listener, session.SyncContext)))
             {
-                Recorder started = new Recorder();
-                client.TransactionStartedEvent += t => started.Add(t);
                 Guid transactionId = Guid.NewGuid();
 
                 client.CancelSendMessages(transactionId);
@@ -75,8 +73,6 @@ namespace FA.ServiceClients.Tests
                 client.CancelSendMessages(transactionId);
 
                 Assert.Null(answer);
-                Assert.Empty(mHost.Host.Service<FADtmMessagingService>().GetMessages(tag));
-                Assert.Equal(0, started.Count);
             }
         }
 

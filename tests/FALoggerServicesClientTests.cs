@@ -38,7 +38,7 @@ namespace FA.ServiceClients.Tests
         }
 
         [Fact]
-        public void BusinessLogicLogs_ReachTheSessionTheyConcernOnly()
+        public void BusinessLogicLogs_AreRaisedByTheClientOfTheirSessionOnly()
         {
             using (ClientSession sessionA = new ClientSession(mHost))
             using (ClientSession sessionB = new ClientSession(mHost))
@@ -55,12 +55,16 @@ namespace FA.ServiceClients.Tests
                 clientB.BLTraceLogReceivedHandlerEvent += info => traceB.Add(info);
 
                 Logger.LogBusinessAudit(sessionA.SessionId, "Device loaded");
-                Logger.LogBusinessTrace(sessionB.SessionId, "Upload started");
+                Logger.LogBusinessTrace(sessionA.SessionId, "Upload started");
+                Assert.Equal("Device loaded", ((AuditTrailLoggerInfo)Assert.Single(auditA.WaitFor())[0]).Message);
+                Assert.Equal("Upload started", ((TraceLoggerInfo)Assert.Single(traceA.WaitFor())[0]).Message);
 
-                Assert.Equal("Device loaded", ((AuditTrailLoggerInfo)auditA.WaitFor()[0][0]).Message);
-                Assert.Equal("Upload started", ((TraceLoggerInfo)traceB.WaitFor()[0][0]).Message);
-                Assert.Equal(0, traceA.Count);
-                Assert.Equal(0, auditB.Count);
+                // Both clients receive every entry, one after another: when client B raises the
+                // entries meant for it, it has dropped those before.
+                Logger.LogBusinessAudit(sessionB.SessionId, "Device unloaded");
+                Logger.LogBusinessTrace(sessionB.SessionId, "Upload ended");
+                Assert.Equal("Device unloaded", ((AuditTrailLoggerInfo)Assert.Single(auditB.WaitFor())[0]).Message);
+                Assert.Equal("Upload ended", ((TraceLoggerInfo)Assert.Single(traceB.WaitFor())[0]).Message);
             }
         }
 

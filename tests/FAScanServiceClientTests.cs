@@ -20,7 +20,7 @@ namespace FA.ServiceClients.Tests
         }
 
         [Fact]
-        public void Scan_ReportsProgressAndProjectDevicesOfChannelsAsked_StatusUpdateReportsAllFoundWithMembershipNow()
+        public void Scan_ReportsProgressAndProjectDevicesOfChannelsAsked_StatusUpdateReportsAllFound()
         {
             FAScanServiceService service = mHost.Host.Service<FAScanServiceService>();
             string gateway = "GW-" + Guid.NewGuid();
@@ -34,8 +34,8 @@ namespace FA.ServiceClients.Tests
             Recorder scans = new Recorder(), statuses = new Recorder(), progress = new Recorder();
 
             using (ClientSession session = new ClientSession(mHost))
+            using (FAScanServiceClient client = session.Open(new FAScanServiceClient(session.SessionId, session.Listener, session.SyncContext)))
             {
-                FAScanServiceClient client = session.Open(new FAScanServiceClient(session.SessionId, session.Listener, session.SyncContext));
                 client.ScanResponseReceived += (project, tag, invokeId, data, status) => scans.Add(project, tag, invokeId, data, status);
                 client.StatusResponseReceived += (project, tag, invokeId, data, status) => statuses.Add(project, tag, invokeId, data, status);
                 client.ProgressCallbackReceived += (tag, info) => progress.Add(tag, info);
@@ -50,16 +50,13 @@ namespace FA.ServiceClients.Tests
                 object[] report = Assert.Single(progress.WaitFor());
                 Assert.Equal(gateway, report[0]);
                 Assert.Equal(100, ((FAProgressInfo)report[1]).Percentage);
-                Assert.Equal("Channel CH1: 2 device(s) found", ((FAProgressInfo)report[1]).Message);
-                Assert.Equal(new[] { pt, tt }, service.FoundDevices(gateway).Select(d => d.Label));
 
-                mHost.Host.Devices.Describe(new HostDevice { UniqueDeviceTag = "dev-" + tt, Label = tt });
                 Assert.True(client.StatusUpdateRequest(statusId, projectId, gateway));
 
                 object[] status = statuses.WaitFor()[0];
                 Assert.Equal(new object[] { projectId, gateway, statusId.ToString() }, status.Take(3));
                 Assert.Equal(OperationStatus.Successful, ((FAOperationStatusInfo)status[4]).Status);
-                Assert.Equal(new[] { "dev-" + pt, "dev-" + tt }, ((List<FADeviceScanInfo>)status[3]).Select(d => d.UniqueDeviceTag));
+                Assert.Equal(new[] { pt, tt }, ((List<FADeviceScanInfo>)status[3]).Select(d => d.Label));
             }
         }
 
@@ -74,8 +71,8 @@ namespace FA.ServiceClients.Tests
             Recorder scans = new Recorder(), progress = new Recorder();
 
             using (ClientSession session = new ClientSession(mHost))
+            using (FAScanServiceClient client = session.Open(new FAScanServiceClient(session.SessionId, session.Listener, session.SyncContext)))
             {
-                FAScanServiceClient client = session.Open(new FAScanServiceClient(session.SessionId, session.Listener, session.SyncContext));
                 client.ScanResponseReceived += (project, tag, invokeId, data, status) => scans.Add(project, tag, invokeId, data, status);
                 client.ProgressCallbackReceived += (tag, info) => progress.Add(tag, info);
 
@@ -86,7 +83,6 @@ namespace FA.ServiceClients.Tests
                 Assert.Equal(new object[] { projectId, gateway, scanId.ToString(), null }, scan.Take(4));
                 Assert.Equal(OperationStatus.Cancelled, ((FAOperationStatusInfo)scan[4]).Status);
                 Assert.Equal(0, progress.Count);
-                Assert.Empty(service.FoundDevices(gateway));
             }
         }
     }

@@ -21,8 +21,9 @@ namespace FA.ServiceClients.Tests
         public void Register_ReturnsHostSessionAndInterval_PingsArriveAtThatInterval_UnregisterForgetsIt()
         {
             FASessionService sessions = mHost.Host.Service<FASessionService>();
+            int oldInterval = sessions.KeepAliveInterval;
             sessions.KeepAliveInterval = 300;
-            FrameSession frameSession = new FrameSession(new GeneralServerEventsListener(), SynchronizationContext.Current);
+            FrameSession frameSession = new FrameSession(new GeneralServerEventsListener(), null);
             try
             {
                 frameSession.Initialize(HostFixture.Address, mHost.Port);
@@ -49,7 +50,7 @@ namespace FA.ServiceClients.Tests
             }
             finally
             {
-                sessions.KeepAliveInterval = 30000;
+                sessions.KeepAliveInterval = oldInterval;
                 frameSession.Dispose();
             }
         }
@@ -57,7 +58,7 @@ namespace FA.ServiceClients.Tests
         [Fact]
         public void Register_RefusedByHost_ThrowsWithHostDescription()
         {
-            FrameSession frameSession = new FrameSession(new GeneralServerEventsListener(), SynchronizationContext.Current);
+            FrameSession frameSession = new FrameSession(new GeneralServerEventsListener(), null);
             try
             {
                 frameSession.Initialize(HostFixture.Address, mHost.Port);
@@ -79,7 +80,7 @@ namespace FA.ServiceClients.Tests
         {
             ServiceHostRunner host = HostFixture.Start(out int port);
             GeneralServerEventsListener listener = new GeneralServerEventsListener();
-            FrameSession frameSession = new FrameSession(listener, SynchronizationContext.Current);
+            FrameSession frameSession = new FrameSession(listener, null);
             Recorder shutdown = new Recorder();
             Recorder errors = new Recorder();
             frameSession.ServiceShutdownEvent += () => shutdown.Add();

@@ -6,7 +6,7 @@ namespace FA.ServiceClients.Tests
     public class GeneralServerEventsListenerTests
     {
         [Fact]
-        public void FireError_RaisesFailedStatusCarryingTheError()
+        public void FireError_RaisesFailedStatusCarryingTheError_EvenWithoutError()
         {
             GeneralServerEventsListener listener = new GeneralServerEventsListener();
             string raisedTag = null;
@@ -19,17 +19,10 @@ namespace FA.ServiceClients.Tests
             Assert.Equal("TT-100", raisedTag);
             Assert.Equal(OperationStatus.Failed, raised.Status);
             Assert.Same(error, raised.Error);
-        }
 
-        [Fact]
-        public void FireError_WithoutError_StillRaisesFailedStatus()
-        {
-            GeneralServerEventsListener listener = new GeneralServerEventsListener();
-            FAOperationStatusInfo raised = null;
-            listener.ErrorEvent += (tag, status) => raised = status;
+            listener.FireError("TT-101", null);
 
-            listener.FireError("TT-100", null);
-
+            Assert.Equal("TT-101", raisedTag);
             Assert.Equal(OperationStatus.Failed, raised.Status);
             Assert.Null(raised.Error);
         }

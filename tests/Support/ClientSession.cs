@@ -12,22 +12,28 @@ namespace FA.ServiceClients.Tests.Support
     {
         private readonly HostFixture mHost;
 
-        public ClientSession(HostFixture host, string userName = "engineer")
+        public ClientSession(HostFixture host)
         {
             mHost = host;
             Listener = new GeneralServerEventsListener();
-            SyncContext = SynchronizationContext.Current;
+            SyncContext = null;
             FrameSession = new FrameSession(Listener, SyncContext);
             FrameSession.Initialize(HostFixture.Address, host.Port);
             int interval = 60000;
-            SessionId = FrameSession.Register(new FAUserInfo { UserName = userName }, new FAClientAppInfo(), new AdditionalInfo(), ref interval);
+            SessionId = FrameSession.Register(new FAUserInfo { UserName = "engineer" }, new FAClientAppInfo(), new AdditionalInfo(), ref interval);
         }
 
         internal GeneralServerEventsListener Listener { get; private set; }
 
+        /// <summary>
+        /// Always null, as for a provider built off a UI thread: the clients then raise each event
+        /// on the thread that received it, in the order the host sent it. (Under xunit,
+        /// SynchronizationContext.Current is xunit's own context, which posts each callback on a
+        /// thread of its own and so reorders the events.)
+        /// </summary>
         public SynchronizationContext SyncContext { get; private set; }
 
-        public FrameSession FrameSession { get; private set; }
+        private FrameSession FrameSession { get; set; }
 
         public Guid SessionId { get; private set; }
 

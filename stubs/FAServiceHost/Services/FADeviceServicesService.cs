@@ -45,8 +45,10 @@ namespace FAServiceHost.Services
     /// (which is then modified, told to the session), a download the other way. Every operation is
     /// kept by transaction id; it finishes within its call (Mono serves one call of a channel at a
     /// time), so a cancel from the caller's own channel names a finished transaction and is
-    /// answered with FAOperationCancelFailedFault. Device notices (status, functions, parameter, printed report)
-    /// are raised by the public methods the tests call, for the session they name.
+    /// answered with FAOperationCancelFailedFault. Device notices (status, functions, instance data
+    /// state, parameter, printed report) are raised by the public methods the tests call (and by an
+    /// upload): each is addressed to the session it names and sent on the callback channel of every
+    /// session, as one channel may carry notices meant for other sessions; the clients drop those.
     /// </summary>
     [ServiceBehavior(Name = "FADeviceServices", InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class FADeviceServicesService : IFADeviceServices
@@ -151,7 +153,7 @@ namespace FAServiceHost.Services
                 {
                     device.InstanceData = new FAInstanceDataInfo { Parameters = deviceData };
                 }
-                mCallbacks.Notify(sessionId, cb => cb.OnInstanceDataStateChanged(sessionId, uniqueDeviceTag, InstanceDataState.Modified));
+                mCallbacks.NotifyAll(cb => cb.OnInstanceDataStateChanged(sessionId, uniqueDeviceTag, InstanceDataState.Modified));
                 return null;
             }), callback, asyncState);
         }
@@ -318,7 +320,8 @@ namespace FAServiceHost.Services
         }
 
         /// <summary>
-        /// A parameter changed in the device: the device's data takes the value and the session is told.
+        /// A parameter changed in the device: the device's data takes the value and every session is
+        /// sent the notice, addressed to the given session.
         /// </summary>
         public void ChangeDeviceParameter(Guid sessionId, string uniqueDeviceTag, string parameter, string value)
         {
@@ -327,11 +330,12 @@ namespace FAServiceHost.Services
             {
                 state.DeviceParameters[parameter] = value;
             }
-            mCallbacks.Notify(sessionId, cb => cb.OnParameterChanged(sessionId, uniqueDeviceTag, parameter));
+            mCallbacks.NotifyAll(cb => cb.OnParameterChanged(sessionId, uniqueDeviceTag, parameter));
         }
 
         /// <summary>
-        /// The device reports a new status: it is kept for the next read and the session is told.
+        /// The device reports a new status: it is kept for the next read and every session is sent
+        /// the notice, addressed to the given session.
         /// </summary>
         public void ChangeDeviceStatus(Guid sessionId, string uniqueDeviceTag, string statusText)
         {
@@ -340,11 +344,12 @@ namespace FAServiceHost.Services
             {
                 state.StatusText = statusText;
             }
-            mCallbacks.Notify(sessionId, cb => cb.OnDeviceStatusChanged(sessionId, uniqueDeviceTag, new DeviceStatus { StatusText = statusText }));
+            mCallbacks.NotifyAll(cb => cb.OnDeviceStatusChanged(sessionId, uniqueDeviceTag, new DeviceStatus { StatusText = statusText }));
         }
 
         /// <summary>
-        /// The device offers one more executable function: the session is told all its functions.
+        /// The device offers one more executable function: every session is sent all its functions,
+        /// addressed to the given session.
         /// </summary>
         public void AddFunction(Guid sessionId, string uniqueDeviceTag, string label)
         {
@@ -357,16 +362,17 @@ namespace FAServiceHost.Services
                 State(device).AddedFunctions.Add(function);
                 functions.Functions.Add(function);
             }
-            mCallbacks.Notify(sessionId, cb => cb.OnFunctionChanged(sessionId, uniqueDeviceTag, functions));
+            mCallbacks.NotifyAll(cb => cb.OnFunctionChanged(sessionId, uniqueDeviceTag, functions));
         }
 
         /// <summary>
-        /// The host prints the report of the function item and sends it to the session.
+        /// The host prints the report of the function item and sends it to every session, addressed
+        /// to the given session.
         /// </summary>
         public void Print(Guid sessionId, string uniqueDeviceTag, FunctionItem functionItem)
         {
             string report = Report(mHost.Devices.Get(uniqueDeviceTag), functionItem);
-            mCallbacks.Notify(sessionId, cb => cb.OnPrint(sessionId, uniqueDeviceTag, report));
+            mCallbacks.NotifyAll(cb => cb.OnPrint(sessionId, uniqueDeviceTag, report));
         }
 
         /// <summary>

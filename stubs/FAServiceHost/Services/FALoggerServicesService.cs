@@ -38,7 +38,9 @@ namespace FAServiceHost.Services
 
     /// <summary>
     /// Keeps the log entries the sessions write, and the entries of the host's business logic,
-    /// which it sends to the session they concern. An audit entry needs a database key.
+    /// which it sends, addressed to the session they concern, on the callback channel of every
+    /// session (one channel may carry entries meant for other sessions; the clients drop those).
+    /// An audit entry needs a database key.
     /// </summary>
     [ServiceBehavior(Name = "FALoggerServices", InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
     public class FALoggerServicesService : IFALoggerServices
@@ -75,21 +77,23 @@ namespace FAServiceHost.Services
         }
 
         /// <summary>
-        /// The business logic writes an audit entry for the session: kept and sent to it.
+        /// The business logic writes an audit entry for the session: kept, and sent to every session
+        /// addressed to it.
         /// </summary>
         public void LogBusinessAudit(Guid sessionId, string message)
         {
             Keep(sessionId, LogKind.BLAudit, null, message);
-            mCallbacks.Notify(sessionId, cb => cb.BLAuditTrailLogReceived(sessionId, new AuditTrailLoggerInfo { Message = message }));
+            mCallbacks.NotifyAll(cb => cb.BLAuditTrailLogReceived(sessionId, new AuditTrailLoggerInfo { Message = message }));
         }
 
         /// <summary>
-        /// The business logic writes a trace entry for the session: kept and sent to it.
+        /// The business logic writes a trace entry for the session: kept, and sent to every session
+        /// addressed to it.
         /// </summary>
         public void LogBusinessTrace(Guid sessionId, string message)
         {
             Keep(sessionId, LogKind.BLTrace, null, message);
-            mCallbacks.Notify(sessionId, cb => cb.BLTraceLogReceived(sessionId, new TraceLoggerInfo { Message = message }));
+            mCallbacks.NotifyAll(cb => cb.BLTraceLogReceived(sessionId, new TraceLoggerInfo { Message = message }));
         }
 
         /// <summary>
