@@ -110,6 +110,27 @@ namespace FA.ServiceClients.Tests
         }
 
         [Fact]
+        public void DtmLoadedHandler_CallsTheSameClient_GetsTypeInfo()
+        {
+            string tag = "TT-" + Guid.NewGuid();
+            using (ClientSession session = new ClientSession(mHost))
+            using (FADevInstanceMgmtClient client = session.Open(new FADevInstanceMgmtClient(session.SessionId, session.Listener, session.SyncContext)))
+            {
+                Recorder prepared = new Recorder();
+                Recorder typeInfos = new Recorder();
+                client.CheckAndPrepareLoadCompletedEvent += (t, ok, status) => prepared.Add(t);
+                client.DtmLoadedEvent += (t, ok, status) => typeInfos.Add(client.GetTypeInfo(t).Model);
+                client.CheckAndPrepareLoad(tag, "Temperature", new FADevicePathInfo { Path = "Line 3" }, new FADeviceTypeInfo { Model = "Temp 1" },
+                    new FADtmInfo { DtmId = "dtm-temp" }, new FAInstanceConfig(), Data("span", "50"));
+                prepared.WaitFor(1);
+
+                client.Load(tag);
+
+                Assert.Equal("Temp 1", typeInfos.WaitFor(1)[0][0]);
+            }
+        }
+
+        [Fact]
         public void CommunicationLink_SetThenUnset_LinksDeviceAtHost_RaisesCompletionAndHostNotices()
         {
             string tag = "PT-" + Guid.NewGuid();

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.ServiceProcess;
 using System.Threading;
+using Logging;
 
 namespace FA.CommonUtil.Utility
 {
@@ -30,8 +31,10 @@ namespace FA.CommonUtil.Utility
                 {
                     return ServiceController.GetServices().Any(service => service.ServiceName == ServiceName);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Logger.LogInternalMessage(InternalLogCategory.Error, String.Format("{0} on {1}:{2} -- {3}",
+                        ex.GetType().Name, ex.Source, ex.TargetSite, ex.Message), typeof(BLProcessLauncher).FullName, "IsServiceInstalled");
                     return false;
                 }
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using Logging;
 
 namespace FA.CommonUtil.Utility
 {
@@ -36,8 +37,10 @@ namespace FA.CommonUtil.Utility
             {
                 return Dns.GetHostAddresses(Dns.GetHostName()).Contains(address);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Logger.LogInternalMessage(InternalLogCategory.Error, String.Format("{0} on {1}:{2} -- {3}",
+                    ex.GetType().Name, ex.Source, ex.TargetSite, ex.Message), typeof(IPAddressUtility).FullName, "IsLocalIpAddress");
                 return false;
             }
         }

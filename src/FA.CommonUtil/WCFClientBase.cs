@@ -1,13 +1,17 @@
 using System;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
+using Logging;
 
 namespace FA.CommonUtil
 {
     /// <summary>
     /// Base of every client of the host service: keeps the endpoint address
-    /// net.tcp://host:port/service name, builds the net.tcp binding and holds the client's channel.
-    /// Derived clients create the factory and the channel and open their service.
+    /// net.tcp://host:port/service name (net.pipe://host/host id/service name when the port is the
+    /// host id of the plugin host), builds the binding without security and holds the client's
+    /// channel. Derived clients create the factory and the channel and open their service. Under
+    /// Mono the channel stands behind a OneCallAtATimeProxy, since Mono's duplex channel cannot
+    /// pair overlapping calls with their replies; elsewhere WCF does that itself.
     /// </summary>
     public abstract class WCFClientBase : IDisposable
     {
@@ -24,7 +28,10 @@ namespace FA.CommonUtil
         /// </summary>
         protected object mTcpProxy;
 
+        private static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
+
         private string mEndPointAddress;
+        private Binding mBinding;
 
         /// <summary>
         /// Keeps the endpoint address of the service on the given host and port and opens the
@@ -32,7 +39,17 @@ namespace FA.CommonUtil
         /// </summary>
         public void Initialize(string hostAddress, string port)
         {
-            mEndPointAddress = string.Format("net.tcp://{0}:{1}/{2}", hostAddress, port, GetServiceName());
+            int portNumber;
+            if (int.TryParse(port, out portNumber))
+            {
+                mEndPointAddress = string.Format("net.tcp://{0}:{1}/{2}", hostAddress, port, GetServiceName());
+                mBinding = new NetTcpBinding(SecurityMode.None);
+            }
+            else
+            {
+                mEndPointAddress = string.Format("net.pipe://{0}/{1}/{2}", hostAddress, port, GetServiceName());
+                mBinding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.None);
+            }
             InitializeService();
         }
 
@@ -57,16 +74,15 @@ namespace FA.CommonUtil
         protected abstract void InitializeService();
 
         /// <summary>
-        /// Replaces the client's channel with a new open one built on a net.tcp binding without
-        /// security.
+        /// Replaces the client's channel with a new open one built on the binding of the address.
         /// </summary>
         protected void CreateBindingProxy(InstanceContext instanceContext)
         {
             CloseProxy();
-            object tcpFactory = CreateBindingFactory(mEndPointAddress, new NetTcpBinding(SecurityMode.None));
+            object tcpFactory = CreateBindingFactory(mEndPointAddress, mBinding);
             object channel = CreateChannel(tcpFactory, instanceContext);
             ((ICommunicationObject)channel).Open();
-            mTcpProxy = OneCallAtATimeProxy.Create(channel, ((ChannelFactory)tcpFactory).Endpoint.Contract.ContractType);
+            mTcpProxy = IsMono ? OneCallAtATimeProxy.Create(channel, ((ChannelFactory)tcpFactory).Endpoint.Contract.ContractType) : channel;
         }
 
         public void Dispose()
@@ -84,7 +100,7 @@ namespace FA.CommonUtil
         }
 
         /// <summary>
-        /// Closes the channel and ignores a failure to do so. The channel is never aborted: under
+        /// Closes the channel and logs a failure to do so. The channel is never aborted: under
         /// Mono that would abort the factory shared with the other clients, and Mono's duplex
         /// channel reports a timeout on every close after the connection itself is closed.
         /// </summary>
@@ -98,8 +114,10 @@ namespace FA.CommonUtil
                 {
                     channel.Close(TimeSpan.FromMilliseconds(500));
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    Logger.LogInternalMessage(InternalLogCategory.Error, String.Format(FunctionExceptionMessage,
+                        ex.GetType().Name, ex.Source, ex.TargetSite, ex.Message), GetType().FullName, "CloseProxy");
                 }
             }
         }

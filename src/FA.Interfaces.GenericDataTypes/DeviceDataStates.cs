@@ -8,9 +8,7 @@ namespace FA.Interfaces.GenericDataTypes
     [DataContract]
     public enum InstanceDataState
     {
-        [EnumMember] Unchanged,
-        [EnumMember] Modified,
-        [EnumMember] Saved
+        [EnumMember] Modified
     }
 
     /// <summary>
@@ -20,8 +18,6 @@ namespace FA.Interfaces.GenericDataTypes
     public enum SupportedTransfer
     {
         [EnumMember] None,
-        [EnumMember] Upload,
-        [EnumMember] Download,
         [EnumMember] UploadAndDownload
     }
 }

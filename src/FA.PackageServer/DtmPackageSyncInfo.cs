@@ -10,8 +10,5 @@ namespace FA.PackageServer
     {
         [DataMember]
         public string DtmId { get; set; }
-
-        [DataMember]
-        public string Name { get; set; }
     }
 }

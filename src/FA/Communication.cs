@@ -45,9 +45,6 @@ namespace FA
     public class FABusCategory
     {
         [DataMember]
-        public Guid Id { get; set; }
-
-        [DataMember]
         public string Name { get; set; }
     }
 }

@@ -31,7 +31,5 @@ namespace FAService.Interfaces
     [DataContract]
     public class FAAuditEventInfo
     {
-        [DataMember]
-        public string Description { get; set; }
     }
 }

@@ -2,9 +2,7 @@
 // transactions.
 using System;
 using System.Collections.Generic;
-using System.Security.Cryptography;
 using System.ServiceModel;
-using System.Text;
 using FA;
 using FA.BLFrame.Environment.DtmAssociation;
 using FA.DataTypes;
@@ -93,8 +91,7 @@ namespace FAServiceHost.Services
         }
 
         /// <summary>
-        /// The protocols of the DTM device associations in force for the device's DTM; a
-        /// protocol's id is derived from its name.
+        /// The protocols of the DTM device associations in force for the device's DTM.
         /// </summary>
         public List<FABusCategory> GetSupportedProtocols(Guid sessionId, string uniqueDeviceTag)
         {
@@ -110,10 +107,7 @@ namespace FAServiceHost.Services
             {
                 if (association.DtmId == dtmId && association.Protocol != null && !protocols.Exists(known => known.Name == association.Protocol.Name))
                 {
-                    using (MD5 md5 = MD5.Create())
-                    {
-                        protocols.Add(new FABusCategory { Id = new Guid(md5.ComputeHash(Encoding.UTF8.GetBytes(association.Protocol.Name))), Name = association.Protocol.Name });
-                    }
+                    protocols.Add(new FABusCategory { Name = association.Protocol.Name });
                 }
             }
             return protocols;

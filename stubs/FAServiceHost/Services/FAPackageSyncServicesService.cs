@@ -30,8 +30,7 @@ namespace FAServiceHost.Services
         }
 
         /// <summary>
-        /// One info per DTM, named after the first device type the host knows it for: the vendor
-        /// and model of a device, else the manufacturer and model ids of an association.
+        /// One info per DTM the host knows, from its devices and its DTM device associations.
         /// </summary>
         public List<DtmPackageSyncInfo> GetDtmPackageSyncInfos(Guid sessionId)
         {
@@ -45,21 +44,21 @@ namespace FAServiceHost.Services
                 }
                 if (dtmInfo != null)
                 {
-                    Add(infos, dtmInfo.DtmId, device.TypeInfo == null ? device.UniqueDeviceTag : device.TypeInfo.Vendor + " " + device.TypeInfo.Model);
+                    Add(infos, dtmInfo.DtmId);
                 }
             }
             foreach (DtmDeviceAssociation association in mHost.Service<FADtmAssociationServicesService>().Associations())
             {
-                Add(infos, association.DtmId, string.Format("Manufacturer {0} model {1}", association.ManufacturerId, association.DeviceModel));
+                Add(infos, association.DtmId);
             }
             return infos;
         }
 
-        private static void Add(List<DtmPackageSyncInfo> infos, string dtmId, string name)
+        private static void Add(List<DtmPackageSyncInfo> infos, string dtmId)
         {
             if (!string.IsNullOrEmpty(dtmId) && !infos.Exists(info => info.DtmId == dtmId))
             {
-                infos.Add(new DtmPackageSyncInfo { DtmId = dtmId, Name = name });
+                infos.Add(new DtmPackageSyncInfo { DtmId = dtmId });
             }
         }
     }
