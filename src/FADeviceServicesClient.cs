@@ -622,7 +622,8 @@ namespace FA.ServiceClients
 
         private void OnComparisonCompleted(IAsyncResult asyncResult)
         {
-            // All three fields come from the CompareAsyncState given to BeginCompareOfflineData.
+            // All three fields come from the CompareAsyncState given to BeginCompareOfflineData
+            // or BeginCompareOnlineData.
             // They are read before the try block, so a different state type would throw a
             // NullReferenceException here and no compare notification would be raised.
             string uniqueDeviceTag = (asyncResult.AsyncState as CompareAsyncState).UniqueDeviceTag;
@@ -635,7 +636,8 @@ namespace FA.ServiceClients
             {
                 IFADeviceServices traceTcpProxy = GetServiceReference();
 
-                ComparisonResult comparisonResult = traceTcpProxy.EndCompareOfflineData(asyncResult);
+                ComparisonResult comparisonResult = (asyncResult.AsyncState as CompareAsyncState).IsOnline
+                    ? traceTcpProxy.EndCompareOnlineData(asyncResult) : traceTcpProxy.EndCompareOfflineData(asyncResult);
 
                 // Compare transactions are never added through AddTransaction. Their id travels
                 // inside the async state instead.
@@ -943,7 +945,7 @@ namespace FA.ServiceClients
         }
 
         /// <summary>
-        /// Class that contains details about the CompareOfflineData :AsyncResult
+        /// Class that contains details about the CompareOfflineData and CompareOnlineData :AsyncResult
         /// </summary>
         private class CompareAsyncState
         {
@@ -963,6 +965,11 @@ namespace FA.ServiceClients
             /// transaction ID for the compare instance
             /// </summary>
             public Guid TransactionId { get; set; }
+
+            /// <summary>
+            /// True for CompareOnlineData, whose result EndCompareOnlineData gives
+            /// </summary>
+            public bool IsOnline { get; set; }
         }
 
         public Guid CompareOfflineData(string uniqueDeviceTag, FA.FAInstanceDataInfo dataToBeCompared, string dbKey)
@@ -1070,9 +1077,10 @@ namespace FA.ServiceClients
                 {
                     IFADeviceServices tcpProxy = GetServiceReference();
 
-                    // No callback or state is given, so this call never raises a completion event.
-                    // Only the transaction id is returned.
-                    tcpProxy.BeginCompareOnlineData(mSessionId, uniqueDeviceTag, transactionId, null, null);
+                    // As for the offline compare, the completion raises CompareResponseReceived, here
+                    // with a null dbKey.
+                    CompareAsyncState asyncState = new CompareAsyncState() { UniqueDeviceTag = uniqueDeviceTag, TransactionId = transactionId, IsOnline = true };
+                    tcpProxy.BeginCompareOnlineData(mSessionId, uniqueDeviceTag, transactionId, OnComparisonCompleted, asyncState);
                 }
                 catch (Exception e)
                 {

@@ -249,12 +249,11 @@ namespace FA.ServiceClients.Tests
 
                 Service.ChangeDeviceParameter(session.SessionId, tag, "Unit", "degF");
                 Guid online = client.CompareOnlineData(tag);
-                // The cancel waits for the comparison to end (one call at a time per client).
+                call = compared.WaitFor(3)[2];
+                Assert.Equal(new object[] { null, tag, online }, call.Take(3));
+                Assert.Equal(new[] { "Unit: 'degC' held, 'degF' compared" }, ((ComparisonResult)call[3]).Differences);
+                Assert.Equal(OperationStatus.Successful, call[4]);
                 Assert.Throws<FaultException<FAOperationCancelFailedFault>>(() => client.CancelCompare(online));
-
-                DeviceServiceTransaction transaction = Service.Transaction(online);
-                Assert.True(transaction.CancelRequested);
-                Assert.Equal(new[] { "Unit: 'degC' held, 'degF' compared" }, ((ComparisonResult)transaction.Result).Differences);
             }
         }
     }

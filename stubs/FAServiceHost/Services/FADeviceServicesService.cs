@@ -24,11 +24,6 @@ namespace FAServiceHost.Services
 
         public Guid SessionId { get; set; }
 
-        /// <summary>
-        /// What the operation answered (function result, report, status, comparison), if anything.
-        /// </summary>
-        public object Result { get; set; }
-
         public bool Finished { get; set; }
 
         /// <summary>
@@ -397,7 +392,6 @@ namespace FAServiceHost.Services
             {
                 lock (mLock)
                 {
-                    transaction.Result = result;
                     transaction.Finished = true;
                     cancelRequested = transaction.CancelRequested;
                 }
