@@ -34,8 +34,9 @@ namespace FA.ServiceClients.Tests
         }
 
         /// <summary>
-        /// A device the host knows, with a linked communication and two parameters, offering a
-        /// command (1, Reset) and a user interface function (2, Parameterize).
+        /// A device the host knows, with a linked communication and two parameters, offering the
+        /// functions the device services give it: commands (1, Identify; 2, Reset) and a user
+        /// interface function (3, Parameterize), each named after the device type.
         /// </summary>
         private string DescribeDevice()
         {
@@ -45,9 +46,9 @@ namespace FA.ServiceClients.Tests
                 UniqueDeviceTag = tag,
                 Label = tag,
                 IsLinked = true,
+                TypeInfo = new FADeviceTypeInfo { Vendor = "Acme", Model = "PT", Revision = "1" },
                 InstanceData = new FAInstanceDataInfo { Parameters = new Dictionary<string, string> { { "Unit", "bar" }, { "Range", "0..10" } } }
             });
-            Service.OfferFunctions(tag, new ExecutableFunction { FunctionId = 1, Label = "Reset" }, new UiFunction { FunctionId = 2, Label = "Parameterize" });
             return tag;
         }
 
@@ -65,14 +66,14 @@ namespace FA.ServiceClients.Tests
             using (DtmUiContextFunctionsServicesClient client = Open(session))
             {
                 FunctionInfo functions = client.GetFunctions(tag);
-                FunctionItem byId = client.GetFunctionItem(tag, 2);
+                FunctionItem byId = client.GetFunctionItem(tag, 3);
                 FunctionItem byDefault = client.GetDefaultFunctionItem(tag, true);
 
-                Assert.Equal(new[] { "Reset", "Parameterize" }, functions.Functions.Select(f => f.Label));
+                Assert.Equal(new[] { "Identify Acme PT rev 1", "Reset Acme PT rev 1", "Parameterize Acme PT rev 1" }, functions.Functions.Select(f => f.Label));
                 Assert.IsType<ExecutableFunction>(functions.Functions[0]);
                 Assert.IsType<UiFunction>(byId);
-                Assert.Equal("Parameterize", byId.Label);
-                Assert.Equal(2, byDefault.FunctionId);
+                Assert.Equal("Parameterize Acme PT rev 1", byId.Label);
+                Assert.Equal(3, byDefault.FunctionId);
             }
         }
 
@@ -89,19 +90,19 @@ namespace FA.ServiceClients.Tests
                 client.ExecuteCommandFinishedEvent += (t, id, result, status) => finished.Add(t, id, result, status);
                 client.UiStateChangedEvent += (t, item) => uiStates.Add(t, item);
 
-                client.ExecuteFunction(tag, new ExecutableFunction { FunctionId = 1, Label = "Reset" }, false);
+                client.ExecuteFunction(tag, new ExecutableFunction { FunctionId = 2 }, false);
 
                 Guid invokeId = (Guid)started.WaitFor()[0][1];
                 object[] finish = finished.WaitFor()[0];
                 Assert.Equal(new object[] { tag, invokeId }, finish.Take(2));
-                Assert.Equal("Reset done on " + tag, ((FunctionResult)finish[2]).Output);
+                Assert.Equal("Reset Acme PT rev 1 done on " + tag, ((FunctionResult)finish[2]).Output);
                 Assert.Equal(OperationStatus.Successful, ((FAOperationStatusInfo)finish[3]).Status);
                 HostExecutedFunction executed = Assert.Single(Service.ExecutedFunctions(tag));
                 Assert.Equal(invokeId, executed.InvokeId);
                 Assert.NotEqual(Guid.Empty, executed.UiPluginId);
 
                 Assert.Equal(1, client.GetExecutedFunctionCount(tag));
-                Assert.Equal("Reset", client.GetFunctionItem(tag, invokeId).Label);
+                Assert.Equal("Reset Acme PT rev 1", client.GetFunctionItem(tag, invokeId).Label);
                 Assert.Equal("Online", client.GetDataSourceStatusItem(tag, invokeId).State);
                 Assert.Equal("Range=0..10; Unit=bar", client.GetParameterSummaryStatusItem(tag, invokeId).State);
                 Assert.Equal("Off", client.GetServiceModeStatusItem(tag, invokeId).State);
@@ -110,7 +111,7 @@ namespace FA.ServiceClients.Tests
 
                 object[] uiState = uiStates.WaitFor()[0];
                 Assert.Equal(tag, uiState[0]);
-                Assert.Equal(new[] { "Reset", "Loaded" }, new[] { ((FAStatusItem)uiState[1]).Name, ((FAStatusItem)uiState[1]).State });
+                Assert.Equal(new[] { "Reset Acme PT rev 1", "Loaded" }, new[] { ((FAStatusItem)uiState[1]).Name, ((FAStatusItem)uiState[1]).State });
                 Assert.True(executed.IsLoaded);
 
                 try
@@ -173,13 +174,14 @@ namespace FA.ServiceClients.Tests
                 client.CloseModalUiFunctionEvent += (t, id) => closes.Add("modal", t, id);
                 client.CloseNonModalUiFunctionEvent += (t, id) => closes.Add("non-modal", t, id);
 
-                Service.OfferFunctions(tag, new ExecutableFunction { FunctionId = 7, Label = "Self test" });
+                mHost.Host.Service<FADeviceServicesService>().AddFunction(session.SessionId, tag, "Self test");
                 object[] change = functionChanges.WaitFor()[0];
                 Assert.Equal(tag, change[0]);
-                Assert.Equal("Self test", Assert.Single(((FunctionInfo)change[1]).Functions).Label);
+                FunctionItem added = ((FunctionInfo)change[1]).Functions.Last();
+                Assert.Equal(new object[] { 4, "Self test" }, new object[] { added.FunctionId, added.Label });
 
-                client.ExecuteFunction(tag, new ExecutableFunction { FunctionId = 7 }, true);
-                client.ExecuteFunction(tag, new ExecutableFunction { FunctionId = 7 }, false);
+                client.ExecuteFunction(tag, new ExecutableFunction { FunctionId = 4 }, true);
+                client.ExecuteFunction(tag, new ExecutableFunction { FunctionId = 4 }, false);
                 Guid modal = Service.ExecutedFunctions(tag).Single(e => e.IsModal).InvokeId;
                 Guid nonModal = Service.ExecutedFunctions(tag).Single(e => !e.IsModal).InvokeId;
                 Uri path = new Uri("file:///tmp/selftest.html");

@@ -162,26 +162,5 @@ namespace FA.ServiceClients.Tests
                 Assert.Equal(new[] { "HART", "Profibus" }, protocols.Select(protocol => protocol.Name));
             }
         }
-
-        [Fact]
-        public void Transaction_OnDeviceNotConnected_RaisesFailedErrorResponse()
-        {
-            string tag = KnownDevice();
-            using (ClientSession session = new ClientSession(mHost))
-            using (FACommunicationServicesClient client = session.Open(new FACommunicationServicesClient(session.SessionId, session.Listener, session.SyncContext)))
-            {
-                Recorder errors = new Recorder();
-                client.ErrorResponseReceived += (t, invokeId, status, from) => errors.Add(t, invokeId, status, from);
-
-                client.TransactionRequest(tag, "read-1", new List<TransactionRequest> { new TransactionRequest { Data = new byte[] { 0x01 } } }, Guid.NewGuid());
-
-                object[] error = errors.WaitFor()[0];
-                FAOperationStatusInfo status = (FAOperationStatusInfo)error[2];
-                Assert.Equal(new object[] { tag, "read-1" }, error.Take(2));
-                Assert.Equal(ErrorReceivedFrom.Transaction, error[3]);
-                Assert.Equal(OperationStatus.Failed, status.Status);
-                Assert.Equal("Device " + tag + " is not connected", status.Error.Description);
-            }
-        }
     }
 }

@@ -144,7 +144,7 @@ namespace FA.ServiceClients.Tests
         }
 
         [Fact]
-        public void Upload_TakesDeviceData_Download_WritesInstanceData_CancelsReachHost_SupportedTransfer()
+        public void Upload_TakesDeviceData_ProgressReachesListener_Download_WritesInstanceData_CancelsReachHost_SupportedTransfer()
         {
             HostDevice device = Describe("Range", "0-100");
             string tag = device.UniqueDeviceTag;
@@ -157,6 +157,8 @@ namespace FA.ServiceClients.Tests
                 client.UploadNotificationEvent += (t, tx, status) => uploads.Add(t, tx, status.Status);
                 client.DownloadNotificationEvent += (t, tx, status) => downloads.Add(t, tx, status.Status);
                 client.InstanceDataStateChangedEvent += (t, state) => dataStates.Add(t, state);
+                Recorder progress = new Recorder();
+                session.Listener.ProgressCallbackEvent += (t, info) => progress.Add(t, info.Percentage, info.Message);
 
                 Assert.Equal(SupportedTransfer.UploadAndDownload, client.GetSupportedTransfer(tag));
 
@@ -165,6 +167,7 @@ namespace FA.ServiceClients.Tests
 
                 Assert.Equal(new object[] { tag, upload, OperationStatus.Successful }, uploads.WaitFor()[0]);
                 Assert.Equal(new object[] { tag, InstanceDataState.Modified }, dataStates.WaitFor()[0]);
+                Assert.Equal(new object[] { tag, 100, "Upload" }, progress.WaitFor()[0]);
                 Assert.Equal("0-50", device.InstanceData.Parameters["Range"]);
                 client.CancelUpload(upload);
                 Assert.True(Service.Transaction(upload).CancelRequested);

@@ -54,7 +54,7 @@ namespace FA.ServiceClients.Tests
                 Assert.Equal(new byte[] { 3 }, device.Records[1].Data.Data);
                 Assert.Equal(PersistentDataState.DataAvailable, client.GetPersistentDataState(tag));
 
-                client.GetRecordInfosForDevice(tag, device.DbKey);
+                client.GetRecordInfosForDevice(tag, tag);
 
                 object[] retrieved = infos.WaitFor()[0];
                 Assert.Equal(new[] { "second again", "first" }, ((PersistentDataRecords)retrieved[0]).Records.Select(r => r.Label));
@@ -87,9 +87,8 @@ namespace FA.ServiceClients.Tests
                 Assert.Equal(new[] { "a", "b" }, records.Select(r => r.Label).OrderBy(l => l));
 
                 PersistentDataRecord kept = Persistency.FindDevice(tagA).Records[0];
-                string dbKey = Persistency.FindDevice(tagA).DbKey;
-                Assert.Equal(new byte[] { 10, 11 }, client.ReadData(tagA, dbKey, kept.RecordId, InstanceDataType.InstanceData, FAFdtVersion.Fdt2_0).Data);
-                PersistentDataRecord record = client.GetDataRecordByRecordId(tagA, dbKey, kept.RecordId);
+                Assert.Equal(new byte[] { 10, 11 }, client.ReadData(tagA, tagA, kept.RecordId, InstanceDataType.InstanceData, FAFdtVersion.Fdt2_0).Data);
+                PersistentDataRecord record = client.GetDataRecordByRecordId(tagA, tagA, kept.RecordId);
                 Assert.Equal(new[] { kept.RecordId, "a", kept.TimeStamp }, new[] { record.RecordId, record.Label, record.TimeStamp });
                 Assert.Equal(new byte[] { 10, 11 }, record.Data.Data);
                 Assert.Equal(new byte[] { 10, 11 }, client.GetPersistentData(tagA));
@@ -112,7 +111,7 @@ namespace FA.ServiceClients.Tests
                 string unknownId = Guid.NewGuid().ToString();
 
                 FaultException<FAOperationFault> fault = Assert.Throws<FaultException<FAOperationFault>>(() =>
-                    client.ReadData(tag, Persistency.FindDevice(tag).DbKey, unknownId, InstanceDataType.Parameters, FAFdtVersion.Fdt2_0));
+                    client.ReadData(tag, tag, unknownId, InstanceDataType.Parameters, FAFdtVersion.Fdt2_0));
 
                 object[] error = errors.WaitFor()[0];
                 Assert.Equal(tag, error[0]);

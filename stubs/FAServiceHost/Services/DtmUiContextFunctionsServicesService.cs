@@ -47,8 +47,8 @@ namespace FAServiceHost.Services
     }
 
     /// <summary>
-    /// The functions each device the host knows offers (OfferFunctions, as its DTM would), and the
-    /// functions executed on it, counted until they are closed. A user interface function is shown
+    /// The functions each device the host knows offers (those the device services give it), and
+    /// the functions executed on it, counted until they are closed. A user interface function is shown
     /// by telling the session to display it in the plugin it created; a command runs in the
     /// background for CommandDuration, reporting its start and finish, unless it is cancelled.
     /// The requests carry no session id: the host finds the session by the channel the request
@@ -65,7 +65,6 @@ namespace FAServiceHost.Services
         /// channel object differs from one request to the next).
         /// </summary>
         private readonly Dictionary<string, Guid> mSessionOfChannel = new Dictionary<string, Guid>();
-        private readonly Dictionary<string, List<FunctionItem>> mOffered = new Dictionary<string, List<FunctionItem>>();
         private readonly Dictionary<string, List<HostExecutedFunction>> mExecuted = new Dictionary<string, List<HostExecutedFunction>>();
 
         public DtmUiContextFunctionsServicesService(ServiceHostRunner host)
@@ -80,16 +79,11 @@ namespace FAServiceHost.Services
         public TimeSpan CommandDuration { get; set; }
 
         /// <summary>
-        /// The DTM of the device offers these functions from now on; every session is told.
+        /// The device offers other functions from now on (FADeviceServicesService.AddFunction);
+        /// every session is told.
         /// </summary>
-        public void OfferFunctions(string uniqueDeviceTag, params FunctionItem[] functions)
+        internal void NotifyFunctionsChanged(string uniqueDeviceTag, FunctionInfo functionInfo)
         {
-            mHost.Devices.Get(uniqueDeviceTag);
-            lock (mLock)
-            {
-                mOffered[uniqueDeviceTag] = functions.ToList();
-            }
-            FunctionInfo functionInfo = new FunctionInfo { Functions = functions.ToList() };
             mCallbacks.NotifyAll(cb => cb.OnFunctionChangedEvent(uniqueDeviceTag, functionInfo));
         }
 
@@ -141,11 +135,7 @@ namespace FAServiceHost.Services
 
         public FunctionInfo GetFunctions(string uniqueDeviceTag, bool isGetFromMemory)
         {
-            mHost.Devices.Get(uniqueDeviceTag);
-            lock (mLock)
-            {
-                return new FunctionInfo { Functions = Offered(uniqueDeviceTag).ToList() };
-            }
+            return Offered(uniqueDeviceTag);
         }
 
         public FunctionItem GetFunctionItem(string uniqueDeviceTag, Guid invokeId)
@@ -163,16 +153,12 @@ namespace FAServiceHost.Services
         /// </summary>
         public FunctionItem GetDefaultFunctionItem(string uniqueDeviceTag, bool isCommunicationSet, bool flag)
         {
-            mHost.Devices.Get(uniqueDeviceTag);
-            lock (mLock)
+            FunctionItem function = Offered(uniqueDeviceTag).Functions.FirstOrDefault(f => f is UiFunction);
+            if (function == null)
             {
-                FunctionItem function = Offered(uniqueDeviceTag).FirstOrDefault(f => f is UiFunction);
-                if (function == null)
-                {
-                    throw HostFaults.Operation("No default function for " + uniqueDeviceTag, "The device offers no user interface function");
-                }
-                return function;
+                throw HostFaults.Operation("No default function for " + uniqueDeviceTag, "The device offers no user interface function");
             }
+            return function;
         }
 
         /// <summary>
@@ -340,16 +326,12 @@ namespace FAServiceHost.Services
 
         private FunctionItem GetOffered(string uniqueDeviceTag, int functionId)
         {
-            mHost.Devices.Get(uniqueDeviceTag);
-            lock (mLock)
+            FunctionItem function = Offered(uniqueDeviceTag).Functions.FirstOrDefault(f => f.FunctionId == functionId);
+            if (function == null)
             {
-                FunctionItem function = Offered(uniqueDeviceTag).FirstOrDefault(f => f.FunctionId == functionId);
-                if (function == null)
-                {
-                    throw HostFaults.Operation("Unknown function " + functionId, "The device " + uniqueDeviceTag + " does not offer it");
-                }
-                return function;
+                throw HostFaults.Operation("Unknown function " + functionId, "The device " + uniqueDeviceTag + " does not offer it");
             }
+            return function;
         }
 
         private HostExecutedFunction GetExecuted(string uniqueDeviceTag, Guid invokeId)
@@ -375,12 +357,11 @@ namespace FAServiceHost.Services
         }
 
         /// <summary>
-        /// The functions the device offers. Callers hold the lock.
+        /// The functions the known device offers: those the device services give it.
         /// </summary>
-        private List<FunctionItem> Offered(string uniqueDeviceTag)
+        private FunctionInfo Offered(string uniqueDeviceTag)
         {
-            List<FunctionItem> offered;
-            return mOffered.TryGetValue(uniqueDeviceTag, out offered) ? offered : new List<FunctionItem>();
+            return mHost.Service<FADeviceServicesService>().Functions(mHost.Devices.Get(uniqueDeviceTag));
         }
 
         /// <summary>

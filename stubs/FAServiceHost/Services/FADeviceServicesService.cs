@@ -37,7 +37,8 @@ namespace FAServiceHost.Services
     /// the device (at first a copy of the instance data), its status and the functions the device
     /// added; functions, reports and command results are computed from the device's type info, the
     /// request and the instance data. An upload copies the device's data into the instance data
-    /// (which is then modified, told to the session), a download the other way. Every operation is
+    /// (which is then modified, told to the session), a download the other way; both send their
+    /// progress to the session that asked before they complete. Every operation is
     /// kept by transaction id; it finishes within its call (Mono serves one call of a channel at a
     /// time), so a cancel from the caller's own channel names a finished transaction and is
     /// answered with FAOperationCancelFailedFault. Device notices (status, functions, instance data
@@ -148,6 +149,7 @@ namespace FAServiceHost.Services
                 {
                     device.InstanceData = new FAInstanceDataInfo { Parameters = deviceData };
                 }
+                mCallbacks.Notify(sessionId, cb => cb.OnProgress(uniqueDeviceTag, new FAProgressInfo { Percentage = 100, Message = "Upload" }));
                 mCallbacks.NotifyAll(cb => cb.OnInstanceDataStateChanged(sessionId, uniqueDeviceTag, InstanceDataState.Modified));
                 return null;
             }), callback, asyncState);
@@ -176,6 +178,7 @@ namespace FAServiceHost.Services
                 {
                     state.DeviceParameters = instanceData;
                 }
+                mCallbacks.Notify(sessionId, cb => cb.OnProgress(uniqueDeviceTag, new FAProgressInfo { Percentage = 100, Message = "Download" }));
                 return null;
             }), callback, asyncState);
         }
@@ -343,8 +346,9 @@ namespace FAServiceHost.Services
         }
 
         /// <summary>
-        /// The device offers one more executable function: every session is sent all its functions,
-        /// addressed to the given session.
+        /// The device offers one more executable function: every session of the device services is
+        /// sent all its functions, addressed to the given session, and so is every session of the
+        /// DTM user interface functions.
         /// </summary>
         public void AddFunction(Guid sessionId, string uniqueDeviceTag, string label)
         {
@@ -358,6 +362,7 @@ namespace FAServiceHost.Services
                 functions.Functions.Add(function);
             }
             mCallbacks.NotifyAll(cb => cb.OnFunctionChanged(sessionId, uniqueDeviceTag, functions));
+            mHost.Service<DtmUiContextFunctionsServicesService>().NotifyFunctionsChanged(uniqueDeviceTag, functions);
         }
 
         /// <summary>
@@ -429,7 +434,7 @@ namespace FAServiceHost.Services
         /// The functions of the device: identify and reset commands and a parameterization user
         /// interface named after its type, then those the device added.
         /// </summary>
-        private FunctionInfo Functions(HostDevice device)
+        internal FunctionInfo Functions(HostDevice device)
         {
             FADeviceTypeInfo type = device.TypeInfo ?? new FADeviceTypeInfo();
             string name = string.Format("{0} {1} rev {2}", type.Vendor, type.Model, type.Revision);

@@ -296,6 +296,19 @@ namespace FAServiceHost.Services
             }
         }
 
+        /// <summary>
+        /// Copies of the items the loaded projects place under the parent's channel, in the order
+        /// they were added.
+        /// </summary>
+        public List<ProjectItem> ItemsUnder(string parentUniqueDeviceTag, string parentChannelId)
+        {
+            lock (mLock)
+            {
+                return mProjects.Values.SelectMany(p => p.Items)
+                    .Where(i => i.ParentTag == parentUniqueDeviceTag && i.ParentChannelId == parentChannelId).Select(Copy).ToList();
+            }
+        }
+
         private void NotifyModified(Guid sessionId, Guid projectId, ProjectItem item)
         {
             mCallbacks.Notify(sessionId, cb => cb.OnProjectItemModified(sessionId, projectId, item.ParentTag, item));

@@ -11,13 +11,11 @@ using FAServiceHost.Hosting;
 namespace FAServiceHost.Services
 {
     /// <summary>
-    /// The records the host keeps for one device, under the database key it gave the device.
+    /// The records the host keeps for one device.
     /// </summary>
     public class PersistedDevice
     {
         public string UniqueDeviceTag { get; set; }
-
-        public string DbKey { get; set; }
 
         /// <summary>
         /// The device type as the host knew it when the first record was saved.
@@ -36,8 +34,8 @@ namespace FAServiceHost.Services
     }
 
     /// <summary>
-    /// Keeps records of device data per device and database key. A device must be known to the
-    /// host (host.Devices) before its data is saved; its first save gives it a database key and
+    /// Keeps records of device data per device; a device's database key is its unique device tag.
+    /// A device must be known to the host (host.Devices) before its data is saved; its first save
     /// fixes its device type. Every save is stamped with the current time to the second, and
     /// later than the device's previous save, so the time stamps of a device order its saves.
     /// </summary>
@@ -51,7 +49,6 @@ namespace FAServiceHost.Services
 
         private readonly ServiceHostRunner mHost;
         private readonly Dictionary<string, PersistedDevice> mByTag = new Dictionary<string, PersistedDevice>();
-        private readonly Dictionary<string, PersistedDevice> mByDbKey = new Dictionary<string, PersistedDevice>();
 
         public FAPersistencyService(ServiceHostRunner host)
         {
@@ -185,7 +182,6 @@ namespace FAServiceHost.Services
                     device = new PersistedDevice
                     {
                         UniqueDeviceTag = uniqueDeviceTag,
-                        DbKey = Guid.NewGuid().ToString("N"),
                         TypeInfo = hostDevice.TypeInfo
                     };
                 }
@@ -211,14 +207,13 @@ namespace FAServiceHost.Services
                 record.Data = data;
                 record.TimeStamp = device.LastSaved.ToString(TimeStampFormat, CultureInfo.InvariantCulture);
                 mByTag[device.UniqueDeviceTag] = device;
-                mByDbKey[device.DbKey] = device;
             }
         }
 
         private PersistedDevice GetDevice(string dbKey)
         {
             PersistedDevice device;
-            if (!mByDbKey.TryGetValue(dbKey ?? string.Empty, out device))
+            if (!mByTag.TryGetValue(dbKey ?? string.Empty, out device))
             {
                 throw HostFaults.Operation("Unknown database key " + dbKey, "The host keeps no records under this key");
             }

@@ -11,8 +11,8 @@ using FAServiceHost.Hosting;
 namespace FAServiceHost.Services
 {
     /// <summary>
-    /// Scans the channels of a device the host knows for the devices connected to them. The devices
-    /// on each channel are held in memory, as the network would hold them (PlaceDevice). A device
+    /// Scans the channels of a device the host knows for the devices connected to them: those the
+    /// loaded projects place under the device and channel (FAEngineeringServicesService). A device
     /// found belongs to the project when the host knows a device with its label. The devices a
     /// scan found are kept per scanned device for the status updates.
     /// </summary>
@@ -22,12 +22,6 @@ namespace FAServiceHost.Services
         private readonly ServiceHostRunner mHost;
         private readonly SessionCallbacks<IFANetworkScanServiceCallback> mCallbacks = new SessionCallbacks<IFANetworkScanServiceCallback>();
         private readonly object mLock = new object();
-
-        /// <summary>
-        /// The devices connected to each channel, by device tag and channel id.
-        /// </summary>
-        private readonly Dictionary<string, Dictionary<string, List<FADeviceScanInfo>>> mNetwork =
-            new Dictionary<string, Dictionary<string, List<FADeviceScanInfo>>>();
 
         /// <summary>
         /// The devices the latest scan of each channel found, by device tag and channel id.
@@ -48,22 +42,6 @@ namespace FAServiceHost.Services
         public FAScanServiceService(ServiceHostRunner host)
         {
             mHost = host;
-        }
-
-        /// <summary>
-        /// Connects a device to a channel of the device with the tag, as the network would hold it.
-        /// </summary>
-        public void PlaceDevice(string uniqueDeviceTag, string channelId, string address, string label)
-        {
-            lock (mLock)
-            {
-                Dictionary<string, List<FADeviceScanInfo>> channels = Channels(mNetwork, uniqueDeviceTag);
-                if (!channels.ContainsKey(channelId))
-                {
-                    channels.Add(channelId, new List<FADeviceScanInfo>());
-                }
-                channels[channelId].Add(new FADeviceScanInfo { ChannelId = channelId, Address = address, Label = label });
-            }
         }
 
         /// <summary>
@@ -147,12 +125,11 @@ namespace FAServiceHost.Services
             List<FADeviceScanInfo> result = new List<FADeviceScanInfo>();
             for (int i = 0; i < channelIds.Count; i++)
             {
-                List<FADeviceScanInfo> found;
+                List<FADeviceScanInfo> found = mHost.Service<FAEngineeringServicesService>().ItemsUnder(uniqueDeviceTag, channelIds[i])
+                    .Select(item => WithMembership(new FADeviceScanInfo { ChannelId = item.ParentChannelId, Address = item.Address == null ? null : item.Address.Address, Label = item.Label }))
+                    .ToList();
                 lock (mLock)
                 {
-                    List<FADeviceScanInfo> connected;
-                    Channels(mNetwork, uniqueDeviceTag).TryGetValue(channelIds[i], out connected);
-                    found = (connected ?? new List<FADeviceScanInfo>()).Select(WithMembership).ToList();
                     Channels(mFound, uniqueDeviceTag)[channelIds[i]] = found;
                 }
                 result.AddRange(found.Where(d => !showOnlyProjectDevices || d.UniqueDeviceTag != null));
