@@ -412,17 +412,20 @@ namespace FA.ServiceClients
                 }
 
                 // The transaction id is looked up from the async result and not from the callback
-                // state. This relies on AddTransaction having stored this result in UpdateCatalog
-                // before the callback reached this point.
+                // state. A callback that comes before AddTransaction in UpdateCatalog has stored
+                // this result waits for it in GetTransactionId.
                 Guid transactionId = GetTransactionId(asyncResult);
                 if (UpdateCatalogCompleted != null)
                 {
                     Logger.LogInternalMessage(InternalLogCategory.Function, String.Format("BeginInvoke UpdateCatalogCompleted event"), CLASS_NAME, System.Reflection.MethodBase.GetCurrentMethod().Name);
-                    // The handler is started with BeginInvoke, so subscribers run on a thread-pool
-                    // thread rather than this callback thread. This method returns without waiting
-                    // for them, and the transaction is removed before they finish. Its result list
-                    // is null whenever EndUpdateCatalog threw.
-                    UpdateCatalogCompleted.BeginInvoke(retVal, operationStatus, null, null);
+                    // Each handler is started with BeginInvoke, which takes a single target, so
+                    // subscribers run on a thread-pool thread rather than this callback thread. This
+                    // method returns without waiting for them, and the transaction is removed before
+                    // they finish. Its result list is null whenever EndUpdateCatalog threw.
+                    foreach (UpdateCatalogCompletedEventHandler handler in UpdateCatalogCompleted.GetInvocationList())
+                    {
+                        handler.BeginInvoke(retVal, operationStatus, null, null);
+                    }
                 }
                 RemoveTransaction(transactionId);
             }
@@ -657,7 +660,10 @@ namespace FA.ServiceClients
                 if (GetCatalogDataCompleted != null)
                 {
                     Logger.LogInternalMessage(InternalLogCategory.Function, String.Format("BeginInvoke GetCatalogDataCompleted event"), CLASS_NAME, System.Reflection.MethodBase.GetCurrentMethod().Name);
-                    GetCatalogDataCompleted.BeginInvoke(retVal, operationStatus, null, null);
+                    foreach (GetCatalogDataCompletedEventHandler handler in GetCatalogDataCompleted.GetInvocationList())
+                    {
+                        handler.BeginInvoke(retVal, operationStatus, null, null);
+                    }
                 }
                 RemoveTransaction(transactionId);
             }
@@ -709,9 +715,15 @@ namespace FA.ServiceClients
                 Logger.LogInternalMessage(InternalLogCategory.Function, String.Format("Function STARTED - DTMUUID: {0}", dtmId), CLASS_NAME, System.Reflection.MethodBase.GetCurrentMethod().Name);
                 retVal = GetServiceReference().GetCatalogItemFromDtmId(this.mSessionId, dtmId);
             }
+            catch (FaultException<FAOperationFault> fault)
+            {
+                FireError(String.Empty, fault.Detail.Error);
+                throw;
+            }
             catch (Exception e)
             {
                 Logger.LogInternalMessage(InternalLogCategory.Error, String.Format("{0} on {1}:{2} -- {3}", e.GetType().Name, e.Source, e.TargetSite, e.Message), CLASS_NAME, System.Reflection.MethodBase.GetCurrentMethod().Name);
+                throw;
             }
             finally
             {

@@ -171,9 +171,8 @@ namespace FA.ServiceClients
                 Logger.LogInternalMessage(InternalLogCategory.Info, string.Format("BeginFunction STARTED - SessionID: {0} - UDT: {1} - InvokeID: {2}", mSessionId.ToString(), uniqueDeviceTag, invokeId), CLASS_NAME, "ConnectRequest()");
                 CSAsyncObject asyncObject = new CSAsyncObject(invokeId, uniqueDeviceTag, true);
                 // The abort callback is registered before the begin call so that an abort arriving
-                // while the connect is in flight can find it. Only the first callback per device
-                // tag is kept; a later connect for the same tag does not replace it until the
-                // disconnect completes.
+                // while the connect is in flight can find it. A later connect for the same tag
+                // replaces it, also when the earlier connect or disconnect failed.
                 AddAbortCallback(uniqueDeviceTag, abortCallback);
                 // The request only starts here; the response or its failure is reported later
                 // through OnConnectRequestCompleted on a WCF thread.
@@ -514,10 +513,11 @@ namespace FA.ServiceClients
         #endregion
 
         #region Private Members
-        Dictionary<string, FAAbortCallback> mAbortCallbackMap;
+        Dictionary<string, FAAbortCallback> mAbortCallbackMap = new Dictionary<string, FAAbortCallback>();
 
         /// <summary>
-        /// The map is created on first access and shared by the add, get and remove helpers.
+        /// The map is created with the client, so every thread locks the same one, and shared by
+        /// the add, get and remove helpers.
         /// </summary>
         private Dictionary<string, FAAbortCallback> AbortCallbackMap
         {
@@ -532,18 +532,15 @@ namespace FA.ServiceClients
         }
 
         /// <summary>
-        /// A duplicate device tag is ignored, so the existing callback wins. Access is locked
-        /// because connect requests and completion callbacks can run on different threads at the
-        /// same time.
+        /// A duplicate device tag gets the new callback, so the latest connect wins. Access is
+        /// locked because connect requests and completion callbacks can run on different threads
+        /// at the same time.
         /// </summary>
         private void AddAbortCallback(string uniqueDeviceTag, FAAbortCallback abortCallback)
         {
             lock (AbortCallbackMap)
             {
-                if (!AbortCallbackMap.ContainsKey(uniqueDeviceTag))
-                {
-                    AbortCallbackMap.Add(uniqueDeviceTag, abortCallback);
-                }
+                AbortCallbackMap[uniqueDeviceTag] = abortCallback;
             }
         }
 

@@ -218,11 +218,10 @@ namespace FA.ServiceClients
                 Logger.LogInternalMessage(InternalLogCategory.Error, string.Format(FunctionExceptionMessage,
                     ex.GetType().Name, ex.Source, ex.TargetSite, ex.Message), CLASS_NAME, "CheckAndPrepareLoad");
 
-                // A fault raised while starting the call is reported on DtmLoadedEvent with two
-                // arguments, unlike the three arguments used by the completion callback, and
-                // CheckAndPrepareLoadCompletedEvent is not raised.
+                // A fault raised while starting the call is reported on
+                // CheckAndPrepareLoadCompletedEvent, as the completion callback reports it.
                 FireError(uniqueDeviceTag, ex.Detail.Error);
-                FireNotification(DtmLoadedEvent, new object[] { uniqueDeviceTag, false });
+                FireNotification(CheckAndPrepareLoadCompletedEvent, new object[] { uniqueDeviceTag, false, new FAOperationStatusInfo(OperationStatus.FAILED, ex.Detail.Error) });
             }
             catch (Exception ex)
             {
@@ -238,8 +237,8 @@ namespace FA.ServiceClients
         }
 
         /// <summary>
-        /// Runs on a WCF thread, so every exception is caught here; any other exception is only
-        /// logged and no completion event is raised.
+        /// Runs on a WCF thread, so every exception is caught here; any other exception is logged
+        /// and raises the completion event with a FAILED status as well.
         /// </summary>
         private void OnCheckAndPrepareLoadCompleted(IAsyncResult asyncResult)
         {
@@ -272,6 +271,8 @@ namespace FA.ServiceClients
             {
                 Logger.LogInternalMessage(InternalLogCategory.Error, string.Format("Check and prepare failed : {0}", ex.Message),
                     this.CLASS_NAME, "OnCheckAndPrepareLoadCompleted");
+                ErrorInfo error = new ErrorInfo(ErrorType.COMMUNICATION, "Check and prepare failed", ex.Message, "", ex.StackTrace, ErrorCriticality.INFORMATION);
+                FireNotification(CheckAndPrepareLoadCompletedEvent, new object[] { uniqueDeviceTag, false, new FAOperationStatusInfo(OperationStatus.FAILED, error) });
             }
             finally
             {
@@ -302,10 +303,9 @@ namespace FA.ServiceClients
                     ex.GetType().Name, ex.Source, ex.TargetSite, ex.Message), CLASS_NAME, "Load");
                 FireError(uniqueDeviceTag, ex.Detail.Error);
 
-                // Failure to start the load is reported with two arguments, without the
-                // FAOperationStatusInfo that the completion path adds; subscribers must handle
-                // both shapes.
-                FireNotification(DtmLoadedEvent, new object[] { uniqueDeviceTag, false });
+                // Failure to start the load is reported with the same arguments as the completion
+                // path.
+                FireNotification(DtmLoadedEvent, new object[] { uniqueDeviceTag, false, new FAOperationStatusInfo(OperationStatus.FAILED, ex.Detail.Error) });
             }
             catch (Exception ex)
             {
@@ -349,6 +349,8 @@ namespace FA.ServiceClients
             {
                 Logger.LogInternalMessage(InternalLogCategory.Error, string.Format("Failed to load DTM : {0}", ex.Message),
                     this.CLASS_NAME, "OnLoadSequenceCompleted");
+                ErrorInfo error = new ErrorInfo(ErrorType.COMMUNICATION, "Failed to load DTM", ex.Message, "", ex.StackTrace, ErrorCriticality.INFORMATION);
+                FireNotification(DtmLoadedEvent, new object[] { uniqueDeviceTag, false, new FAOperationStatusInfo(OperationStatus.FAILED, error) });
             }
             finally
             {
@@ -378,8 +380,8 @@ namespace FA.ServiceClients
                     ex.GetType().Name, ex.Source, ex.TargetSite, ex.Message), CLASS_NAME, "Reload");
                 FireError(uniqueDeviceTag, ex.Detail.Error);
 
-                // Sent with two arguments, while the completion path sends three.
-                FireNotification(DtmReLoadedEvent, new object[] { uniqueDeviceTag, false });
+                // Sent with the same three arguments as the completion path.
+                FireNotification(DtmReLoadedEvent, new object[] { uniqueDeviceTag, false, new FAOperationStatusInfo(OperationStatus.FAILED, ex.Detail.Error) });
             }
             catch (Exception ex)
             {
@@ -420,6 +422,8 @@ namespace FA.ServiceClients
             {
                 Logger.LogInternalMessage(InternalLogCategory.Error, string.Format(FunctionExceptionMessage,
                     ex.GetType().Name, ex.Source, ex.TargetSite, ex.Message), CLASS_NAME, "OnReloadSequenceCompleted");
+                ErrorInfo error = new ErrorInfo(ErrorType.COMMUNICATION, "Failed to reload DTM", ex.Message, "", ex.StackTrace, ErrorCriticality.INFORMATION);
+                FireNotification(DtmReLoadedEvent, new object[] { uniqueDeviceTag, false, new FAOperationStatusInfo(OperationStatus.FAILED, error) });
             }
             finally
             {
@@ -489,6 +493,8 @@ namespace FA.ServiceClients
             {
                 Logger.LogInternalMessage(InternalLogCategory.Error, string.Format(FunctionExceptionMessage,
                     ex.GetType().Name, ex.Source, ex.TargetSite, ex.Message), CLASS_NAME, "OnUnloadSequenceCompleted");
+                ErrorInfo error = new ErrorInfo(ErrorType.COMMUNICATION, "Failed to unload DTM", ex.Message, "", ex.StackTrace, ErrorCriticality.INFORMATION);
+                FireNotification(DtmUnLoadedEvent, new object[] { uniqueDeviceTag, false, new FAOperationStatusInfo(OperationStatus.FAILED, error) });
             }
             finally
             {

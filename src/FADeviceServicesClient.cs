@@ -239,9 +239,12 @@ namespace FA.ServiceClients
             {
                 Logger.LogInternalMessage(Logging.InternalLogCategory.Detailed, String.Format("Function started"), CLASS_NAME, "OnPrint");
 
-                // A server-pushed print report has no transaction, so Guid.Empty is used. Unlike
-                // the other callbacks, this one does not check the session id.
-                FireNotification(GenerateReportNotificationEvent, uniqueDeviceTag, Guid.Empty, report, new FAOperationStatusInfo(OperationStatus.Successful));
+                // A server-pushed print report has no transaction, so Guid.Empty is used. Like the
+                // other callbacks, this one raises only the reports of its own session.
+                if (IsEqualSession(sessionId))
+                {
+                    FireNotification(GenerateReportNotificationEvent, uniqueDeviceTag, Guid.Empty, report, new FAOperationStatusInfo(OperationStatus.Successful));
+                }
             }
             catch (Exception e)
             {
@@ -415,9 +418,8 @@ namespace FA.ServiceClients
                     throw;
                 }
 
-                // The transaction is registered only after Begin returns, so a completion that
-                // runs before this point can find no id for the asyncResult.
-                // OnExecuteCommandCompleted then reports Guid.Empty.
+                // The transaction is registered only after Begin returns; a completion that runs
+                // before this point waits in GetTransactionId until it is added.
                 AddTransaction(transactionId, asyncResult);
             }
             catch (FaultException<FAOperationFault> fe)
@@ -469,9 +471,7 @@ namespace FA.ServiceClients
             }
             catch (FaultException<FAOperationFault> fe)
             {
-                // The device tag is not passed on this error path, although uniqueDeviceTag is
-                // known at this point.
-                FireError(string.Empty, (fe.Detail as FAGenericFault).Error);
+                FireError(uniqueDeviceTag, (fe.Detail as FAGenericFault).Error);
                 opStatus = new FAOperationStatusInfo(OperationStatus.Failed, (fe.Detail as FAGenericFault).Error);
             }
             catch (Exception e)
@@ -596,8 +596,8 @@ namespace FA.ServiceClients
             {
                 IFADeviceServices traceTcpProxy = GetServiceReference();
 
-                // If EndGenerateReport throws, control goes straight to the catch. No notification
-                // is raised and the transaction stays registered.
+                // If EndGenerateReport throws, control goes straight to the catch, which raises the
+                // failed report and removes the transaction.
                 object response = traceTcpProxy.EndGenerateReport(asyncResult);
 
                 string uniqueDeviceTag = asyncResult.AsyncState as string;
@@ -613,6 +613,12 @@ namespace FA.ServiceClients
             catch (Exception e)
             {
                 Logger.LogInternalMessage(Logging.InternalLogCategory.Error, String.Format("{0} on {1}:{2} -- {3}", e.GetType().Name, e.Source, e.TargetSite, e.Message), CLASS_NAME, "OnGenerateReportCompleted");
+
+                Guid transactionId = GetTransactionId(asyncResult);
+
+                FireNotification(GenerateReportNotificationEvent, asyncResult.AsyncState as string, transactionId, null, new FAOperationStatusInfo(OperationStatus.Failed, new ErrorInfo(FA.ErrorType.General, "Failed to generate report.", e.Message, "", e.StackTrace, FA.ErrorCriticality.Critical)));
+
+                RemoveTransaction(transactionId);
             }
             finally
             {
@@ -891,25 +897,28 @@ namespace FA.ServiceClients
 
                 Fdt.Dtm.DeviceStatus deviceStatus = null;
 
+                FAOperationStatusInfo opStatus = new FAOperationStatusInfo();
+
                 try
                 {
                     Logger.LogInternalMessage(Logging.InternalLogCategory.Detailed, String.Format("Calling EndReadDeviceStatus"), CLASS_NAME, "OnReadDeviceStatusCompleted");
 
-                    // If EndReadDeviceStatus throws, the error is only logged. The notification
-                    // still goes out, with a null status and the default status info.
+                    // If EndReadDeviceStatus throws, the notification still goes out, with a null
+                    // status and a Failed status info.
                     deviceStatus = GetServiceReference().EndReadDeviceStatus(asyncResult);
                 }
                 catch (Exception e)
                 {
                     Logger.LogInternalMessage(Logging.InternalLogCategory.Error, String.Format("{0} on {1}:{2} -- {3}", e.GetType().Name, e.Source, e.TargetSite, e.Message), CLASS_NAME, "OnReadDeviceStatusCompleted");
+
+                    opStatus = new FAOperationStatusInfo(OperationStatus.Failed, new ErrorInfo(FA.ErrorType.General, "Failed to read device status.", e.Message, "", e.StackTrace, FA.ErrorCriticality.Critical));
                 }
 
                 string uniqueDeviceTag = asyncResult.AsyncState as string;
 
                 Guid transactionId = GetTransactionId(asyncResult);
 
-                // The status info is always the default here, even when reading the status failed.
-                FireNotification(DeviceStatusNotificationEvent, uniqueDeviceTag, transactionId, deviceStatus, new FAOperationStatusInfo());
+                FireNotification(DeviceStatusNotificationEvent, uniqueDeviceTag, transactionId, deviceStatus, opStatus);
 
                 RemoveTransaction(transactionId);
             }

@@ -127,9 +127,10 @@ namespace FA.ServiceClients
             {
                 Logger.LogInternalMessage(InternalLogCategory.Exception, String.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name, ex.Source, ex.TargetSite, ex.Message), GetType().FullName, MethodBase.GetCurrentMethod().Name);
 
-                // A service fault on save is reported through FireError with an empty tag, not the
-                // saved device's tag. No DataSavedEvent is raised on this path.
-                FireError(String.Empty, ex.Detail.Error);
+                // A service fault on save is reported through FireError with the saved device's
+                // tag, and DataSavedEvent is raised with a Failed status.
+                FireError(uniqueDeviceTag, ex.Detail.Error);
+                FireNotification(DataSavedEvent, uniqueDeviceTag, new FAOperationStatusInfo(OperationStatus.Failed, ex.Detail.Error));
             }
             catch (Exception ex)
             {
@@ -287,6 +288,8 @@ namespace FA.ServiceClients
 
                 PersistentDataRecords persistentDataRecords = null;
 
+                FAOperationStatusInfo operationStatus = new FAOperationStatusInfo();
+
                 string deviceTag = asyncResult.AsyncState as string;
 
                 try
@@ -298,12 +301,15 @@ namespace FA.ServiceClients
                 catch (FaultException<FAOperationFault> foEx)
                 {
                     // This reports the fault but does not return. Execution continues to the sort
-                    // and the notification below.
+                    // and the notification below, which carries a Failed status.
                     FireError(deviceTag, foEx.Detail.Error);
+                    operationStatus = new FAOperationStatusInfo(OperationStatus.Failed, foEx.Detail.Error);
                 }
                 catch(Exception ex)
                 {
                     Logger.LogInternalMessage(InternalLogCategory.Exception, String.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name, ex.Source, ex.TargetSite, ex.Message), GetType().FullName, MethodBase.GetCurrentMethod().Name);
+                    operationStatus = new FAOperationStatusInfo(OperationStatus.InternalServerError,
+                        new ErrorInfo(ErrorType.InternalError, ex.Message, String.Empty, string.Empty, ex.StackTrace, ErrorCriticality.Medium));
                 }
 
                 //-- Sort Persistent data records descendingly based on time stamp
@@ -311,7 +317,7 @@ namespace FA.ServiceClients
                 {
                     // This runs even when the End call above failed and persistentDataRecords is
                     // still null. FormatDataRecords then returns null, and listeners get a null
-                    // payload with a default status instead of an error status.
+                    // payload with the error status.
                     persistentDataRecords = FormatDataRecords(persistentDataRecords);
                 }
                 catch (Exception ex)
@@ -319,10 +325,10 @@ namespace FA.ServiceClients
                     Logger.LogInternalMessage(InternalLogCategory.Exception, String.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name, ex.Source, ex.TargetSite, ex.Message), "FA.ServiceClients", "OnGetRecordInfosForDevice(IAsyncResult asyncResult)");
                 }
 
-                // On a fault, listeners get both FireError and this notification. The notification
-                // carries a default status, so it alone does not signal the failure. The tracking
-                // id passed to the service is not included in this event payload.
-                FireNotification(RecordInfosRetrievedEvent, persistentDataRecords, new FAOperationStatusInfo());
+                // On a fault, listeners get both FireError and this notification with its Failed
+                // status. The tracking id passed to the service is not included in this event
+                // payload.
+                FireNotification(RecordInfosRetrievedEvent, persistentDataRecords, operationStatus);
 
             }
             catch (Exception ex)
@@ -446,6 +452,8 @@ namespace FA.ServiceClients
 
                 PersistentDataRecords persistentDataRecords = null;
 
+                FAOperationStatusInfo operationStatus = new FAOperationStatusInfo();
+
                 try
                 {
                     Logger.LogInternalMessage(InternalLogCategory.Methodtrace, String.Format("Calling EndGetRecordInfosForDeviceType"), 
@@ -459,10 +467,13 @@ namespace FA.ServiceClients
                     // with an empty tag. The state object here is the FADeviceTypeInfo, not a
                     // string.
                     FireError(string.Empty, foEx.Detail.Error);
+                    operationStatus = new FAOperationStatusInfo(OperationStatus.Failed, foEx.Detail.Error);
                 }
                 catch (Exception ex)
                 {
                     Logger.LogInternalMessage(InternalLogCategory.Exception, String.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name, ex.Source, ex.TargetSite, ex.Message), GetType().FullName, MethodBase.GetCurrentMethod().Name);
+                    operationStatus = new FAOperationStatusInfo(OperationStatus.InternalServerError,
+                        new ErrorInfo(ErrorType.InternalError, "Failed to get record infos for device type.", string.Empty, string.Empty, ex.StackTrace, ErrorCriticality.Medium));
                 }
 
                 //-- Sort Persistent data records descendingly based on time stamp
@@ -475,7 +486,7 @@ namespace FA.ServiceClients
                     Logger.LogInternalMessage(InternalLogCategory.Exception, String.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name, ex.Source, ex.TargetSite, ex.Message), "FA.ServiceClients", "OnGetRecordInfosForDeviceType(IAsyncResult asyncResult)");
                 }
 
-                FireNotification(RecordInfosRetrievedEvent, persistentDataRecords, new FAOperationStatusInfo());
+                FireNotification(RecordInfosRetrievedEvent, persistentDataRecords, operationStatus);
             }
             catch (Exception ex)
             {

@@ -332,6 +332,7 @@ namespace FA.ServiceClients
                 catch (Exception ex)
                 {
                     Logger.LogInternalMessage(InternalLogCategory.Error, string.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name, ex.Source, ex.TargetSite, ex.Message), this.GetType().FullName, MethodBase.GetCurrentMethod().Name);
+                    FireNotification(FdtProjectUnloadedEvent, dbProjectId, false, new FA.FAOperationStatusInfo(FA.OperationStatus.Failed));
                 }
             }
             catch (Exception ex)

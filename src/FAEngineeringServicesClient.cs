@@ -449,10 +449,11 @@ namespace FA.ServiceClients
                 }
                 catch (Exception generalExc)
                 {
-                    // Other exceptions are only logged. No added event is raised for them, so
-                    // subscribers waiting on the transaction hear nothing.
+                    // Other exceptions are logged, and subscribers get the added event with a null
+                    // item and FAILED status as well.
                     Logger.LogInternalMessage(InternalLogCategory.Error, string.Format("{0} on {1}:{2} -- {3}",
                                                         generalExc.GetType().Name, generalExc.Source, generalExc.TargetSite, generalExc.Message), GetType().FullName, MethodBase.GetCurrentMethod().Name);
+                    FireNotification(ProjectItemAddedEvent, new object[] { curProjectState.ProjectId, curProjectState.ParentTag, null, new FAOperationStatusInfo(OperationStatus.FAILED) });
                 }
             }
             catch (Exception generalExc)
@@ -494,8 +495,10 @@ namespace FA.ServiceClients
             }
             catch (Exception generalExc)
             {
-                // Non-fault exceptions are only logged, and no removed event is raised.
+                // Non-fault exceptions are logged and raise the removed event with FAILED status
+                // as well.
                 Logger.LogInternalMessage(InternalLogCategory.Error, string.Format("Failed to add project item : {0}", generalExc.Message), GetType().FullName, MethodBase.GetCurrentMethod().Name);
+                FireNotification(ProjectItemRemovedEvent, new object[] { curProjectState.ProjectId, curProjectState.ParentTag, new FAOperationStatusInfo(OperationStatus.FAILED) });
             }
             finally
             {
@@ -563,8 +566,9 @@ namespace FA.ServiceClients
         }
 
         /// <summary>
-        /// Every exception from EndSetAddress is caught and logged by the inner handler, so the
-        /// transaction is removed after End whatever the outcome.
+        /// Every exception from EndSetAddress is caught by the inner handlers, a service fault
+        /// reported through FireError, so the transaction is removed after End whatever the
+        /// outcome.
         /// </summary>
         private void OnSetAddress(IAsyncResult asyncResult)
         {
@@ -576,6 +580,10 @@ namespace FA.ServiceClients
                 {
                     Logger.LogInternalMessage(InternalLogCategory.Debug, string.Format("Calling EndSetAddress"), GetType().FullName, MethodBase.GetCurrentMethod().Name);
                     GetServiceReference().EndSetAddress(asyncResult);
+                }
+                catch (FaultException<FAOperationFault> ex)
+                {
+                    FireError(string.Empty, ex.Detail.Error);
                 }
                 catch (Exception ex)
                 {

@@ -29,21 +29,6 @@ namespace FA.ServiceClients
         private readonly string CLASS_NAME = typeof(FAPresentationViewServicesClient).FullName;
 
         /// <summary>
-        /// Wait handle which needs to be set after Dtm UI Open call is completed.
-        /// </summary>
-        private AutoResetEvent mOpenDtmUiEvent;
-
-        /// <summary>
-        /// Wait handle which needs to be set after show message box call is completed.
-        /// </summary>
-        private AutoResetEvent mShowMsgBoxEvent;
-
-        /// <summary>
-        /// Wait handle which needs to be set when the callback method is completed.
-        /// </summary>
-        private AutoResetEvent mShowProgressEvent;
-
-        /// <summary>
         /// Sent to the server in Initialize together with the session id.
         /// </summary>
         private bool mHasFrameUi;
@@ -326,30 +311,26 @@ namespace FA.ServiceClients
 
                 if (IsEqualSession(sessionId))
                 {
-                    // Each modal request replaces the shared wait handle, so overlapping modal
-                    // requests can wait on or set the wrong handle.
-                    mOpenDtmUiEvent = new AutoResetEvent(false);
-
-                    FireNotification(new Action(() =>
+                    // Each modal request waits on a wait handle of its own, so overlapping modal
+                    // requests cannot wait on or set each other's handle.
+                    using (AutoResetEvent openDtmUiEvent = new AutoResetEvent(false))
                     {
-                        // The result is captured through the closure and read after the wait; it
-                        // stays null when the session does not match.
-                        OpenDtmUiModalHandler(uniqueDeviceTag, function, out functionResult);
-                    }));
-
-                    // Waiting inside DoEvents lets queued work keep running while blocked, so the
-                    // handler posted above can finish and set the event.
-                    ThreadUtility.DoEvents(new Action(() =>
-                    {
-                        // The wait is skipped only if the field was cleared; OpenDtmUiModalHandler
-                        // never clears it.
-                        if (mOpenDtmUiEvent != null)
+                        FireNotification(new Action(() =>
                         {
-                            // Infinite wait: if no OpenModalUiEvent subscriber exists the handler
-                            // never sets the event and this call does not return.
-                            mOpenDtmUiEvent.WaitOne(Timeout.Infinite);
-                        }
-                    }));
+                            // The result is captured through the closure and read after the wait; it
+                            // stays null when the session does not match.
+                            OpenDtmUiModalHandler(openDtmUiEvent, uniqueDeviceTag, function, out functionResult);
+                        }));
+
+                        // Waiting inside DoEvents lets queued work keep running while blocked, so the
+                        // handler posted above can finish and set the event.
+                        ThreadUtility.DoEvents(new Action(() =>
+                        {
+                            // The handler sets the event in every case, also without an
+                            // OpenModalUiEvent subscriber or when the subscriber throws.
+                            openDtmUiEvent.WaitOne(Timeout.Infinite);
+                        }));
+                    }
                 }
             }
             catch (Exception ex)
@@ -364,21 +345,26 @@ namespace FA.ServiceClients
             return functionResult;
         }
 
-        private void OpenDtmUiModalHandler(string uniqueDeviceTag, UiFunction function, out FunctionResult functionResult)
+        private void OpenDtmUiModalHandler(AutoResetEvent openDtmUiEvent, string uniqueDeviceTag, UiFunction function, out FunctionResult functionResult)
         {
             functionResult = null;
-            // Without a subscriber the result stays null and the wait handle is never set.
-            if (OpenModalUiEvent != null)
+            try
             {
-                OpenUiModalEventArgs args = new OpenUiModalEventArgs(uniqueDeviceTag, function);
+                // Without a subscriber the result stays null.
+                if (OpenModalUiEvent != null)
+                {
+                    OpenUiModalEventArgs args = new OpenUiModalEventArgs(uniqueDeviceTag, function);
 
-                OpenModalUiEvent(null, args);
+                    OpenModalUiEvent(null, args);
 
-                functionResult = args.Result;
-
-                // Set only when a subscriber handled the request; it releases the wait in
-                // OpenDtmUiModal.
-                mOpenDtmUiEvent.Set();
+                    functionResult = args.Result;
+                }
+            }
+            finally
+            {
+                // Releases the wait in OpenDtmUiModal, also when there is no subscriber or it
+                // throws.
+                openDtmUiEvent.Set();
             }
         }
 
@@ -396,18 +382,19 @@ namespace FA.ServiceClients
 
                 if (IsEqualSession(sessionId))
                 {
-                    // Shared field, replaced per call; concurrent message box requests overwrite
-                    // each other's handle.
-                    mShowMsgBoxEvent = new AutoResetEvent(false);
-
-                    FireNotification(new Action(() =>
+                    // A wait handle of its own per request, so concurrent message box requests
+                    // cannot overwrite each other's handle.
+                    using (AutoResetEvent showMsgBoxEvent = new AutoResetEvent(false))
                     {
-                        ShowMessageBoxHandler(uniqueDeviceTag, messageBoxText, caption, button, icon, defaultResult, out messageResult);
-                    }));
+                        FireNotification(new Action(() =>
+                        {
+                            ShowMessageBoxHandler(showMsgBoxEvent, uniqueDeviceTag, messageBoxText, caption, button, icon, defaultResult, out messageResult);
+                        }));
 
-                    // No timeout: without a ShowMessageBoxEvent subscriber the handler never sets
-                    // the event and this call blocks indefinitely.
-                    mShowMsgBoxEvent.WaitOne();
+                        // No timeout: the handler sets the event in every case, also without a
+                        // ShowMessageBoxEvent subscriber.
+                        showMsgBoxEvent.WaitOne();
+                    }
                 }
             }
             catch (Exception ex)
@@ -424,18 +411,24 @@ namespace FA.ServiceClients
             return messageResult;
         }
 
-        private void ShowMessageBoxHandler(string uniqueDeviceTag, string messageBoxText, string caption,
+        private void ShowMessageBoxHandler(AutoResetEvent showMsgBoxEvent, string uniqueDeviceTag, string messageBoxText, string caption,
             MessageBoxButton button, MessageBoxImage icon, MessageBoxResult defaultResult, out MessageBoxResult result)
         {
             result = MessageBoxResult.None;
 
-            // Without a subscriber the result stays None and the wait handle is never set.
-            if (ShowMessageBoxEvent != null)
+            try
             {
-                result = ShowMessageBoxEvent(uniqueDeviceTag, messageBoxText, caption, button, icon, defaultResult);
+                // Without a subscriber the result stays None.
+                if (ShowMessageBoxEvent != null)
+                {
+                    result = ShowMessageBoxEvent(uniqueDeviceTag, messageBoxText, caption, button, icon, defaultResult);
+                }
+            }
+            finally
+            {
                 // Signalled only after the handler returns, so the waiting caller reads the final
-                // result.
-                mShowMsgBoxEvent.Set();
+                // result; also without a subscriber or when it throws.
+                showMsgBoxEvent.Set();
             }
         }
 
@@ -452,18 +445,19 @@ namespace FA.ServiceClients
 
                 if (IsEqualSession(sessionId))
                 {
-                    // Shared field, replaced per call; concurrent progress requests overwrite each
-                    // other's handle.
-                    mShowProgressEvent = new AutoResetEvent(false);
-
-                    FireNotification(new Action(() =>
+                    // A wait handle of its own per request, so concurrent progress requests cannot
+                    // overwrite each other's handle.
+                    using (AutoResetEvent showProgressEvent = new AutoResetEvent(false))
                     {
-                        ShowProgressHandler(uniqueDeviceTag, message, out progressId);
-                    }));
+                        FireNotification(new Action(() =>
+                        {
+                            ShowProgressHandler(showProgressEvent, uniqueDeviceTag, message, out progressId);
+                        }));
 
-                    // No timeout: without a ShowProgressEvent subscriber this call blocks
-                    // indefinitely.
-                    mShowProgressEvent.WaitOne();
+                        // No timeout: the handler sets the event in every case, also without a
+                        // ShowProgressEvent subscriber.
+                        showProgressEvent.WaitOne();
+                    }
                 }
             }
             catch (Exception ex)
@@ -479,16 +473,23 @@ namespace FA.ServiceClients
             return progressId;
         }
 
-        private void ShowProgressHandler(string uniqueDeviceTag, string message, out Guid progressId)
+        private void ShowProgressHandler(AutoResetEvent showProgressEvent, string uniqueDeviceTag, string message, out Guid progressId)
         {
             progressId = Guid.Empty;
 
-            // Without a subscriber the id stays Guid.Empty and the wait handle is never set.
-            if (ShowProgressEvent != null)
+            try
             {
-                progressId = ShowProgressEvent(uniqueDeviceTag, message);
-                // Signalled only after the handler supplied an id.
-                mShowProgressEvent.Set();
+                // Without a subscriber the id stays Guid.Empty.
+                if (ShowProgressEvent != null)
+                {
+                    progressId = ShowProgressEvent(uniqueDeviceTag, message);
+                }
+            }
+            finally
+            {
+                // Signalled after the handler supplied an id, also without a subscriber or when it
+                // throws.
+                showProgressEvent.Set();
             }
         }
 

@@ -289,7 +289,9 @@ namespace FA.ServiceClients
                 if (ScanResponseReceived != null && scanAsyncObj != null)
                 {
                     statusInfo = new FAOperationStatusInfo(OperationStatus.SUCCESSFUL);
-                    ScanResponseReceived(scanAsyncObj.ProjectId, scanAsyncObj.UniqueDeviceTag, scanAsyncObj.InvokeId, scanData, statusInfo);
+                    // Raised through FireNotification, which catches what a listener throws, so
+                    // the catch blocks below never raise a second response for this scan.
+                    FireNotification(ScanResponseReceived, scanAsyncObj.ProjectId, scanAsyncObj.UniqueDeviceTag, scanAsyncObj.InvokeId, scanData, statusInfo);
                 }
             }
             catch (FaultException<FAOperationFault> ex)
@@ -297,7 +299,7 @@ namespace FA.ServiceClients
                 if (ScanResponseReceived != null && scanAsyncObj != null)
                 {
                     statusInfo = new FAOperationStatusInfo(OperationStatus.ERROR, ex.Detail.Error);
-                    ScanResponseReceived(scanAsyncObj.ProjectId,scanAsyncObj.UniqueDeviceTag, scanAsyncObj.InvokeId, null, statusInfo);
+                    FireNotification(ScanResponseReceived, scanAsyncObj.ProjectId,scanAsyncObj.UniqueDeviceTag, scanAsyncObj.InvokeId, null, statusInfo);
                 }
             }
             catch (FaultException<FAOperationCancelledFault>)
@@ -305,7 +307,7 @@ namespace FA.ServiceClients
                 if (ScanResponseReceived != null && scanAsyncObj != null)
                 {
                     statusInfo = new FAOperationStatusInfo(OperationStatus.CANCELLED);
-                    ScanResponseReceived(scanAsyncObj.ProjectId, scanAsyncObj.UniqueDeviceTag, scanAsyncObj.InvokeId, null, statusInfo);
+                    FireNotification(ScanResponseReceived, scanAsyncObj.ProjectId, scanAsyncObj.UniqueDeviceTag, scanAsyncObj.InvokeId, null, statusInfo);
                 }
             }
             catch (Exception ex)
@@ -321,7 +323,7 @@ namespace FA.ServiceClients
                         , ErrorCriticality.Low);
 
                     statusInfo = new FAOperationStatusInfo(OperationStatus.ERROR, errorInfo);
-                    ScanResponseReceived(scanAsyncObj.ProjectId, scanAsyncObj.UniqueDeviceTag, scanAsyncObj.InvokeId, null, statusInfo);
+                    FireNotification(ScanResponseReceived, scanAsyncObj.ProjectId, scanAsyncObj.UniqueDeviceTag, scanAsyncObj.InvokeId, null, statusInfo);
                 }
             }
             finally
@@ -438,7 +440,9 @@ namespace FA.ServiceClients
                 if (StatusResponseReceived != null)
                 {
                     // There is no null check on the async state here, unlike OnScanCompleted.
-                    StatusResponseReceived(scanAsyncObj.ProjectId, scanAsyncObj.UniqueDeviceTag, scanAsyncObj.InvokeId, statusData, statusInfo);
+                    // FireNotification reads the event once, so a listener leaving in between
+                    // is harmless.
+                    FireNotification(StatusResponseReceived, scanAsyncObj.ProjectId, scanAsyncObj.UniqueDeviceTag, scanAsyncObj.InvokeId, statusData, statusInfo);
                 }
                 Logger.LogInternalMessage(InternalLogCategory.Category0, string.Format("EndFunction ENDED"), CLASS_NAME, "OnStatusUpdateCompleted()");
             }

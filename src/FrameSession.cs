@@ -209,6 +209,9 @@ namespace FA.ServiceClients
         public void Unregister(Guid sessionId)
         {
             Logger.LogInternalMessage(InternalLogCategory.Function, string.Format("Server unregistration STARTED - SessionID: {0}", mSessionId.ToString()), CLASS_NAME, "Unregister");
+            // Pinging ends with the session; the next Register starts it again.
+            mSignalActiveSessionTimer?.Dispose();
+            mSignalActiveSessionTimer = null;
             // Sends the id stored by Register.
             GetServiceReference().Unregister(mSessionId);
             Logger.LogInternalMessage(InternalLogCategory.Function, string.Format("Server unregistration ENDED - SessionID: {0}", mSessionId.ToString()), CLASS_NAME, "Unregister");
@@ -270,6 +273,10 @@ namespace FA.ServiceClients
         /// </summary>
         private void StartAliveNotification(int notificationPeriod)
         {
+            // The timer of an earlier registration stops, so only the current session is pinged.
+            mSignalActiveSessionTimer?.Dispose();
+            mSignalActiveSessionTimer = null;
+
             // An interval of 0 means the server wants no keep-alive. No timer is created and the
             // field stays null. Timer rejects negative values other than -1, and -1 means the
             // timer never fires.
@@ -278,11 +285,10 @@ namespace FA.ServiceClients
                 return;
             }
 
-            AutoResetEvent autoEvent = new AutoResetEvent(false);
             TimerCallback timerDelegate = new TimerCallback(SignalActiveSession);
             // The same value is the due time and the period, so there is no immediate ping at
             // registration.
-            mSignalActiveSessionTimer = new Timer(timerDelegate, autoEvent, notificationPeriod, notificationPeriod);
+            mSignalActiveSessionTimer = new Timer(timerDelegate, null, notificationPeriod, notificationPeriod);
         }
 
         /// <summary>

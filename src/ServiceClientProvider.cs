@@ -381,6 +381,16 @@ namespace FA.ServiceClients
                 mScanServiceClient.Dispose();
                 mScanServiceClient = null;
             }
+            if (mCommunicationServicesClient is FACommunicationServicesClient)
+            {
+                mCommunicationServicesClient.Dispose();
+                mCommunicationServicesClient = null;
+            }
+            if (mDtmUiContextFunctions is DtmUiContextFunctionsServicesClient)
+            {
+                mDtmUiContextFunctions.Dispose();
+                mDtmUiContextFunctions = null;
+            }
             if (mServerEventsDispatcher != null)
             {
                 // Only the reference is dropped; the dispatcher itself is not disposed here.

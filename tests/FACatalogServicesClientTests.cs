@@ -80,7 +80,7 @@ namespace FA.ServiceClients.Tests
         }
 
         [Fact]
-        public void UpdateCatalogAndCatalogData_EnterTheDtms_EachRaisesItsOwnCompletion()
+        public void UpdateCatalogAndCatalogData_EnterTheDtms_EachRaisesItsOwnCompletionToEverySubscriber()
         {
             CatalogData updateDtm = NewDtm("Bus", DtmCategory.Device);
             CatalogData dataDtm = NewDtm("Bus", DtmCategory.Communication);
@@ -89,8 +89,11 @@ namespace FA.ServiceClients.Tests
             {
                 Recorder updated = new Recorder();
                 Recorder dataEntered = new Recorder();
+                Recorder secondSubscriber = new Recorder();
                 client.UpdateCatalogCompleted += (items, status) => updated.Add(items, status);
                 client.GetCatalogDataCompleted += (items, status) => dataEntered.Add(items, status);
+                client.UpdateCatalogCompleted += (items, status) => secondSubscriber.Add("update", items);
+                client.GetCatalogDataCompleted += (items, status) => secondSubscriber.Add("data", items);
 
                 Guid transactionId = client.UpdateCatalog(FAFdtVersion.Fdt2_0, new List<CatalogData> { updateDtm });
 
@@ -109,6 +112,9 @@ namespace FA.ServiceClients.Tests
                 Assert.Equal(dataDtm.DtmId, dataItem.DtmId);
                 Assert.Equal(FAFdtVersion.Fdt1_2, Catalog.FindItem(dataItem.Key).FdtVersion);
                 Assert.Equal(1, updated.Count);
+                Dictionary<object, object> second = secondSubscriber.WaitFor(2).ToDictionary(call => call[0], call => call[1]);
+                Assert.Same(update[0], second["update"]);
+                Assert.Same(data[0], second["data"]);
             }
         }
 

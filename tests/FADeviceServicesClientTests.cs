@@ -86,7 +86,7 @@ namespace FA.ServiceClients.Tests
         }
 
         [Fact]
-        public void ExecuteCommand_OnUnknownDevice_FiresErrorAndFailedNotification()
+        public void ExecuteCommandReportAndStatusRead_OnUnknownDevice_RaiseFailedNotifications()
         {
             string tag = "unknown-" + Guid.NewGuid();
             using (ClientSession session = new ClientSession(mHost))
@@ -94,8 +94,12 @@ namespace FA.ServiceClients.Tests
             {
                 Recorder errors = new Recorder();
                 Recorder executed = new Recorder();
+                Recorder reports = new Recorder();
+                Recorder statusRead = new Recorder();
                 session.Listener.ErrorEvent += (t, status) => errors.Add(t, status);
                 client.ExecuteCommandNotificationEvent += (t, tx, result, status) => executed.Add(t, tx, result, status);
+                client.GenerateReportNotificationEvent += (t, tx, report, status) => reports.Add(t, tx, report, status);
+                client.DeviceStatusNotificationEvent += (t, tx, deviceStatus, status) => statusRead.Add(t, tx, deviceStatus, status);
 
                 Guid transactionId = client.ExecuteCommand(tag, 1, null);
 
@@ -109,6 +113,19 @@ namespace FA.ServiceClients.Tests
                 FAOperationStatusInfo error = (FAOperationStatusInfo)errors.WaitFor()[0][1];
                 Assert.Equal(OperationStatus.Failed, error.Status);
                 Assert.Equal("Unknown device " + tag, error.Error.Description);
+
+                Guid reportId = client.GenerateReport(tag, new ExecutableFunction { FunctionId = 1 });
+                Guid statusId = client.GetDeviceStatus(tag);
+
+                object[] report = reports.WaitFor()[0];
+                object[] statusOfDevice = statusRead.WaitFor()[0];
+                Assert.Equal(new object[] { tag, reportId, null }, report.Take(3));
+                Assert.Equal(new object[] { tag, statusId, null }, statusOfDevice.Take(3));
+                foreach (object[] failed in new[] { report, statusOfDevice })
+                {
+                    Assert.Equal(OperationStatus.Failed, ((FAOperationStatusInfo)failed[3]).Status);
+                    Assert.Equal("Unknown device " + tag, ((FAOperationStatusInfo)failed[3]).Error.Reason);
+                }
             }
         }
 
@@ -186,7 +203,7 @@ namespace FA.ServiceClients.Tests
         }
 
         [Fact]
-        public void GetDeviceStatus_RaisesStatus_DeviceNoticesAreRaisedByTheClientOfTheirSessionOnly()
+        public void GetDeviceStatus_RaisesStatus_DeviceNoticesAndPrintedReportsAreRaisedByTheClientOfTheirSessionOnly()
         {
             string tag = Describe("Range", "0-100").UniqueDeviceTag;
             using (ClientSession session = new ClientSession(mHost))
@@ -199,6 +216,10 @@ namespace FA.ServiceClients.Tests
                 Recorder otherStatusChanged = new Recorder();
                 Recorder functionsChanged = new Recorder();
                 Recorder parameters = new Recorder();
+                Recorder printed = new Recorder();
+                Recorder otherPrinted = new Recorder();
+                client.GenerateReportNotificationEvent += (t, tx, report, status) => printed.Add(t, report);
+                otherClient.GenerateReportNotificationEvent += (t, tx, report, status) => otherPrinted.Add(t, report);
                 client.DeviceStatusNotificationEvent += (t, tx, deviceStatus, status) => statusRead.Add(t, tx, deviceStatus.StatusText, status.Status);
                 client.DeviceStatusChangedEvent += (t, deviceStatus) => statusChanged.Add(t, deviceStatus.StatusText);
                 otherClient.DeviceStatusChangedEvent += (t, deviceStatus) => otherStatusChanged.Add(t, deviceStatus.StatusText);
@@ -215,6 +236,10 @@ namespace FA.ServiceClients.Tests
                 Assert.Equal(new object[] { tag, "Failure" }, Assert.Single(statusChanged.WaitFor()));
                 Service.ChangeDeviceStatus(other.SessionId, tag, "Maintenance required");
                 Assert.Equal(new object[] { tag, "Maintenance required" }, Assert.Single(otherStatusChanged.WaitFor()));
+                Service.Print(session.SessionId, tag, new ExecutableFunction { FunctionId = 1, Label = "Identify" });
+                Assert.Contains("Report of Identify", (string)Assert.Single(printed.WaitFor())[1]);
+                Service.Print(other.SessionId, tag, new ExecutableFunction { FunctionId = 2, Label = "Reset" });
+                Assert.Contains("Report of Reset", (string)Assert.Single(otherPrinted.WaitFor())[1]);
 
                 Service.AddFunction(session.SessionId, tag, "Calibrate");
                 object[] call = functionsChanged.WaitFor()[0];

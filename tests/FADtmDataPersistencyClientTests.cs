@@ -96,7 +96,7 @@ namespace FA.ServiceClients.Tests
         }
 
         [Fact]
-        public void ReadData_RecordTheHostDoesNotHold_FiresErrorAndThrows()
+        public void RecordDeviceOrKeyTheHostDoesNotHold_ReadThrows_SaveAndRecordInfosRaiseFailedStatusWithError()
         {
             string tag = Describe(NewType());
             using (ClientSession session = new ClientSession(mHost))
@@ -118,6 +118,22 @@ namespace FA.ServiceClients.Tests
                 Assert.Equal(OperationStatus.Failed, ((FAOperationStatusInfo)error[1]).Status);
                 Assert.Equal("Unknown record " + unknownId, ((FAOperationStatusInfo)error[1]).Error.Description);
                 Assert.Equal("Unknown record " + unknownId, fault.Detail.Error.Description);
+
+                Recorder infos = new Recorder();
+                client.RecordInfosRetrievedEvent += (records, status) => infos.Add(records, status);
+                string unknownTag = "PT-" + Guid.NewGuid().ToString("N");
+                client.SaveData(unknownTag, "lost", Data(2), InstanceDataType.Parameters);
+                client.GetRecordInfosForDevice(unknownTag, unknownTag);
+
+                object[] save = saved.WaitFor(2)[1];
+                Assert.Equal(unknownTag, save[0]);
+                Assert.Equal(OperationStatus.Failed, ((FAOperationStatusInfo)save[1]).Status);
+                Assert.Equal("Unknown device " + unknownTag, ((FAOperationStatusInfo)save[1]).Error.Description);
+                Assert.Equal(unknownTag, errors.WaitFor(2)[1][0]);
+                object[] retrieved = infos.WaitFor()[0];
+                Assert.Null(retrieved[0]);
+                Assert.Equal(OperationStatus.Failed, ((FAOperationStatusInfo)retrieved[1]).Status);
+                Assert.Equal("Unknown database key " + unknownTag, ((FAOperationStatusInfo)retrieved[1]).Error.Description);
             }
         }
 

@@ -100,7 +100,7 @@ namespace FA.ServiceClients.Tests
         }
 
         [Fact]
-        public void AddProjectItem_UnderParentTheProjectDoesNotHold_RaisesFailedAddAndError()
+        public void AddProjectItemAndSetAddress_UnderParentTheProjectDoesNotHold_RaiseFailedAddAndErrors()
         {
             using (ClientSession session = new ClientSession(mHost))
             using (FAEngineeringServicesClient client = session.Open(new FAEngineeringServicesClient(session.SessionId, session.Listener, session.SyncContext)))
@@ -121,6 +121,10 @@ namespace FA.ServiceClients.Tests
                 Assert.Equal(parent, error[0]);
                 Assert.Equal("Unknown parent " + parent, ((FAOperationStatusInfo)error[1]).Error.Description);
                 Assert.Empty(Service.FindProject(project).Items);
+
+                client.SetAddress(parent, "CH1", new List<string> { "TT-" + Guid.NewGuid() });
+
+                Assert.Contains(parent, ((FAOperationStatusInfo)errors.WaitFor(2)[1][1]).Error.Description);
             }
         }
     }

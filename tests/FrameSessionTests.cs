@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.Threading;
 using FA.ServiceClients.Tests.Support;
 using FAServiceHost;
@@ -18,12 +20,13 @@ namespace FA.ServiceClients.Tests
         }
 
         [Fact]
-        public void Register_ReturnsHostSessionAndInterval_PingsArriveAtThatInterval_UnregisterForgetsIt()
+        public void Register_ReturnsHostSessionAndInterval_PingsArriveAtThatInterval_UnregisterForgetsItAndStopsPinging()
         {
             FASessionService sessions = mHost.Host.Service<FASessionService>();
             int oldInterval = sessions.KeepAliveInterval;
             sessions.KeepAliveInterval = 300;
             FrameSession frameSession = new FrameSession(new GeneralServerEventsListener(), null);
+            PingLog pingLog = new PingLog();
             try
             {
                 frameSession.Initialize(HostFixture.Address, mHost.Port);
@@ -46,10 +49,14 @@ namespace FA.ServiceClients.Tests
                 Assert.InRange(pings.Length, 3, (int)((DateTime.UtcNow - registered).TotalMilliseconds / 300) + 2);
 
                 frameSession.Unregister(sessionId);
+                Trace.Listeners.Add(pingLog);
                 Assert.Null(sessions.FindSession(sessionId));
+                Thread.Sleep(1500);
+                Assert.InRange(pingLog.Count("Pinging server STARTED - SessionID: " + sessionId), 0, 1);
             }
             finally
             {
+                Trace.Listeners.Remove(pingLog);
                 sessions.KeepAliveInterval = oldInterval;
                 frameSession.Dispose();
             }
@@ -102,6 +109,34 @@ namespace FA.ServiceClients.Tests
             finally
             {
                 frameSession.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Keeps the lines the clients log, to count those that tell of a ping.
+        /// </summary>
+        private sealed class PingLog : TraceListener
+        {
+            private readonly List<string> mLines = new List<string>();
+
+            public override void Write(string message)
+            {
+            }
+
+            public override void WriteLine(string message)
+            {
+                lock (mLines)
+                {
+                    mLines.Add(message);
+                }
+            }
+
+            public int Count(string text)
+            {
+                lock (mLines)
+                {
+                    return mLines.FindAll(line => line.Contains(text)).Count;
+                }
             }
         }
     }

@@ -267,8 +267,8 @@ object dtmUiFunction, Guid invokeId, string title)
                 // CloseUiFunction right away can already find it. If the invokeId is already
                 // known, the first record is kept; that is the path ExecuteFunction takes when it
                 // replays a stored screen. A dtmUiFunction that is not an ExecutableFunction is
-                // stored as null, and the FunctionId lookup in ExecuteFunction would then throw on
-                // that entry.
+                // stored as null, and the FunctionId lookup in ExecuteFunction passes over that
+                // entry.
                 AddExecutedFunction(invokeId, new ExecutedUifunction(uniqueDeviceTag, uiPluginId, invokeId, dtmUiFunction as ExecutableFunction, title));
                 // The plugin id sent by the server is turned back into the WPF element created for
                 // it by CreateUiPlugin; the host receives that element, not the id.
@@ -331,10 +331,7 @@ object dtmUiFunction, Guid invokeId, string title)
             try
             {
                 Logger.LogInternalMessage(InternalLogCategory.Trace, string.Format("Function started"), CLASS_NAME, "OnExecuteCommandFinishedEvent");
-                // This event is invoked directly rather than through FireNotification. With no
-                // subscriber the null delegate throws a NullReferenceException, which the catch
-                // below only logs.
-                ExecuteCommandFinishedEvent(uniqueDeviceTag, transactionId, result, operationStatusInfo);
+                FireNotification(ExecuteCommandFinishedEvent, new object[] { uniqueDeviceTag, transactionId, result, operationStatusInfo });
             }
             catch (Exception eEx)
             {
@@ -351,9 +348,7 @@ object dtmUiFunction, Guid invokeId, string title)
             try
             {
                 Logger.LogInternalMessage(InternalLogCategory.Trace, string.Format("Function started"), CLASS_NAME, "OnExecuteCommandStartedEvent");
-                // Invoked directly like the finished event; with no subscriber the resulting
-                // exception is only logged, so the server never sees it.
-                ExecuteCommandStartedEvent(uniqueDeviceTag, transactionId);
+                FireNotification(ExecuteCommandStartedEvent, new object[] { uniqueDeviceTag, transactionId });
             }
             catch (Exception eEx)
             {
@@ -546,19 +541,31 @@ object dtmUiFunction, Guid invokeId, string title)
                 // reused instead of asking the server for a new one. Device tags match
                 // case-insensitively, so "Dev1" and "DEV1" count as the same device, and the first
                 // match is taken if several qualify. Any other kind of FunctionItem, or an empty
-                // table, always goes to the server. The Count read and the Values scan run without
-                // the lock that Add and Remove take, so they can race with callbacks arriving on
-                // other threads.
-                var currentUiFunction = (functionItem as ExecutableFunction) != null && uiExecutedFunctions.Count > 0
-                    ? uiExecutedFunctions.Values.FirstOrDefault(e => e.UniqueDeviceTag.Equals(uniqueDeviceTag, StringComparison.InvariantCultureIgnoreCase) 
-                    &&  e.FunctionItem.FunctionId == (functionItem as ExecutableFunction).FunctionId): null;
+                // table, always goes to the server. The Count read and the Values scan run under
+                // the lock that Add and Remove take, as callbacks arrive on other threads.
+                ExecutedUifunction currentUiFunction;
+                lock (uiExecutedFunctions)
+                {
+                    currentUiFunction = (functionItem as ExecutableFunction) != null && uiExecutedFunctions.Count > 0
+                        ? uiExecutedFunctions.Values.FirstOrDefault(e => e.UniqueDeviceTag.Equals(uniqueDeviceTag, StringComparison.InvariantCultureIgnoreCase)
+                        && e.FunctionItem != null && e.FunctionItem.FunctionId == (functionItem as ExecutableFunction).FunctionId): null;
+                }
                 // No open screen matched, so a fresh plugin id is created and handed to the
                 // server. The server is expected to answer through OnDisplayModalUiFunctionEvent
                 // or OnDisplayNonModalUiFunctionEvent with that same plugin id.
                 if (currentUiFunction == null)
                 {
                     Guid uiPluginId = uiPluginApi.CreateUiPlugin();
-                    GetServiceReference().ExecuteFunction(uniqueDeviceTag, uiPluginId, functionItem, isModal);
+                    try
+                    {
+                        GetServiceReference().ExecuteFunction(uniqueDeviceTag, uiPluginId, functionItem, isModal);
+                    }
+                    catch
+                    {
+                        // No screen will show the plugin when the server refuses the function.
+                        uiPluginApi.DestroyUiPlugin(uiPluginId);
+                        throw;
+                    }
                 }
                 else if (isModal)
                 {
