@@ -49,8 +49,10 @@ namespace FA.ServiceClients.Tests
                 Assert.InRange(pings.Length, 3, (int)((DateTime.UtcNow - registered).TotalMilliseconds / 300) + 2);
 
                 frameSession.Unregister(sessionId);
-                Trace.Listeners.Add(pingLog);
                 Assert.Null(sessions.FindSession(sessionId));
+                // Ticks queued before the unregister may still run; later ones must not come.
+                Thread.Sleep(1000);
+                Trace.Listeners.Add(pingLog);
                 Thread.Sleep(1500);
                 Assert.InRange(pingLog.Count("Pinging server STARTED - SessionID: " + sessionId), 0, 1);
             }
