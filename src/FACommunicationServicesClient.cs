@@ -513,7 +513,7 @@ namespace FA.ServiceClients
         #endregion
 
         #region Private Members
-        Dictionary<string, FAAbortCallback> mAbortCallbackMap = new Dictionary<string, FAAbortCallback>();
+        readonly Dictionary<string, FAAbortCallback> mAbortCallbackMap = new Dictionary<string, FAAbortCallback>();
 
         /// <summary>
         /// The map is created with the client, so every thread locks the same one, and shared by
@@ -523,10 +523,6 @@ namespace FA.ServiceClients
         {
             get 
             {
-                if (mAbortCallbackMap == null)
-                {
-                    mAbortCallbackMap = new Dictionary<string, FAAbortCallback>();
-                }
                 return mAbortCallbackMap;
             }            
         }

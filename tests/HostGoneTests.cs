@@ -24,14 +24,18 @@ namespace FA.ServiceClients.Tests
             frameSession.Initialize(HostFixture.Address, port.ToString());
             int interval = 60000;
             Guid sessionId = frameSession.Register(new FAUserInfo { UserName = "engineer" }, new FAClientAppInfo(), new AdditionalInfo(), ref interval);
-            Func<FAServiceClient, FAServiceClient> open = client => { client.Initialize(HostFixture.Address, port.ToString()); return client; };
-            FADevInstanceMgmtClient checking = (FADevInstanceMgmtClient)open(new FADevInstanceMgmtClient(sessionId, listener, null));
-            FADevInstanceMgmtClient loading = (FADevInstanceMgmtClient)open(new FADevInstanceMgmtClient(sessionId, listener, null));
-            FADevInstanceMgmtClient reloading = (FADevInstanceMgmtClient)open(new FADevInstanceMgmtClient(sessionId, listener, null));
-            FADevInstanceMgmtClient unloading = (FADevInstanceMgmtClient)open(new FADevInstanceMgmtClient(sessionId, listener, null));
-            FAEngineeringServicesClient adding = (FAEngineeringServicesClient)open(new FAEngineeringServicesClient(sessionId, listener, null));
-            FAEngineeringExtServicesClient unloadingProject = (FAEngineeringExtServicesClient)open(new FAEngineeringExtServicesClient(sessionId, listener, null));
-            FADtmDataPersistencyClient persistency = (FADtmDataPersistencyClient)open(new FADtmDataPersistencyClient(sessionId, listener, null, CultureInfo.GetCultureInfo("en-US")));
+            T Open<T>(T client) where T : FAServiceClient
+            {
+                client.Initialize(HostFixture.Address, port.ToString());
+                return client;
+            }
+            FADevInstanceMgmtClient checking = Open(new FADevInstanceMgmtClient(sessionId, listener, null));
+            FADevInstanceMgmtClient loading = Open(new FADevInstanceMgmtClient(sessionId, listener, null));
+            FADevInstanceMgmtClient reloading = Open(new FADevInstanceMgmtClient(sessionId, listener, null));
+            FADevInstanceMgmtClient unloading = Open(new FADevInstanceMgmtClient(sessionId, listener, null));
+            FAEngineeringServicesClient adding = Open(new FAEngineeringServicesClient(sessionId, listener, null));
+            FAEngineeringExtServicesClient unloadingProject = Open(new FAEngineeringExtServicesClient(sessionId, listener, null));
+            FADtmDataPersistencyClient persistency = Open(new FADtmDataPersistencyClient(sessionId, listener, null, CultureInfo.GetCultureInfo("en-US")));
             Recorder failed = new Recorder();
             checking.CheckAndPrepareLoadCompletedEvent += (tag, ok, status) => failed.Add("check", ok, status.Status);
             loading.DtmLoadedEvent += (tag, ok, status) => failed.Add("load", ok, status.Status);
