@@ -71,7 +71,7 @@ namespace FA.ServiceClients
             DuplexChannelFactory<FAService.IFANetworkScanService> tcpChannelFactory = null;
             try
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category1, string.Format("Function STARTED"), "IFANetworkScanService", "CreateTcpFactory()");
+                Logger.LogInternalMessage(InternalLogCategory.Function, string.Format("Function STARTED"), "IFANetworkScanService", "CreateTcpFactory()");
 
                 // The cached factory is cast with as, so one of a different type for the same
                 // address yields null and is replaced by a new registration.
@@ -80,7 +80,7 @@ namespace FA.ServiceClients
 
                 if (tcpChannelFactory == null)
                 {
-                    Logger.LogInternalMessage(InternalLogCategory.Category1, string.Format("Instantiating duplex channel factory for IFANetworkScanService; remoteHostAddress: {0}", endPointAddress), "IFANetworkScanService", "CreateTcpFactory()");
+                    Logger.LogInternalMessage(InternalLogCategory.Function, string.Format("Instantiating duplex channel factory for IFANetworkScanService; remoteHostAddress: {0}", endPointAddress), "IFANetworkScanService", "CreateTcpFactory()");
 
                     // The factory is bound to this instance as callback object, which is why this
                     // class implements the callback contract.
@@ -91,7 +91,7 @@ namespace FA.ServiceClients
             }
             catch (ArgumentNullException argException)
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category2, string.Format("{0} on {1}:{2} -- {3}", argException.GetType().Name,
+                Logger.LogInternalMessage(InternalLogCategory.Error, string.Format("{0} on {1}:{2} -- {3}", argException.GetType().Name,
                                                                                              argException.Source,
                                                                                             argException.TargetSite,
                                                                                             argException.Message), "IFANetworkScanService", "CreateTcpFactory()");
@@ -99,7 +99,7 @@ namespace FA.ServiceClients
             }
             catch (Exception ex)
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category2, string.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name,
+                Logger.LogInternalMessage(InternalLogCategory.Error, string.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name,
                                                                                             ex.Source,
                                                                                            ex.TargetSite,
                                                                                            ex.Message), "IFANetworkScanService", "CreateTcpFactory()");
@@ -108,7 +108,7 @@ namespace FA.ServiceClients
             }
             finally
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category1, string.Format("Function ENDED"), "IFANetworkScanService", "CreateTcpFactory()");
+                Logger.LogInternalMessage(InternalLogCategory.Function, string.Format("Function ENDED"), "IFANetworkScanService", "CreateTcpFactory()");
             }
             return tcpChannelFactory;
         }
@@ -122,15 +122,15 @@ namespace FA.ServiceClients
             FAService.IFANetworkScanService tcpChannel = null;
             try
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category1, string.Format("Function STARTED"), "IFANetworkScanService", "CreateChannel()");
+                Logger.LogInternalMessage(InternalLogCategory.Function, string.Format("Function STARTED"), "IFANetworkScanService", "CreateChannel()");
 
-                Logger.LogInternalMessage(InternalLogCategory.Category1, string.Format("Creating channel for IFANetworkScanService"), "IFANetworkScanService", "CreateChannel()");
+                Logger.LogInternalMessage(InternalLogCategory.Function, string.Format("Creating channel for IFANetworkScanService"), "IFANetworkScanService", "CreateChannel()");
 
                 tcpChannel = (tcpFactory as DuplexChannelFactory<FAService.IFANetworkScanService>).CreateChannel(instanceContext);
             }
             catch (InvalidOperationException invalidOperationException)
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category2, string.Format("{0} on {1}:{2} -- {3}", invalidOperationException.GetType().Name,
+                Logger.LogInternalMessage(InternalLogCategory.Error, string.Format("{0} on {1}:{2} -- {3}", invalidOperationException.GetType().Name,
                                                                                               invalidOperationException.Source,
                                                                                              invalidOperationException.TargetSite,
                                                                                              invalidOperationException.Message), "IFANetworkScanService", "CreateChannel()");
@@ -138,7 +138,7 @@ namespace FA.ServiceClients
             }
             catch (Exception ex)
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category2, string.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name,
+                Logger.LogInternalMessage(InternalLogCategory.Error, string.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name,
                                                                                             ex.Source,
                                                                                            ex.TargetSite,
                                                                                            ex.Message), "IFANetworkScanService", "CreateChannel()");
@@ -146,7 +146,7 @@ namespace FA.ServiceClients
             }
             finally
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category1, string.Format("Function ENDED"), "IFANetworkScanService", "CreateChannel()");
+                Logger.LogInternalMessage(InternalLogCategory.Function, string.Format("Function ENDED"), "IFANetworkScanService", "CreateChannel()");
             }
             return tcpChannel;
         }
@@ -159,7 +159,7 @@ namespace FA.ServiceClients
         {
             try
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category1, string.Format("Function STARTED"), "IFANetworkScanService", "InitializeService()");
+                Logger.LogInternalMessage(InternalLogCategory.Function, string.Format("Function STARTED"), "IFANetworkScanService", "InitializeService()");
 
                 if (mTcpProxy == null || (mTcpProxy as ICommunicationObject).State != CommunicationState.Opened)
                 {
@@ -167,14 +167,14 @@ namespace FA.ServiceClients
                     // client.
                     CreateBindingProxy(new InstanceContext(this));
 
-                    Logger.LogInternalMessage(InternalLogCategory.Category1, string.Format("Initializing IFANetworkScanService with sessinId = {0}", mSessionId), "IFANetworkScanService", "InitializeService()");
+                    Logger.LogInternalMessage(InternalLogCategory.Function, string.Format("Initializing IFANetworkScanService with sessinId = {0}", mSessionId), "IFANetworkScanService", "InitializeService()");
 
                     (mTcpProxy as FAService.IFANetworkScanService).Initialize(mSessionId);
                 }
             }
             catch (Exception ex)
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category2, string.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name,
+                Logger.LogInternalMessage(InternalLogCategory.Error, string.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name,
                                                                                             ex.Source,
                                                                                            ex.TargetSite,
                                                                                            ex.Message), "IFANetworkScanService", "InitializeService()");
@@ -183,7 +183,7 @@ namespace FA.ServiceClients
             }
             finally
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category1, string.Format("Function ENDED"), "IFANetworkScanService", "InitializeService()");
+                Logger.LogInternalMessage(InternalLogCategory.Function, string.Format("Function ENDED"), "IFANetworkScanService", "InitializeService()");
             }
         }
 
@@ -197,12 +197,12 @@ namespace FA.ServiceClients
         {
             try
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category1, string.Format("Function STARTED"), CLASS_NAME, "GetServiceReference");
+                Logger.LogInternalMessage(InternalLogCategory.Function, string.Format("Function STARTED"), CLASS_NAME, "GetServiceReference");
                 InitializeService();
             }
             catch (Exception ex)
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category2, string.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name,
+                Logger.LogInternalMessage(InternalLogCategory.Error, string.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name,
                                                                                           ex.Source,
                                                                                          ex.TargetSite,
                                                                                          ex.Message), CLASS_NAME, "GetServiceReference");
@@ -210,7 +210,7 @@ namespace FA.ServiceClients
             }
             finally
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category1, string.Format("Function ENDED"), CLASS_NAME, "GetServiceReference");
+                Logger.LogInternalMessage(InternalLogCategory.Function, string.Format("Function ENDED"), CLASS_NAME, "GetServiceReference");
             }
             return mTcpProxy as FAService.IFANetworkScanService;
         }
@@ -229,7 +229,7 @@ namespace FA.ServiceClients
             ScanAsyncObject scanObject = new ScanAsyncObject(projectId, transactionId.ToString(), uniqueDeviceTag);
             try
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category0, string.Format("BeginFunction STARTED - SessionID: {0} - UDT: {1} - ProjectId: {2} - TransactionId: {3}", mSessionId.ToString(),
+                Logger.LogInternalMessage(InternalLogCategory.BeginFunction, string.Format("BeginFunction STARTED - SessionID: {0} - UDT: {1} - ProjectId: {2} - TransactionId: {3}", mSessionId.ToString(),
                                                                                                                 uniqueDeviceTag,
                                                                                                                 projectId,
                                                                                                                 transactionId.ToString()), CLASS_NAME, "ScanRequest()");
@@ -238,7 +238,7 @@ namespace FA.ServiceClients
             }
             catch (FaultException<FAOperationFault> ex)
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category2, string.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name,
+                Logger.LogInternalMessage(InternalLogCategory.Error, string.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name,
                                                                                             ex.Source,
                                                                                            ex.TargetSite,
                                                                                            ex.Message), CLASS_NAME, "ScanRequest()");
@@ -250,7 +250,7 @@ namespace FA.ServiceClients
             }
             catch (Exception ex)
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category2, string.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name,
+                Logger.LogInternalMessage(InternalLogCategory.Error, string.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name,
                                                                                           ex.Source,
                                                                                          ex.TargetSite,
                                                                                          ex.Message), CLASS_NAME, "ScanRequest()");
@@ -261,7 +261,7 @@ namespace FA.ServiceClients
             }
             finally
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category0, string.Format("BeginFunction ENDED - SessionID: {0} - UDT: {1} - ProjectId: {2} - TransactionId: {3}", mSessionId.ToString(),
+                Logger.LogInternalMessage(InternalLogCategory.BeginFunction, string.Format("BeginFunction ENDED - SessionID: {0} - UDT: {1} - ProjectId: {2} - TransactionId: {3}", mSessionId.ToString(),
                                                                                                                 uniqueDeviceTag,
                                                                                                                 projectId,
                                                                                                                 transactionId.ToString()), CLASS_NAME, "ScanRequest()");
@@ -276,7 +276,7 @@ namespace FA.ServiceClients
         /// </summary>
         void OnScanCompleted(IAsyncResult asyncResult)
         {
-            Logger.LogInternalMessage(InternalLogCategory.Category0, string.Format("EndFunction STARTED"), CLASS_NAME, "OnScanCompleted()");
+            Logger.LogInternalMessage(InternalLogCategory.BeginFunction, string.Format("EndFunction STARTED"), CLASS_NAME, "OnScanCompleted()");
             ScanAsyncObject scanAsyncObj = asyncResult.AsyncState as ScanAsyncObject;
             FAOperationStatusInfo statusInfo = null;
 
@@ -312,7 +312,7 @@ namespace FA.ServiceClients
             }
             catch (Exception ex)
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category2, string.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name,
+                Logger.LogInternalMessage(InternalLogCategory.Error, string.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name,
                                                                                              ex.Source,
                                                                                             ex.TargetSite,
                                                                                             ex.Message), CLASS_NAME, "OnScanCompleted()");
@@ -328,7 +328,7 @@ namespace FA.ServiceClients
             }
             finally
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category0, string.Format("EndFunction ENDED"), CLASS_NAME, "OnScanCompleted()");
+                Logger.LogInternalMessage(InternalLogCategory.BeginFunction, string.Format("EndFunction ENDED"), CLASS_NAME, "OnScanCompleted()");
             }
         }
 
@@ -338,7 +338,7 @@ namespace FA.ServiceClients
         /// </summary>
         public void OnProgress(string uniqueDeviceTag, FAProgressInfo progressInfo)
         {
-            Logger.LogInternalMessage(InternalLogCategory.Category1, string.Format("Function STARTED - UDT: {0}", uniqueDeviceTag), CLASS_NAME, "OnProgress()");
+            Logger.LogInternalMessage(InternalLogCategory.Function, string.Format("Function STARTED - UDT: {0}", uniqueDeviceTag), CLASS_NAME, "OnProgress()");
             if (ProgressCallbackReceived != null)
             {
                 ProgressCallbackReceived(uniqueDeviceTag, progressInfo);
@@ -351,9 +351,9 @@ namespace FA.ServiceClients
         /// </summary>
         public void CancelScan(Guid transactionId)
         {
-            Logger.LogInternalMessage(InternalLogCategory.Category0, string.Format("Function STARTED - TransactionId: {0}", transactionId), CLASS_NAME, "CancelScan()");
+            Logger.LogInternalMessage(InternalLogCategory.BeginFunction, string.Format("Function STARTED - TransactionId: {0}", transactionId), CLASS_NAME, "CancelScan()");
             GetServiceReference().CancelScan(transactionId);
-            Logger.LogInternalMessage(InternalLogCategory.Category0, string.Format("Function ENDED - TransactionId: {0}", transactionId), CLASS_NAME, "CancelScan()");
+            Logger.LogInternalMessage(InternalLogCategory.BeginFunction, string.Format("Function ENDED - TransactionId: {0}", transactionId), CLASS_NAME, "CancelScan()");
         }
         
         /// <summary>
@@ -368,12 +368,12 @@ namespace FA.ServiceClients
             ScanAsyncObject scanAsyncObj = new ScanAsyncObject(projectId, transactionId.ToString(), uniqueDeviceTag);
             try
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category0, string.Format("BeginFunction STARTED - SessionID: {0} - TransactionId: {1} - ProjectId:{2} - UniqueDeviceTag:{3}",mSessionId.ToString(), transactionId.ToString(), projectId, uniqueDeviceTag), CLASS_NAME, "AutoUpdateRequest()");
+                Logger.LogInternalMessage(InternalLogCategory.BeginFunction, string.Format("BeginFunction STARTED - SessionID: {0} - TransactionId: {1} - ProjectId:{2} - UniqueDeviceTag:{3}",mSessionId.ToString(), transactionId.ToString(), projectId, uniqueDeviceTag), CLASS_NAME, "AutoUpdateRequest()");
                 GetServiceReference().BeginStatusUpdate(mSessionId, transactionId, projectId, uniqueDeviceTag, new AsyncCallback(OnStatusUpdateCompleted), scanAsyncObj);
             }
             catch (FaultException<FAOperationFault> ex)
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category2, string.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name,
+                Logger.LogInternalMessage(InternalLogCategory.Error, string.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name,
                                                                                             ex.Source,
                                                                                            ex.TargetSite,
                                                                                            ex.Message), CLASS_NAME, "AutoUpdateRequest()");
@@ -384,7 +384,7 @@ namespace FA.ServiceClients
             }
             catch (Exception ex)
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category2, string.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name,
+                Logger.LogInternalMessage(InternalLogCategory.Error, string.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name,
                                                                                           ex.Source,
                                                                                          ex.TargetSite,
                                                                                          ex.Message), CLASS_NAME, "AutoUpdateRequest()");
@@ -395,7 +395,7 @@ namespace FA.ServiceClients
             }
             finally
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category0, string.Format("BeginFunction ENDED - SessionID: {0} - TransactionId: {1} - ProjectId:{2} - UniqueDeviceTag:{3}",mSessionId.ToString(), transactionId.ToString(), projectId, uniqueDeviceTag), CLASS_NAME, "AutoUpdateRequest()");
+                Logger.LogInternalMessage(InternalLogCategory.BeginFunction, string.Format("BeginFunction ENDED - SessionID: {0} - TransactionId: {1} - ProjectId:{2} - UniqueDeviceTag:{3}",mSessionId.ToString(), transactionId.ToString(), projectId, uniqueDeviceTag), CLASS_NAME, "AutoUpdateRequest()");
             }
             return _isRequestStarted;
         }        
@@ -406,7 +406,7 @@ namespace FA.ServiceClients
         /// </summary>
         void OnStatusUpdateCompleted(IAsyncResult asyncResult)
         {
-            Logger.LogInternalMessage(InternalLogCategory.Category0, string.Format("EndFunction STARTED"), CLASS_NAME, "OnStatusUpdateCompleted()");
+            Logger.LogInternalMessage(InternalLogCategory.BeginFunction, string.Format("EndFunction STARTED"), CLASS_NAME, "OnStatusUpdateCompleted()");
             ScanAsyncObject scanAsyncObj = asyncResult.AsyncState as ScanAsyncObject;
             FAOperationStatusInfo statusInfo = null;
             // Starts as an empty list so listeners never get null data when EndStatusUpdate
@@ -419,7 +419,7 @@ namespace FA.ServiceClients
             }
             catch (FaultException<FAOperationFault> ex)
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category2, string.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name,
+                Logger.LogInternalMessage(InternalLogCategory.Error, string.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name,
                                                                                              ex.Source,
                                                                                             ex.TargetSite,
                                                                                             ex.Message), CLASS_NAME, "OnStatusUpdateCompleted()");
@@ -427,7 +427,7 @@ namespace FA.ServiceClients
             }
             catch (Exception ex)
             {
-                Logger.LogInternalMessage(InternalLogCategory.Category2, string.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name,
+                Logger.LogInternalMessage(InternalLogCategory.Error, string.Format("{0} on {1}:{2} -- {3}", ex.GetType().Name,
                                                                                              ex.Source,
                                                                                             ex.TargetSite,
                                                                                             ex.Message), CLASS_NAME, "OnStatusUpdateCompleted()");
@@ -444,7 +444,7 @@ namespace FA.ServiceClients
                     // is harmless.
                     FireNotification(StatusResponseReceived, scanAsyncObj.ProjectId, scanAsyncObj.UniqueDeviceTag, scanAsyncObj.InvokeId, statusData, statusInfo);
                 }
-                Logger.LogInternalMessage(InternalLogCategory.Category0, string.Format("EndFunction ENDED"), CLASS_NAME, "OnStatusUpdateCompleted()");
+                Logger.LogInternalMessage(InternalLogCategory.BeginFunction, string.Format("EndFunction ENDED"), CLASS_NAME, "OnStatusUpdateCompleted()");
             }
         }
 

@@ -19,9 +19,6 @@ namespace Logging
         BeginFunction,
         Methodtrace,
         Network,
-        Detailed,
-        Category0,
-        Category1,
-        Category2
+        Detailed
     }
 }
