@@ -110,7 +110,7 @@ namespace FA.ServiceClients
                 // The "as" cast yields null if the factory is not a
                 // DuplexChannelFactory<IFACatalogServices>. In that case calling CreateChannel
                 // throws NullReferenceException, and the general catch logs and rethrows it.
-                proxy = (tcpFactory as DuplexChannelFactory<IFACatalogServices>).CreateChannel(instanceContext) as IFACatalogServices;
+                proxy = (tcpFactory as DuplexChannelFactory<IFACatalogServices>).CreateChannel(instanceContext);
             }
             catch (System.InvalidOperationException e)
             {

@@ -188,7 +188,7 @@ namespace FA.ServiceClients
                 // Server operation faults are reported for the device through FireError before
                 // being rethrown, so callers see both the event and the exception; other
                 // exceptions are only logged.
-                FireError(uniqueDeviceTag, ((FAGenericFault)e.Detail).Error);
+                FireError(uniqueDeviceTag, e.Detail.Error);
                 throw;
             }
             catch (Exception x)
@@ -237,7 +237,7 @@ namespace FA.ServiceClients
             }
             catch (FaultException<FAOperationFault> e)
             {
-                FireError(uniqueDeviceTag, ((FAGenericFault)e.Detail).Error);
+                FireError(uniqueDeviceTag, e.Detail.Error);
                 throw;
             }
             catch (Exception x)
@@ -285,7 +285,7 @@ namespace FA.ServiceClients
             }
             catch (FaultException<FAOperationFault> e)
             {
-                FireError(uniqueDeviceTag, ((FAGenericFault)e.Detail).Error);
+                FireError(uniqueDeviceTag, e.Detail.Error);
                 throw;
             }
             catch (Exception x)

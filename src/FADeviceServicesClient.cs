@@ -377,9 +377,8 @@ namespace FA.ServiceClients
             }
             catch (FaultException<FAOperationFault> fe)
             {
-                // The fault detail is expected to be an FAGenericFault. Its error is raised before
-                // the fault is rethrown.
-                FireError(uniqueDeviceTag, (fe.Detail as FAGenericFault).Error);
+                // The fault's error is raised before the fault is rethrown.
+                FireError(uniqueDeviceTag, fe.Detail.Error);
                 throw;
             }
             catch (Exception e)
@@ -424,7 +423,7 @@ namespace FA.ServiceClients
             }
             catch (FaultException<FAOperationFault> fe)
             {
-                FireError(uniqueDeviceTag, (fe.Detail as FAGenericFault).Error);
+                FireError(uniqueDeviceTag, fe.Detail.Error);
                 throw;
             }
             catch (Exception e)
@@ -471,8 +470,8 @@ namespace FA.ServiceClients
             }
             catch (FaultException<FAOperationFault> fe)
             {
-                FireError(uniqueDeviceTag, (fe.Detail as FAGenericFault).Error);
-                opStatus = new FAOperationStatusInfo(OperationStatus.Failed, (fe.Detail as FAGenericFault).Error);
+                FireError(uniqueDeviceTag, fe.Detail.Error);
+                opStatus = new FAOperationStatusInfo(OperationStatus.Failed, fe.Detail.Error);
             }
             catch (Exception e)
             {

@@ -194,7 +194,7 @@ namespace FA.ServiceClients
             }
 
             //return the channel
-            return (IFADtmAssociationServices)(object)mTcpProxy;
+            return (IFADtmAssociationServices)mTcpProxy;
         }
 
         /// <summary>

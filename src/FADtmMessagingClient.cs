@@ -187,7 +187,7 @@ namespace FA.ServiceClients
                     Logger.LogInternalMessage(InternalLogCategory.Debug,
                         string.Format("Initializing IFADtmMessagingServices with sessinId = {0}", mSessionId),
                         GetType().FullName, MethodBase.GetCurrentMethod().Name);
-                    (mTcpProxy as IFADtmMessagingServices).Initialize((mSessionId));
+                    (mTcpProxy as IFADtmMessagingServices).Initialize(mSessionId);
                 }
             }
             catch (Exception e)

@@ -157,7 +157,7 @@ namespace FA.ServiceClients
             // The proxy is stored as a general object in the base class and is cast to this
             // service's contract here; the cast fails if the base built a proxy for another
             // contract.
-            return (IFAEngineeringExtServices)(object)mTcpProxy;
+            return (IFAEngineeringExtServices)mTcpProxy;
         }
 
         #endregion

@@ -324,12 +324,12 @@ namespace FA.ServiceClients
 
                         // Waiting inside DoEvents lets queued work keep running while blocked, so the
                         // handler posted above can finish and set the event.
-                        ThreadUtility.DoEvents(new Action(() =>
+                        ThreadUtility.DoEvents(() =>
                         {
                             // The handler sets the event in every case, also without an
                             // OpenModalUiEvent subscriber or when the subscriber throws.
                             openDtmUiEvent.WaitOne(Timeout.Infinite);
-                        }));
+                        });
                     }
                 }
             }
