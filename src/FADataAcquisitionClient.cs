@@ -80,13 +80,13 @@ namespace FA.ServiceClients
             // Channel factories are shared per endpoint address through WCFConfigHelper, so a
             // factory registered earlier, possibly with another callback instance, is reused and
             // the binding argument is then ignored.
-            var NetTCPBindingChannel = (DuplexChannelFactory<IFADataAcquisition>)WCFConfigHelper.GetChannelFactory(endPointAddress);
+            var channelFactory = (DuplexChannelFactory<IFADataAcquisition>)WCFConfigHelper.GetChannelFactory(endPointAddress);
 
             try
             {
                 LogInfo("Function started");
 
-                if (NetTCPBindingChannel == null)
+                if (channelFactory == null)
                 {
                     LogInfo(string.Format("Instantiating duplex channel factory for " +
                                       "IFADataAcquisition; remoteHostAddress: {0}",
@@ -94,9 +94,9 @@ namespace FA.ServiceClients
 
                     // The factory is tied to this instance as the callback object, so server
                     // callbacks reach these IFADataAcquisitionCallback members.
-                    NetTCPBindingChannel = new DuplexChannelFactory<IFADataAcquisition>(this, binding, endPointAddress);
+                    channelFactory = new DuplexChannelFactory<IFADataAcquisition>(this, binding, endPointAddress);
 
-                    WCFConfigHelper.RegisterChannelFactory(endPointAddress, NetTCPBindingChannel);
+                    WCFConfigHelper.RegisterChannelFactory(endPointAddress, channelFactory);
                 }
             }
             catch (ArgumentNullException x)
@@ -114,7 +114,7 @@ namespace FA.ServiceClients
                 LogInfo("Function ended");
             }
 
-            return NetTCPBindingChannel;
+            return channelFactory;
         }
 
         protected override object CreateChannel(object tcpFactory, InstanceContext instanceContext)

@@ -541,7 +541,7 @@ namespace FA.ServiceClients
 
         public DtmContextInfo GetDtmContextInfo(string uniqueDeviceTag, FADeviceTypeInfo typeInfo)
         {
-            DtmContextInfo dtmDescriptorInfo = null;
+            DtmContextInfo dtmContextInfo = null;
 
             try
             {
@@ -556,7 +556,7 @@ namespace FA.ServiceClients
                     typeInfo, null, null);
                 // GetServiceReference is called a second time here; if the channel was replaced in
                 // between, End may be called on a proxy other than the one that began the call.
-                dtmDescriptorInfo = GetServiceReference().EndGetDtmContextInfo(result);
+                dtmContextInfo = GetServiceReference().EndGetDtmContextInfo(result);
 
                 #endregion
             }
@@ -577,7 +577,7 @@ namespace FA.ServiceClients
                 Logger.LogInternalMessage(InternalLogCategory.Debug, string.Format(FunctionEndMessage + " - UDT: {0}", uniqueDeviceTag),
                     this.CLASS_NAME, "GetDtmContextInfo");
             }
-            return dtmDescriptorInfo;
+            return dtmContextInfo;
         }
 
         public void AddBLInstanceInfo(BLInstanceInfo instanceInfo)

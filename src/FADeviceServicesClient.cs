@@ -593,11 +593,11 @@ namespace FA.ServiceClients
         {
             try
             {
-                IFADeviceServices traceTcpProxy = GetServiceReference();
+                IFADeviceServices tcpProxy = GetServiceReference();
 
                 // If EndGenerateReport throws, control goes straight to the catch, which raises the
                 // failed report and removes the transaction.
-                object response = traceTcpProxy.EndGenerateReport(asyncResult);
+                object response = tcpProxy.EndGenerateReport(asyncResult);
 
                 string uniqueDeviceTag = asyncResult.AsyncState as string;
 
@@ -639,10 +639,10 @@ namespace FA.ServiceClients
 
             try
             {
-                IFADeviceServices traceTcpProxy = GetServiceReference();
+                IFADeviceServices tcpProxy = GetServiceReference();
 
                 ComparisonResult comparisonResult = (asyncResult.AsyncState as CompareAsyncState).IsOnline
-                    ? traceTcpProxy.EndCompareOnlineData(asyncResult) : traceTcpProxy.EndCompareOfflineData(asyncResult);
+                    ? tcpProxy.EndCompareOnlineData(asyncResult) : tcpProxy.EndCompareOfflineData(asyncResult);
 
                 // Compare transactions are never added through AddTransaction. Their id travels
                 // inside the async state instead.

@@ -86,11 +86,11 @@ namespace FA.ServiceClients
         /// </summary>
         protected override object CreateChannel(object tcpFactory, InstanceContext instanceContext)
         {
-            IFAEngineeringServices mTcpProxy = null;
+            IFAEngineeringServices channel = null;
             try
             {
                 Logger.LogInternalMessage(InternalLogCategory.Debug, string.Format("Function started"), GetType().FullName, MethodBase.GetCurrentMethod().Name);
-                mTcpProxy = (tcpFactory as DuplexChannelFactory<IFAEngineeringServices>).CreateChannel(instanceContext);
+                channel = (tcpFactory as DuplexChannelFactory<IFAEngineeringServices>).CreateChannel(instanceContext);
             }
             catch (InvalidOperationException invExc)
             {
@@ -108,7 +108,7 @@ namespace FA.ServiceClients
             {
                 Logger.LogInternalMessage(InternalLogCategory.Debug, string.Format("Function ended"), GetType().FullName, MethodBase.GetCurrentMethod().Name);
             }
-            return mTcpProxy;
+            return channel;
         }
 
         protected override void InitializeService()

@@ -364,7 +364,7 @@ namespace FA.ServiceClients
         {            
             // Starts true and is cleared only in the catch blocks, so the result matches
             // ScanRequest's.
-            bool _isRequestStarted = true;
+            bool isRequestStarted = true;
             ScanAsyncObject scanAsyncObj = new ScanAsyncObject(projectId, transactionId.ToString(), uniqueDeviceTag);
             try
             {
@@ -379,7 +379,7 @@ namespace FA.ServiceClients
                                                                                            ex.Message), CLASS_NAME, "AutoUpdateRequest()");
 
                 FAOperationStatusInfo statusInfo = new FAOperationStatusInfo(OperationStatus.ERROR, ex.Detail.Error);
-                _isRequestStarted = false;
+                isRequestStarted = false;
 
             }
             catch (Exception ex)
@@ -391,13 +391,13 @@ namespace FA.ServiceClients
                 ErrorInfo errorInfo = new ErrorInfo(ErrorType.SystemInteralError, "StatusUpdate Failed", ex.Message, "", ex.StackTrace
                     , ErrorCriticality.Low);
                 FAOperationStatusInfo statusInfo = new FAOperationStatusInfo(OperationStatus.ERROR, errorInfo);
-                _isRequestStarted = false;
+                isRequestStarted = false;
             }
             finally
             {
                 Logger.LogInternalMessage(InternalLogCategory.BeginFunction, string.Format("BeginFunction ENDED - SessionID: {0} - TransactionId: {1} - ProjectId:{2} - UniqueDeviceTag:{3}",mSessionId.ToString(), transactionId.ToString(), projectId, uniqueDeviceTag), CLASS_NAME, "AutoUpdateRequest()");
             }
-            return _isRequestStarted;
+            return isRequestStarted;
         }        
 
         /// <summary>

@@ -44,7 +44,7 @@ namespace FA.ServiceClients
         /// Stops the ping timer before the base class releases the channel, so no new ticks are
         /// scheduled. A tick that is already running can still finish.
         /// </summary>
-        protected override void Dispose(bool IsDisposed)
+        protected override void Dispose(bool disposing)
         {
             if (mSignalActiveSessionTimer != null)
             {
@@ -57,7 +57,7 @@ namespace FA.ServiceClients
                 // disposed timer again.
                 mSignalActiveSessionTimer = null;
             }
-            base.Dispose(IsDisposed);
+            base.Dispose(disposing);
         }
 
         /// <summary>

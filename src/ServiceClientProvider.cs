@@ -256,9 +256,9 @@ namespace FA.ServiceClients
                 mPresentationViewServicesClient = new FAPresentationViewServicesClient(mSessionId, mServerEventsDispatcher, mHasFrameUi, mSyncContext);
                 mPresentationViewServicesClient.Initialize(mHostAddress, mHostPort);
             }
-            catch (FAServerRegFailedException fArgs)
+            catch (FAServerRegFailedException regFailedException)
             {
-                Logger.LogInternalMessage(InternalLogCategory.Error, string.Format("{0} on {1}:{2} -- {3}", fArgs.GetType().Name, fArgs.Source, fArgs.TargetSite, fArgs.Message),
+                Logger.LogInternalMessage(InternalLogCategory.Error, string.Format("{0} on {1}:{2} -- {3}", regFailedException.GetType().Name, regFailedException.Source, regFailedException.TargetSite, regFailedException.Message),
                     this.GetType().FullName, MethodBase.GetCurrentMethod().Name);
                 throw;
             }

@@ -36,10 +36,10 @@ namespace FA.ServiceClients.Fdt1Services
             public Guid InvokeId { get; private set; }
             public string Title { get; private set; }
 
-            public ExecutedUifunction(string uniqueDevice, Guid uiPluginId, Guid invokeId, ExecutableFunction functionItem, string title)
+            public ExecutedUifunction(string uniqueDeviceTag, Guid uiPluginId, Guid invokeId, ExecutableFunction functionItem, string title)
             {
                 FunctionItem = functionItem;
-                UniqueDeviceTag = uniqueDevice;
+                UniqueDeviceTag = uniqueDeviceTag;
                 UiPluginId = uiPluginId;
                 InvokeId = invokeId;
                 Title = title;
