@@ -12,7 +12,6 @@ namespace FA.ServiceClients
         /// </summary>
         public CSAsyncObject()
         {
-            ;
         }
 
         /// <summary>

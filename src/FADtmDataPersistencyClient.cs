@@ -432,9 +432,7 @@ namespace FA.ServiceClients
                 if (record == null)
                     continue;
 
-                PersistentDataRecord sortedItem = record;
-
-                sortedResults.Records.Add(sortedItem);
+                sortedResults.Records.Add(record);
             }
 
             return sortedResults;

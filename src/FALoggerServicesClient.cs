@@ -228,8 +228,7 @@ namespace FA.ServiceClients
 
                 // The session id is sent with every call, so the server can attribute the entry to
                 // this session.
-                IFALoggerServices objTcpChannel = GetServiceReference();
-                objTcpChannel.WriteUiAuditLog(mSessionId, DBKey, auditTrailLoggerInfo);
+                GetServiceReference().WriteUiAuditLog(mSessionId, DBKey, auditTrailLoggerInfo);
                               
             }
             catch (System.ServiceModel.FaultException<FAService.FaultContracts.FAOperationFault> e)
@@ -262,8 +261,7 @@ namespace FA.ServiceClients
             {
                 Logging.Logger.LogInternalMessage(Logging.InternalLogCategory.Entry, string.Format("Function started"), GetType().FullName, System.Reflection.MethodInfo.GetCurrentMethod().Name);
                
-                IFALoggerServices objTcpChannel = GetServiceReference();       
-                objTcpChannel.WriteUiInternalLog(mSessionId, internalLoggerInfo);
+                GetServiceReference().WriteUiInternalLog(mSessionId, internalLoggerInfo);
                               
             }
             catch (System.ServiceModel.FaultException<FAService.FaultContracts.FAOperationFault> e)
@@ -295,8 +293,7 @@ namespace FA.ServiceClients
             {
                 Logging.Logger.LogInternalMessage(Logging.InternalLogCategory.Entry, string.Format("Function started"), GetType().FullName, System.Reflection.MethodInfo.GetCurrentMethod().Name);
 
-                IFALoggerServices objTcpChannel = GetServiceReference();
-                objTcpChannel.WriteUiTraceLog(mSessionId, traceLoggerInfo);
+                GetServiceReference().WriteUiTraceLog(mSessionId, traceLoggerInfo);
                                
             }
             catch (System.ServiceModel.FaultException<FAService.FaultContracts.FAOperationFault> e)

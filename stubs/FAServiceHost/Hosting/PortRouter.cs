@@ -122,8 +122,7 @@ namespace FAServiceHost.Hosting
                 service.Connect(IPAddress.Loopback, port);
                 NetworkStream serviceStream = service.GetStream();
                 read.WriteTo(serviceStream);
-                TcpClient serviceClient = service;
-                new Thread(() => Relay(serviceStream, stream, client, serviceClient)) { IsBackground = true }.Start();
+                new Thread(() => Relay(serviceStream, stream, client, service)) { IsBackground = true }.Start();
                 Relay(stream, serviceStream, client, service);
             }
             catch (Exception)
