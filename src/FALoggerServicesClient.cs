@@ -10,16 +10,14 @@ using FA;
 namespace FA.ServiceClients
 {
     /// <summary>
-    /// Client to connect to FALoggerServices
+    /// Client to connect to FALoggerServices.
+    /// Callbacks from the service can arrive on several threads at once and are not marshalled
+    /// to the caller's synchronization context, so the event handlers behind them must cope
+    /// with concurrent calls from worker threads.
     /// </summary>
     [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
     public class FALoggerServicesClient : FAServiceClient, IFrameLogger, IFALoggerServiceCallback
     {
-        /// <summary>
-        /// Callbacks from the service can arrive on several threads at once and are not marshalled
-        /// to the caller's synchronization context, so the event handlers behind them must cope
-        /// with concurrent calls from worker threads.
-        /// </summary>
         readonly string CLASS_NAME = typeof(FALoggerServicesClient).FullName;
 
         /// <summary>

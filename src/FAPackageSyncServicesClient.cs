@@ -8,15 +8,13 @@ using FA.CommonUtil;
 namespace FA.ServiceClients
 {
     /// <summary>
-    /// Client to connect to FAPackageSyncServices
+    /// Client to connect to FAPackageSyncServices.
+    /// Callbacks can arrive concurrently on worker threads and are not marshalled to the
+    /// caller's synchronization context.
     /// </summary>
     [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
     public class FAPackageSyncServicesClient : FAServiceClient, IDtmPackageSync, IFAPackageSyncCallback
     {
-        /// <summary>
-        /// Callbacks can arrive concurrently on worker threads and are not marshalled to the
-        /// caller's synchronization context.
-        /// </summary>
         readonly string CLASS_NAME = typeof(FAPackageSyncServicesClient).FullName;
 
         /// <summary>
